@@ -16,6 +16,7 @@ namespace TowerTime.SimCore.Core
         Working = 8,
         Eating = 9,
         Shopping = 10,
-        Leaving = 11
+        Leaving = 11,
+        Evacuating = 12
     }
 }

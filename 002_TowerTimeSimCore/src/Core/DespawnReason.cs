@@ -11,6 +11,7 @@ namespace TowerTime.SimCore.Core
         Demolished = 3,
         AbandonedAngry = 4,
         EventCasualty = 5,
-        Debug = 6
+        Debug = 6,
+        None = 7
     }
 }

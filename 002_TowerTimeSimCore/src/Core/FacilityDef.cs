@@ -4,59 +4,6 @@ using System.Reflection;
 
 namespace TowerTime.SimCore.Core
 {
-    [Flags]
-    public enum FacilityCategoryMask
-    {
-        None = 0,
-        Lobby = 1 << 0,
-        Office = 1 << 1,
-        Food = 1 << 2,
-        Shop = 1 << 3,
-        Hotel = 1 << 4,
-        Residential = 1 << 5,
-        Entertainment = 1 << 6,
-        Infrastructure = 1 << 7,
-        TransitPiece = 1 << 8,
-        Worship = 1 << 9,
-    }
-
-    [Flags]
-    public enum PlacementRule
-    {
-        None = 0,
-        GroundFloorOnly = 1 << 0,
-        AboveGroundOnly = 1 << 1,
-        UndergroundOnly = 1 << 2,
-        SkyLobbyFloorsOnly = 1 << 3,
-        TopOfTower = 1 << 4,
-        OnePerTower = 1 << 5,
-        /// <summary>Demolish is refused outright (lobby, skylobby, stairs, escalator).</summary>
-        NonDemolishable = 1 << 6,
-        VariableWidth = 1 << 7,
-        AdjacentSameKind = 1 << 8,
-        RampColumn = 1 << 9,
-        NothingBelow = 1 << 10,
-        CommercialZoneOnly = 1 << 11,
-        RequiresServiceElevator = 1 << 12,
-        RequiresParkingSpace = 1 << 13,
-    }
-
-    /// <summary>How a facility fills spare floor area (strictly deterministic, no RNG policy).</summary>
-    public enum FacilityBehavior : byte
-    {
-        None = 0,
-        Food = 1,
-        Shop = 2,
-    }
-
-    /// <summary>The time-of-day band a restaurant serves.</summary>
-    public enum MealWindow : byte
-    {
-        Lunch = 0,
-        Dinner = 1,
-        AllDay = 2,
-    }
-
     /// <summary>
     /// Data-driven catalog row (see facilities.json). Numbers live in JSON only;
     /// gameplay code references Category/Behavior/PlacementRule bits, never a Kind id literal.

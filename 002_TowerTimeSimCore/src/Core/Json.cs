@@ -5,6 +5,14 @@ using System.Text;
 
 namespace TowerTime.SimCore.Core
 {
+    // ---------------------------------------------------------------
+    // JsonValue — the parsed view of a document. The same hierarchy
+    // is used for save state AND content definitions (specs §14.1).
+    // Insertion order is preserved for objects (arrays anyway) so
+    // re-serialization and hashing are deterministic; IL2CPP dict
+    // enumeration order must never leak into outputs.
+    // ---------------------------------------------------------------
+
     /// <summary>
     /// Minimal dependency-free JSON value model + recursive-descent parser + serializer.
     /// SimCore must compile without Unity, and numeric save data stays integral
@@ -41,39 +49,113 @@ namespace TowerTime.SimCore.Core
 
     public sealed class JsonObject : JsonValue
     {
-        private readonly Dictionary<string, JsonValue> _map = new Dictionary<string, JsonValue>();
-        private readonly List<string> _keys = new List<string>();
-
-        public IReadOnlyList<string> Keys => _keys;
-        public int Count => _keys.Count;
         /// <summary>
-        /// A repeated key overwrites the value but keeps its first position, so later duplicates in
-        /// parsed text win.
+        /// Entries in insertion order. Write and Items walk this list, so output order follows Add
+        /// order and never dictionary order.
         /// </summary>
-        public void Add(string key, JsonValue value) { if (!_map.ContainsKey(key)) _keys.Add(key); _map[key] = value; }
-        public JsonValue Get(string key) => _map.TryGetValue(key, out var v) ? v : null;
+        private readonly List<KeyValuePair<string, JsonValue>> _items =
+            new List<KeyValuePair<string, JsonValue>>();
         /// <summary>
-        /// Missing keys and values of the wrong type both fall back to the default, so a typo in a
-        /// key or type is silent.
+        /// Maps each key to its position in _items. Comparison is ordinal, so keys that differ only
+        /// in case are distinct.
         /// </summary>
-        public string GetString(string key, string def) => Get(key) is JsonString s ? s.Value : def;
-        public long GetLong(string key, long def) => Get(key) is JsonNumber n ? n.Long : def;
-        public int GetInt(string key, int def) => Get(key) is JsonNumber n ? checked((int)n.Long) : def;
-        public bool GetBool(string key, bool def) => Get(key) is JsonBool b ? b.Value : def;
-        public JsonArray GetArray(string key) => Get(key) as JsonArray;
+        private readonly Dictionary<string, int> _index =
+            new Dictionary<string, int>(StringComparer.Ordinal);
 
+        public int Count { get { return _items.Count; } }
+        public IReadOnlyList<KeyValuePair<string, JsonValue>> Items { get { return _items; } }
+
+        /// <summary>
+        /// A repeated key throws instead of overwriting, so the index and the list never disagree.
+        /// The parser adds through here, so a document with a duplicate key fails to parse.
+        /// </summary>
+        public JsonObject Add(string key, JsonValue value)
+        {
+            if (_index.ContainsKey(key)) throw new InvalidOperationException("duplicate key '" + key + "'");
+            _index.Add(key, _items.Count);
+            _items.Add(new KeyValuePair<string, JsonValue>(key, value));
+            return this;
+        }
+        public JsonObject Add(string key, long value) { return Add(key, new JsonNumber(value)); }
+        public JsonObject Add(string key, int value) { return Add(key, new JsonNumber(value)); }
+        public JsonObject Add(string key, bool value) { return Add(key, new JsonBool(value)); }
+        public JsonObject Add(string key, string value) { return Add(key, new JsonString(value)); }
+
+        /// <summary>
+        /// On a miss, value is JsonNull.Instance rather than null, so callers can use it without a
+        /// null check.
+        /// </summary>
+        public bool TryGet(string key, out JsonValue value)
+        {
+            int idx;
+            if (_index.TryGetValue(key, out idx)) { value = _items[idx].Value; return true; }
+            value = JsonNull.Instance;
+            return false;
+        }
+        /// <summary>
+        /// Unlike TryGet and the typed getters, a missing key throws KeyNotFoundException here.
+        /// </summary>
+        public JsonValue this[string key]
+        {
+            get
+            {
+                int idx;
+                if (!_index.TryGetValue(key, out idx)) throw new KeyNotFoundException("json key '" + key + "' missing");
+                return _items[idx].Value;
+            }
+        }
+        public bool Has(string key) { return _index.ContainsKey(key); }
+
+        // Typed accessors with defaults — content authors omit fields.
+        public long GetLong(string key, long fallback = 0)
+        {
+            JsonValue v; JsonNumber n;
+            // A present key holding a non-number yields the fallback, not an error. A fractional
+            // number is truncated toward zero, e.g. 2.9 gives 2.
+            if (TryGet(key, out v) && (n = v as JsonNumber) != null) return n.Long;
+            return fallback;
+        }
+        /// <summary>
+        /// Throws OverflowException when the value is outside int range, e.g. 3000000000. The
+        /// fallback goes through the same check.
+        /// </summary>
+        public int GetInt(string key, int fallback = 0) { return checked((int)GetLong(key, fallback)); }
+        public bool GetBool(string key, bool fallback = false)
+        {
+            JsonValue v; JsonBool b;
+            if (TryGet(key, out v) && (b = v as JsonBool) != null) return b.Value;
+            return fallback;
+        }
+        public string GetString(string key, string fallback = "")
+        {
+            JsonValue v; JsonString s;
+            if (TryGet(key, out v) && (s = v as JsonString) != null) return s.Value;
+            return fallback;
+        }
+        /// <summary>
+        /// Returns null both when the key is absent and when it holds another type.
+        /// </summary>
+        public JsonObject GetObject(string key) { JsonValue v; return TryGet(key, out v) ? v as JsonObject : null; }
+        public JsonArray GetArray(string key) { JsonValue v; return TryGet(key, out v) ? v as JsonArray : null; }
+
+        /// <summary>
+        /// An indent of -1 writes compact output. An indent of 0 or more puts each entry on its own
+        /// line, one level deeper than the braces.
+        /// </summary>
         internal override void Write(StringBuilder sb, int indent)
         {
-            if (_keys.Count == 0) { sb.Append("{}"); return; }
+            // An empty object stays "{}" even in indented mode, with no inner newline.
+            if (_items.Count == 0) { sb.Append("{}"); return; }
             sb.Append('{');
-            int next = indent >= 0 ? indent + 1 : -1;
-            for (int i = 0; i < _keys.Count; i++)
+            for (int i = 0; i < _items.Count; i++)
             {
                 if (i > 0) sb.Append(',');
-                if (indent >= 0) NewlinePad(sb, next);
-                Json.WriteString(sb, _keys[i]);
-                sb.Append(indent >= 0 ? ": " : ":");
-                _map[_keys[i]].Write(sb, next);
+                if (indent >= 0) NewlinePad(sb, indent + 1);
+                Json.WriteString(sb, _items[i].Key);
+                sb.Append(':');
+                if (indent >= 0) sb.Append(' ');
+                // -1 propagates unchanged, so compact mode applies to the whole subtree.
+                _items[i].Value.Write(sb, indent >= 0 ? indent + 1 : -1);
             }
             if (indent >= 0) NewlinePad(sb, indent);
             sb.Append('}');
@@ -84,22 +166,27 @@ namespace TowerTime.SimCore.Core
     {
         private readonly List<JsonValue> _items = new List<JsonValue>();
 
-        public int Count => _items.Count;
-        public JsonValue this[int i] => _items[i];
-        public void Add(JsonValue v) => _items.Add(v);
-        public void AddObject(JsonObject o) => _items.Add(o);
-        public void AddLong(long v) => _items.Add(new JsonNumber(v));
+        public int Count { get { return _items.Count; } }
+        public IReadOnlyList<JsonValue> Items { get { return _items; } }
+        public JsonValue this[int i] { get { return _items[i]; } }
 
+        public JsonArray Add(JsonValue v) { _items.Add(v); return this; }
+        public JsonArray Add(long v) { _items.Add(new JsonNumber(v)); return this; }
+        public JsonArray Add(int v) { _items.Add(new JsonNumber(v)); return this; }
+        public JsonArray Add(string v) { _items.Add(new JsonString(v)); return this; }
+
+        /// <summary>
+        /// Same layout rules as JsonObject.Write: -1 is compact, and an empty array prints as "[]".
+        /// </summary>
         internal override void Write(StringBuilder sb, int indent)
         {
             if (_items.Count == 0) { sb.Append("[]"); return; }
             sb.Append('[');
-            int next = indent >= 0 ? indent + 1 : -1;
             for (int i = 0; i < _items.Count; i++)
             {
                 if (i > 0) sb.Append(',');
-                if (indent >= 0) NewlinePad(sb, next);
-                _items[i].Write(sb, next);
+                if (indent >= 0) NewlinePad(sb, indent + 1);
+                _items[i].Write(sb, indent >= 0 ? indent + 1 : -1);
             }
             if (indent >= 0) NewlinePad(sb, indent);
             sb.Append(']');
@@ -116,7 +203,15 @@ namespace TowerTime.SimCore.Core
     public sealed class JsonNumber : JsonValue
     {
         public readonly long Long;
-        public JsonNumber(long value) { Long = value; }
+        public readonly double Double;
+        public readonly bool IsInteger;
+
+        public JsonNumber(long value) { Long = value; Double = value; IsInteger = true; }
+        /// <summary>
+        /// All fractional or exponent text lands here, so IsInteger is false even for whole values
+        /// like 3.0. Long holds the value truncated toward zero.
+        /// </summary>
+        public JsonNumber(double value) { Double = value; Long = (long)value; IsInteger = false; }
         internal override void Write(StringBuilder sb, int indent) => sb.Append(Long.ToString(CultureInfo.InvariantCulture));
     }
 
@@ -124,24 +219,34 @@ namespace TowerTime.SimCore.Core
     {
         public readonly bool Value;
         public JsonBool(bool value) { Value = value; }
-        internal override void Write(StringBuilder sb, int indent) => sb.Append(Value ? "true" : "false");
+        internal override void Write(StringBuilder sb, int indent) { sb.Append(Value ? "true" : "false"); }
     }
 
     public sealed class JsonNull : JsonValue
     {
         public static readonly JsonNull Instance = new JsonNull();
-        internal override void Write(StringBuilder sb, int indent) => sb.Append("null");
+        private JsonNull() { }
+        internal override void Write(StringBuilder sb, int indent) { sb.Append("null"); }
     }
+
+    // ---------------------------------------------------------------
+    // Recursive-descent JSON parser. Strict enough for our own data,
+    // forgiving for hand-authored content (validated downstream by
+    // ContentLoader). Throws FormatException with position on error.
+    // ---------------------------------------------------------------
 
     public static class Json
     {
+        /// <summary>
+        /// Throws FormatException for empty or whitespace-only text, and for anything but
+        /// whitespace after the first value.
+        /// </summary>
         public static JsonValue Parse(string text)
         {
-            var p = new Parser(text);
-            p.SkipWhitespace();
-            var v = p.ParseValue();
-            p.SkipWhitespace();
-            if (p.Pos != p.Text.Length) throw new FormatException("Trailing JSON content at index " + p.Pos);
+            int pos = 0;
+            JsonValue v = ParseValue(text, ref pos);
+            SkipWs(text, ref pos);
+            if (pos != text.Length) throw new FormatException("trailing characters at " + pos);
             return v;
         }
 
@@ -164,139 +269,149 @@ namespace TowerTime.SimCore.Core
             sb.Append('"');
         }
 
-        private sealed class Parser
+        private static JsonValue ParseValue(string s, ref int p)
         {
-            public readonly string Text;
-            public int Pos;
-
-            public Parser(string text) { Text = text; Pos = 0; }
-
-            public void SkipWhitespace()
+            SkipWs(s, ref p);
+            if (p >= s.Length) throw new FormatException("unexpected end");
+            char c = s[p];
+            switch (c)
             {
-                while (Pos < Text.Length && (Text[Pos] == ' ' || Text[Pos] == '\n' || Text[Pos] == '\r' || Text[Pos] == '\t')) Pos++;
+                case '{': return ParseObject(s, ref p);
+                case '[': return ParseArray(s, ref p);
+                case '"': return new JsonString(ParseString(s, ref p));
+                case 't': Expect(s, ref p, "true"); return new JsonBool(true);
+                case 'f': Expect(s, ref p, "false"); return new JsonBool(false);
+                case 'n': Expect(s, ref p, "null"); return JsonNull.Instance;
+                // Any other leading character goes to ParseNumber, whose parse call raises
+                // FormatException for non-numeric text.
+                default: return ParseNumber(s, ref p);
             }
+        }
 
-            public JsonValue ParseValue()
+        private static JsonObject ParseObject(string s, ref int p)
+        {
+            JsonObject obj = new JsonObject();
+            p++; // '{'
+            SkipWs(s, ref p);
+            // Only '}' or a string may follow '{'. A comma just before '}' fails because
+            // ParseString then sees '}'.
+            if (p < s.Length && s[p] == '}') { p++; return obj; }
+            while (true)
             {
-                // Any text not recognised as another value falls through to number parsing, which
-                // reports the bad character.
-                if (Pos >= Text.Length) throw new FormatException("Unexpected end of JSON");
-                char c = Text[Pos];
-                if (c == '{') return ParseObject();
-                if (c == '[') return ParseArray();
-                if (c == '"') return new JsonString(ParseStringLiteral());
-                if (c == 't' && Match("true")) return new JsonBool(true);
-                if (c == 'f' && Match("false")) return new JsonBool(false);
-                if (c == 'n' && Match("null")) return JsonNull.Instance;
-                return ParseNumber();
+                SkipWs(s, ref p);
+                string key = ParseString(s, ref p);
+                SkipWs(s, ref p);
+                if (p >= s.Length || s[p] != ':') throw new FormatException("expected ':' at " + p);
+                p++;
+                JsonValue val = ParseValue(s, ref p);
+                obj.Add(key, val);
+                SkipWs(s, ref p);
+                if (p >= s.Length) throw new FormatException("unterminated object");
+                if (s[p] == ',') { p++; continue; }
+                if (s[p] == '}') { p++; return obj; }
+                throw new FormatException("expected ',' or '}' at " + p);
             }
+        }
 
-            private JsonObject ParseObject()
+        private static JsonArray ParseArray(string s, ref int p)
+        {
+            JsonArray arr = new JsonArray();
+            p++; // '['
+            SkipWs(s, ref p);
+            // A comma just before ']' also fails: ParseValue hands ']' to ParseNumber, which
+            // cannot parse the empty text.
+            if (p < s.Length && s[p] == ']') { p++; return arr; }
+            while (true)
             {
-                var obj = new JsonObject();
-                Pos++; // '{'
-                SkipWhitespace();
-                if (Pos < Text.Length && Text[Pos] == '}') { Pos++; return obj; }
-                while (true)
+                arr.Add(ParseValue(s, ref p));
+                SkipWs(s, ref p);
+                if (p >= s.Length) throw new FormatException("unterminated array");
+                if (s[p] == ',') { p++; continue; }
+                if (s[p] == ']') { p++; return arr; }
+                throw new FormatException("expected ',' or ']' at " + p);
+            }
+        }
+
+        private static string ParseString(string s, ref int p)
+        {
+            if (s[p] != '"') throw new FormatException("expected string at " + p);
+            p++;
+            StringBuilder sb = new StringBuilder();
+            while (true)
+            {
+                if (p >= s.Length) throw new FormatException("unterminated string");
+                char c = s[p++];
+                if (c == '"') return sb.ToString();
+                if (c == '\\')
                 {
-                    SkipWhitespace();
-                    string key = ParseStringLiteral();
-                    SkipWhitespace();
-                    Expect(':');
-                    SkipWhitespace();
-                    obj.Add(key, ParseValue());
-                    SkipWhitespace();
-                    if (Pos < Text.Length && Text[Pos] == ',') { Pos++; continue; }
-                    Expect('}');
-                    return obj;
-                }
-            }
-
-            private JsonArray ParseArray()
-            {
-                var arr = new JsonArray();
-                Pos++; // '['
-                SkipWhitespace();
-                if (Pos < Text.Length && Text[Pos] == ']') { Pos++; return arr; }
-                while (true)
-                {
-                    SkipWhitespace();
-                    arr.Add(ParseValue());
-                    SkipWhitespace();
-                    if (Pos < Text.Length && Text[Pos] == ',') { Pos++; continue; }
-                    Expect(']');
-                    return arr;
-                }
-            }
-
-            private string ParseStringLiteral()
-            {
-                Expect('"');
-                var sb = new StringBuilder();
-                while (true)
-                {
-                    if (Pos >= Text.Length) throw new FormatException("Unterminated string");
-                    char c = Text[Pos++];
-                    if (c == '"') return sb.ToString();
-                    if (c == '\\')
+                    char e = s[p++];
+                    switch (e)
                     {
-                        if (Pos >= Text.Length) throw new FormatException("Bad escape");
-                        char e = Text[Pos++];
-                        switch (e)
-                        {
-                            case 'n': sb.Append('\n'); break;
-                            case 'r': sb.Append('\r'); break;
-                            case 't': sb.Append('\t'); break;
-                            case 'u':
-                                if (Pos + 4 > Text.Length) throw new FormatException("Bad \\u escape");
-                                // A malformed hex escape throws FormatException from Convert.
-                                sb.Append((char)Convert.ToInt32(Text.Substring(Pos, 4), 16));
-                                Pos += 4;
-                                break;
-                            // Unknown escapes keep the escaped character, so \b and \f yield 'b'
-                            // and 'f', not control characters.
-                            default: sb.Append(e); break; // " \ / b f
-                        }
+                        case '"': sb.Append('"'); break;
+                        case '\\': sb.Append('\\'); break;
+                        case '/': sb.Append('/'); break;
+                        case 'b': sb.Append('\b'); break;
+                        case 'f': sb.Append('\f'); break;
+                        case 'n': sb.Append('\n'); break;
+                        case 'r': sb.Append('\r'); break;
+                        case 't': sb.Append('\t'); break;
+                        case 'u':
+                            // Reads exactly four hex digits as one UTF-16 unit. A surrogate pair
+                            // arrives as two escapes and is rebuilt unit by unit.
+                            sb.Append((char)Convert.ToInt32(s.Substring(p, 4), 16));
+                            p += 4;
+                            break;
+                        default: throw new FormatException("bad escape '\\" + e + "'");
                     }
-                    else sb.Append(c);
                 }
+                else sb.Append(c);
             }
+        }
 
-            private JsonValue ParseNumber()
+        private static JsonValue ParseNumber(string s, ref int p)
+        {
+            int start = p;
+            // A leading '+' is accepted as well as '-'.
+            if (p < s.Length && (s[p] == '-' || s[p] == '+')) p++;
+            bool isInt = true;
+            while (p < s.Length)
             {
-                int start = Pos;
-                bool isFloat = false;
-                if (Pos < Text.Length && (Text[Pos] == '-' || Text[Pos] == '+')) Pos++;
-                while (Pos < Text.Length)
+                char c = s[p];
+                if (c >= '0' && c <= '9') { p++; continue; }
+                // Signs are consumed anywhere so that exponents like 1e-5 scan as one token. Only
+                // '.', 'e' and 'E' clear isInt.
+                if (c == '.' || c == 'e' || c == 'E' || c == '-' || c == '+')
                 {
-                    char c = Text[Pos];
-                    if (c >= '0' && c <= '9') { Pos++; continue; }
-                    // Fractions and exponents are rounded to the nearest long, half to even, so
-                    // 2.5 gives 2 and 1e2 gives 100. Stray signs are consumed too, and then
-                    // double.Parse throws.
-                    if (c == '.' || c == 'e' || c == 'E' || c == '-' || c == '+') { isFloat = true; Pos++; continue; }
-                    break;
+                    if (c == '.' || c == 'e' || c == 'E') isInt = false;
+                    p++;
+                    continue;
                 }
-                if (Pos == start) throw new FormatException("Unexpected character '" + Text[start] + "' at " + start);
-                string s = Text.Substring(start, Pos - start);
-                // Fractional values are rounded so the model only ever holds integers.
-                if (isFloat) return new JsonNumber((long)Math.Round(double.Parse(s, CultureInfo.InvariantCulture)));
-                return new JsonNumber(long.Parse(s, CultureInfo.InvariantCulture));
+                break;
             }
+            string text = s.Substring(start, p - start);
+            long lv;
+            // Integer text too large for long falls back to double. For example,
+            // 9223372036854775808 becomes a non-integer JsonNumber.
+            if (isInt && long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out lv))
+                return new JsonNumber(lv);
+            double d = double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+            return new JsonNumber(d);
+        }
 
-            private void Expect(char c)
-            {
-                if (Pos >= Text.Length || Text[Pos] != c) throw new FormatException("Expected '" + c + "' at index " + Pos);
-                Pos++;
-            }
+        private static void Expect(string s, ref int p, string word)
+        {
+            // The match is exact and case-sensitive, so "True" fails.
+            if (p + word.Length > s.Length || string.CompareOrdinal(s, p, word, 0, word.Length) != 0)
+                throw new FormatException("expected '" + word + "' at " + p);
+            p += word.Length;
+        }
 
-            private bool Match(string word)
-            {
-                // Only the prefix is matched, so "trueX" parses as true and the trailing text
-                // causes a later error.
-                if (Text.Length - Pos >= word.Length && Text.Substring(Pos, word.Length) == word) { Pos += word.Length; return true; }
-                return false;
-            }
+        /// <summary>
+        /// Only space, tab, LF and CR are skipped. Any other whitespace character is a parse error.
+        /// </summary>
+        private static void SkipWs(string s, ref int p)
+        {
+            while (p < s.Length && (s[p] == ' ' || s[p] == '\t' || s[p] == '\n' || s[p] == '\r')) p++;
         }
     }
 }

@@ -139,7 +139,7 @@ namespace TowerTime.SimCore.Core
             var ok = actual == a.FinalStateHash;
             // FinalTick is the world's tick, which equals the artifact's FinalTick unless the
             // artifact's FinalTick is at or below the start tick.
-            return new ReplayResult(ok, ok ? ReplayMismatch.None : ReplayMismatch.FinalStateHash, a.FinalStateHash, actual, world.Tick);
+            return new ReplayResult(ok, ok ? ReplayMismatch.None : ReplayMismatch.StateHash, a.FinalStateHash, actual, world.Tick);
         }
 
         private static SimWorld NewWorld(ReplayArtifact a, string? catalogJson, string? balanceJson)

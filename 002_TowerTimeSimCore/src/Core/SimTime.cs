@@ -2,9 +2,6 @@ using System;
 
 namespace TowerTime.SimCore.Core
 {
-    /// <summary>Logical day flavour.</summary>
-    public enum DayKind : byte { Weekday, Weekend }
-
     /// <summary>
     /// Integer tick calendar. ADR 0011: Period = 300 int-ticks; each Period = 4 game-hours
     /// ⇒ 1 tick = 0.8 game-minute. Day = 6 Periods (24 game-hours), 3 Days per Quarter

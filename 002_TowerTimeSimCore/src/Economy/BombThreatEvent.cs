@@ -63,7 +63,7 @@ namespace TowerTime.SimCore.Economy
                 return false;
             }
 
-            if (world.Time.DayKind != DayKind.Workday)
+            if (world.Time.DayKind != DayKind.Weekday)
             {
                 return false;
             }

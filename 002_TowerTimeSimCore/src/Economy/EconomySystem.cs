@@ -802,7 +802,7 @@ namespace TowerTime.SimCore.Economy
 
         private static int SpreadTicks(SimWorld world)
         {
-            BalanceSection s = world.Balance.Section("events");
+            JsonObject s = world.Balance.Section("events");
             int v = s != null ? s.GetInt("fireSpreadTicks", DefaultSpreadTicks)
                 : DefaultSpreadTicks;
             // A non-positive configured period falls back to the default, so spreading keeps a
@@ -1069,7 +1069,7 @@ namespace TowerTime.SimCore.Economy
             {
                 return;
             }
-            BalanceSection section = world.Balance.Section("events");
+            JsonObject section = world.Balance.Section("events");
             long cost = section != null
                 ? section.GetLong("fireHelicopterCost", DefaultHelicopterCost)
                 : DefaultHelicopterCost;

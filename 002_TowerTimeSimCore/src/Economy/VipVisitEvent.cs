@@ -128,7 +128,7 @@ namespace TowerTime.SimCore.Economy
                     if (eco != null) { eco.SetVipSatisfiedInternal(true); }
                 }
 
-                world.Events.Post(ctx.Tick, SimEventKind.EventOutcome, passed ? 1 : 0,
+                world.Events.Post(ctx.Tick, SimEventKind.VipVerdict, passed ? 1 : 0,
                     _suiteId, 0, passed
                         ? "The VIP departs delighted — word of the tower spreads."
                         : "The VIP departs unimpressed. Perhaps another visit will go better.");

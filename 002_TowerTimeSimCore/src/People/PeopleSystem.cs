@@ -1817,7 +1817,7 @@ namespace TowerTime.SimCore.People
             if (!same)
             {
                 // This class always uses the fixed stair route and never asks transit.
-                if (_cls[best] == (byte)PersonClass.CLike) BuildSecurityJourney(best, floor, cell);
+                if (_cls[best] == (byte)PersonClass.Security) BuildSecurityJourney(best, floor, cell);
                 else
                 {
                     var req = new JourneyRequest(_floor[best], CellInt(best), floor, cell, (PersonClass)_cls[best]);
@@ -2571,7 +2571,7 @@ namespace TowerTime.SimCore.People
             if (_floor[slot] == destFloor && CellInt(slot) == destCell)
             { ClearJourney(slot); ArriveAtGoal(slot); return; }
 
-            if (_cls[slot] == (byte)PersonClass.CLike)
+            if (_cls[slot] == (byte)PersonClass.Security)
             {
                 BuildSecurityJourney(slot, destFloor, destCell);
                 SetFlag(slot, FJourney);
@@ -2948,7 +2948,7 @@ namespace TowerTime.SimCore.People
                 case LegKind.Stairs:
                 case LegKind.Escalator:
                     if (leg.ToFloor - leg.FromFloor == 0) return CompleteLeg(slot, in leg);
-                    _activity[slot] = leg.Kind == LegKind.Stairs ? (byte)ActivityKind.OnStairs : (byte)ActivityKind.Escalating;
+                    _activity[slot] = leg.Kind == LegKind.Stairs ? (byte)ActivityKind.OnStairs : (byte)ActivityKind.OnEscalator;
                     _legTicks[slot] = 0;
                     return false;
 

@@ -443,7 +443,7 @@ namespace TowerTime.SimCore.Transit
             ForceAlightAll(s, s.Cars[carIndex]);
             s.Cars.RemoveAt(carIndex);
             BumpVersion();
-            return CommandResult.Success(0, id: 0);
+            return CommandResult.Success(0, intResult: 0);
         }
 
         private void ForceAlightAll(Shaft s, Car car)
@@ -484,7 +484,7 @@ namespace TowerTime.SimCore.Transit
                 return CommandResult.Failure(BuildFail.NotFound);
             if (!s.IsServed(floor)) return CommandResult.Failure(BuildFail.NotAllowed);
             s.Cars[carIndex].WaitingFloor = floor;
-            return CommandResult.Success(0, id: 0);
+            return CommandResult.Success(0, intResult: 0);
         }
 
         private CommandResult CmdSetFloorServed(int shaftId, int floor, bool served)
@@ -500,7 +500,7 @@ namespace TowerTime.SimCore.Transit
                 s.RecomputeServedBounds();
                 RefreshExpressStopCache(s);
                 BumpVersion();
-                return CommandResult.Success(0, id: 0);
+                return CommandResult.Success(0, intResult: 0);
             }
             // Disabling: a car waiting on the floor blocks it.
             for (int ci = 0; ci < s.Cars.Count; ci++)
@@ -512,7 +512,7 @@ namespace TowerTime.SimCore.Transit
             RedirectOccupantDests(s, floor);
             RefreshExpressStopCache(s);
             BumpVersion();
-            return CommandResult.Success(0, id: 0);
+            return CommandResult.Success(0, intResult: 0);
         }
 
         /// <summary>
@@ -566,7 +566,7 @@ namespace TowerTime.SimCore.Transit
             // Modes is the flat day * 6 + period table read in Tick: days 0 to 1, periods 0 to 5,
             // modes 0 to 2.
             s.Modes[day * 6 + period] = (byte)mode;
-            return CommandResult.Success(0, id: 0);
+            return CommandResult.Success(0, intResult: 0);
         }
 
         private CommandResult CmdSetShaftParams(int shaftId, int responseThreshold,
@@ -578,7 +578,7 @@ namespace TowerTime.SimCore.Transit
                 return CommandResult.Failure(BuildFail.BadArgument);
             s.ResponseThreshold = responseThreshold;
             s.DepartureDelay = departureDelay;
-            return CommandResult.Success(0, id: 0);
+            return CommandResult.Success(0, intResult: 0);
         }
 
         // ===== Re-snap on grid version ==========================================
