@@ -77,7 +77,7 @@ namespace TowerTime.Client
             if (mode == StartMode.Showcase) cfg.StartingFundsOverride = 10000000L;
             else if (mode == StartMode.Demo) cfg.StartingFundsOverride = 25000000L;
             else cfg.StartingFundsOverride = 1000000L;
-            World = SimWorldFactory.CreateDefault(ref cfg);
+            World = SimWorldFactory.CreateDefault(in cfg);
             switch (mode)
             {
                 // A fresh tower runs 75 ticks before it is shown.
@@ -100,7 +100,7 @@ namespace TowerTime.Client
             // _saves is created inside WireRuntime.
             var cfg = SimConfig.Default(1UL);
             cfg.CatalogJson = FacilitiesJson; cfg.BalanceJson = BalanceJson;
-            World = SimWorldFactory.CreateDefault(ref cfg);
+            World = SimWorldFactory.CreateDefault(in cfg);
             WireRuntime(StartMode.Demo); // frame around the whole tower
             // If the load fails, the state returns to Menu, but the components that WireRuntime
             // added stay on the object.
@@ -714,7 +714,7 @@ namespace TowerTime.Client
         {
             var cfg = SimConfig.Default(1UL);
             cfg.CatalogJson = FacilitiesJson; cfg.BalanceJson = BalanceJson;
-            World = SimWorldFactory.CreateDefault(ref cfg);
+            World = SimWorldFactory.CreateDefault(in cfg);
             // Demo framing is used for visits as well, so the camera frames a whole tower; the
             // world is a blank seed-1 shell until ReplaceWorld is called.
             WireRuntime(StartMode.Demo);
@@ -798,7 +798,7 @@ namespace TowerTime.Client
             Build("fastfood", 1, 138);
             // Local shafts sit at cells 16 + 18·s, which falls in the gaps between office bays,
             // and serve floors 0–17.
-            for (int s = 0; s < 6; s++) world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Local, 16 + s * 18, 0, 17));
+            for (int s = 0; s < 6; s++) world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Standard, 16 + s * 18, 0, 17));
             // Shafts must exist before cars are added, and the ShaftId values 1–6 assume the
             // shafts are numbered from 1 in build order.
             world.Step();
@@ -862,9 +862,9 @@ namespace TowerTime.Client
             Build("fastfood", 1, 60); Build("fastfood", 2, 60);
             Build("stairs", 0, 72);
             // Three local elevators, 3 cars each.
-            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Local, 2, 0, 12));
-            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Local, 6, 0, 12));
-            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Local, 76, 0, 12));
+            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Standard, 2, 0, 12));
+            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Standard, 6, 0, 12));
+            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Standard, 76, 0, 12));
             world.Step(); // shafts must exist before cars are added
             // Shafts 1–3 get three cars each, starting at offsets 2, 6 and 10.
             for (int s = 1; s <= 3; s++) for (int c = 0; c < 3; c++) world.Enqueue(SimCommand.AddCar(new ShaftId(s), 2 + c * 4));

@@ -123,7 +123,7 @@ namespace TowerTime.Client
             if (steps > 0 || _viewDirty || Snapshot == null)
             {
                 Snapshot = world.CaptureSnapshot(new SnapshotRequest(_floorMin, _floorMax, _cellMin, _cellMax,
-                    MaxSnapshotPeople, cityTrainWindows: true, cityStreets: true));
+                    MaxSnapshotPeople, includePeople: true, includeAggregates: true));
                 Version++;
                 _viewDirty = false;
             }
@@ -152,38 +152,38 @@ namespace TowerTime.Client
         {
             string reason = fail switch
             {
-                BuildFail.Locked => "it isn't unlocked yet — raise your star rating.",
-                BuildFail.NotEnoughMoney => "you can't afford it.",
+                BuildFail.NotUnlocked => "it isn't unlocked yet — raise your star rating.",
+                BuildFail.InsufficientFunds => "you can't afford it.",
                 BuildFail.OutOfBounds => "that's outside the tower's buildable area.",
-                BuildFail.Occupied => "something's already built there.",
-                BuildFail.IntersectsElevator => "an elevator or stairway is in the way.",
-                BuildFail.NoFloorBelow => "there's no floor beneath it — extend the floor below first.",
-                BuildFail.InvalidLocation => "it can't go there.",
+                BuildFail.OverlapFacility => "something's already built there.",
+                BuildFail.OverlapTransit => "an elevator or stairway is in the way.",
+                BuildFail.NoSupport => "there's no floor beneath it — extend the floor below first.",
+                BuildFail.PlacementRule => "it can't go there.",
                 BuildFail.LimitReached => "you've reached the limit for these.",
                 BuildFail.NotFound => "it isn't there anymore.",
-                BuildFail.ExitNotPlaceable => "that isn't allowed here.",
-                BuildFail.InvalidPlacement => "that placement isn't valid.",
-                BuildFail.NotOnGroundFloor => "it must sit on the ground floor.",
-                BuildFail.NotAboveGround => "it must be above ground.",
-                BuildFail.NotBelowGround => "it must be underground (a basement floor).",
-                BuildFail.NotOnSkyLobby => "it only fits on a sky-lobby floor.",
-                BuildFail.NotOnTopFloor => "it must be near the top of the tower.",
-                BuildFail.NotUninterrupted => "it needs open space directly below it.",
-                BuildFail.NoAdjacentMatch => "it must be placed next to another of the same kind.",
-                BuildFail.NoLobby => "build a ground-floor lobby first.",
-                BuildFail.NoParkingAccess => "a parking ramp has to reach down to this level first.",
-                BuildFail.TierOutOfRange => "it has to connect to the existing lobby.",
-                BuildFail.ExpressBelowGround => "express elevators can't reach underground floors.",
-                BuildFail.EscalatorFloorMismatch => "escalators only connect shop and food floors.",
+                BuildFail.NotAllowed => "that isn't allowed here.",
+                BuildFail.BadArgument => "that placement isn't valid.",
+                BuildFail.MustBeGroundFloor => "it must sit on the ground floor.",
+                BuildFail.MustBeAboveGround => "it must be above ground.",
+                BuildFail.MustBeUnderground => "it must be underground (a basement floor).",
+                BuildFail.MustBeSkyLobbyFloor => "it only fits on a sky-lobby floor.",
+                BuildFail.MustBeNearTop => "it must be near the top of the tower.",
+                BuildFail.NeedsOpenBelow => "it needs open space directly below it.",
+                BuildFail.MustTouchSameKind => "it must be placed next to another of the same kind.",
+                BuildFail.NeedsLobbyFirst => "build a ground-floor lobby first.",
+                BuildFail.NeedsParkingRamp => "a parking ramp has to reach down to this level first.",
+                BuildFail.MustConnectToLobby => "it has to connect to the existing lobby.",
+                BuildFail.ExpressNoBasement => "express elevators can't reach underground floors.",
+                BuildFail.CommercialZoneOnly => "escalators only connect shop and food floors.",
                 _ => fail.ToString(),
             };
             string what = kind switch
             {
-                CommandKind.BuildStrip or CommandKind.BuildFacilityRect => "Can't build that",
-                CommandKind.BuildElevator => "Can't build the elevator",
-                CommandKind.ExtendElevator => "Can't extend the elevator",
-                CommandKind.AddElevatorCar => "Can't add a car",
-                CommandKind.RemoveStrip or CommandKind.RemoveElevator or CommandKind.RemoveElevatorCar or CommandKind.DeleteFloor => "Can't remove that",
+                CommandKind.ExtendFloor or CommandKind.Build => "Can't build that",
+                CommandKind.BuildShaft => "Can't build the elevator",
+                CommandKind.ExtendShaft => "Can't extend the elevator",
+                CommandKind.AddCar => "Can't add a car",
+                CommandKind.Demolish or CommandKind.RemoveShaft or CommandKind.RemoveCar or CommandKind.ShrinkShaft => "Can't remove that",
                 _ => "That didn't work",
             };
             return what + " — " + reason;

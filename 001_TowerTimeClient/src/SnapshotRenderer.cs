@@ -33,7 +33,7 @@ namespace TowerTime.Client
 
         private const int MaxGhostsPerQueue = 6;
         private const float HeliSpeed = 22f;
-        private const FacilityCategoryMask RoomKinds = FacilityCategoryMask.Residential | FacilityCategoryMask.Environment;
+        private const FacilityCategoryMask RoomKinds = FacilityCategoryMask.Residential | FacilityCategoryMask.Hotel;
 
         private Bootstrap _boot;
         private SimHost _host;
@@ -72,7 +72,7 @@ namespace TowerTime.Client
         /// <summary>Archetype rotation for queue ghosts; derived from ids each frame, no extra client state needed.</summary>
         private static readonly Archetype[] GhostArchetypes =
         {
-            Archetype.Worker, Archetype.Tourist, Archetype.Disruptor, Archetype.Resident, Archetype.PersonOfInterest,
+            Archetype.OfficeWorker, Archetype.Visitor, Archetype.Disruptor, Archetype.Resident, Archetype.PersonOfInterest,
         };
 
         private static readonly Color[] CarTints =
@@ -398,7 +398,7 @@ namespace TowerTime.Client
                 }
 
                 // Destroyed and no longer burning: draw charred debris over every spanned cell and floor instead of the normal art.
-                if ((run.Flags & FacilityViewFlags.Destroyed) != 0 && (run.Flags & FacilityViewFlags.OnFire) == 0)
+                if ((run.Flags & FacilityViewFlags.Damaged) != 0 && (run.Flags & FacilityViewFlags.OnFire) == 0)
                 {
                     var charred = db.Get(CharredId);
                     if (charred != null)
@@ -437,7 +437,7 @@ namespace TowerTime.Client
                 if (Overlay != FacilityOverlay.None) tint = OverlayColor(def, run, world);
                 else if (def.Id == "parking_space" && (run.Flags & FacilityViewFlags.Occupied) != 0) tint *= CarTint(run.FacilityId);
 
-                if (def.Has(PlacementRule.IsLobby))
+                if ((def.Category & FacilityCategoryMask.Lobby) != 0)
                 {
                     // Lobby footprint is composed from left/mid/right lobby tiles.
                     DrawLobbyRun(db, def.Id, run.Cell, run.Width, floor, day, tint);
@@ -454,7 +454,7 @@ namespace TowerTime.Client
                 if (level == 0 && (run.Flags & FacilityViewFlags.Occupied) != 0) level = 1;
                 // Commercial, retail and entertainment facilities that are not open always show
                 // level 0, whatever the checks above decided.
-                if ((def.Category & (FacilityCategoryMask.Commercial | FacilityCategoryMask.Retail | FacilityCategoryMask.Entertainment)) != 0 && (run.Flags & FacilityViewFlags.Open) == 0) level = 0;
+                if ((def.Category & (FacilityCategoryMask.Food | FacilityCategoryMask.Shop | FacilityCategoryMask.Entertainment)) != 0 && (run.Flags & FacilityViewFlags.Open) == 0) level = 0;
 
                 int frame = 0;
                 if (!far && Overlay == FacilityOverlay.None)
@@ -487,7 +487,7 @@ namespace TowerTime.Client
                 r2.transform.localScale = new Vector3(scaleX, 1f, 1f);
 
                 // Far view only: flat marker over dirty or infested runs.
-                if (far && Overlay == FacilityOverlay.None && (run.Flags & (FacilityViewFlags.Soiled | FacilityViewFlags.Infested)) != 0)
+                if (far && Overlay == FacilityOverlay.None && (run.Flags & (FacilityViewFlags.Dirty | FacilityViewFlags.Infested)) != 0)
                 {
                     var mark = _pool.Acquire();
                     mark.sprite = _whiteSprite;
@@ -505,13 +505,13 @@ namespace TowerTime.Client
                 {
                     DrawFireOverlay(db, run, floor, bannerSpan, day);
                 }
-                else if (Overlay == FacilityOverlay.None && (run.Flags & FacilityViewFlags.Destroyed) == 0)
+                else if (Overlay == FacilityOverlay.None && (run.Flags & FacilityViewFlags.Damaged) == 0)
                 {
                     string banner = null;
-                    bool untenanted = (run.Flags & FacilityViewFlags.Tenanted) == 0;
+                    bool untenanted = (run.Flags & FacilityViewFlags.Leased) == 0;
                     if (def.Id == "condo" && untenanted)
                         banner = BannerForSale;
-                    else if (untenanted && (def.Id == "office" || (def.Category & FacilityCategoryMask.Retail) != 0))
+                    else if (untenanted && (def.Id == "office" || (def.Category & FacilityCategoryMask.Shop) != 0))
                         banner = BannerForLease;
                     if (banner != null) DrawBanner(db, banner, x, y, run.Width, bannerSpan);
                 }
@@ -944,7 +944,7 @@ namespace TowerTime.Client
             for (int i = 0; i < snap.People.Count; i++)
             {
                 var p = snap.People[i];
-                if (p.Activity != ActivityKind.Waiting) continue;
+                if (p.Activity != ActivityKind.WaitingElevator) continue;
                 _detailedWaiters.Add((p.Floor, p.Cell.ToFloat()));
             }
 
@@ -996,7 +996,7 @@ namespace TowerTime.Client
             {
                 var p = snap.People[i];
                 // People in cars or on stairs are skipped because those parts draw them.
-                if (p.Activity == ActivityKind.EnRoute || p.Activity == ActivityKind.OnStairs) continue; // cars/stairs own their id
+                if (p.Activity == ActivityKind.RidingElevator || p.Activity == ActivityKind.OnStairs) continue; // cars/stairs own their id
                 int anim = p.Activity == ActivityKind.Walking || p.Activity == ActivityKind.Service || p.Activity == ActivityKind.Evacuating || p.Activity == ActivityKind.PullingFireAlarm
                     ? 1 + ((snap.Tick / 3 + p.PersonId) % 2) : 0;
                 int variant = (int)((uint)(p.PersonId * unchecked((int)0x9E3779B1)) % 3u); // deterministic by id
@@ -1005,7 +1005,7 @@ namespace TowerTime.Client
                 var r = _pool.Acquire();
                 r.sprite = sprite;
                 // Waiting people are tinted by stress band: white, pink, then red.
-                r.color = p.Activity == ActivityKind.Waiting
+                r.color = p.Activity == ActivityKind.WaitingElevator
                     ? (p.StressBand >= 2 ? new Color(1f, 0.3f, 0.3f, 1f) : p.StressBand == 1 ? new Color(1f, 0.55f, 0.8f, 1f) : Color.white)
                     : Color.white;
                 r.sortingOrder = OrderPerson;
@@ -1039,13 +1039,13 @@ namespace TowerTime.Client
                 case FacilityOverlay.Rating:
                     switch (run.Rating)
                     {
-                        case Rating.Good: return OvGreen;
-                        case Rating.Caution: return OvYellow;
-                        case Rating.Poor: return OvRed;
+                        case Rating.A: return OvGreen;
+                        case Rating.B: return OvYellow;
+                        case Rating.C: return OvRed;
                         default: return OvGrey;
                     }
                 case FacilityOverlay.Value:
-                    if ((def.Category & (FacilityCategoryMask.Office | FacilityCategoryMask.Retail | FacilityCategoryMask.Residential | FacilityCategoryMask.Environment)) == 0)
+                    if ((def.Category & (FacilityCategoryMask.Office | FacilityCategoryMask.Shop | FacilityCategoryMask.Residential | FacilityCategoryMask.Hotel)) == 0)
                         return OvGrey;
                     // Appeal is divided by 100 into 0..1, and Heat clamps anything outside that
                     // range.
@@ -1054,7 +1054,7 @@ namespace TowerTime.Client
                     if ((def.Category & RoomKinds) == 0)
                         return OvDim;
                     if ((run.Flags & FacilityViewFlags.Infested) != 0) return OvInfested;
-                    if ((run.Flags & FacilityViewFlags.Soiled) != 0) return OvRed;
+                    if ((run.Flags & FacilityViewFlags.Dirty) != 0) return OvRed;
                     if ((run.Flags & FacilityViewFlags.Occupied) != 0) return OvBlue;
                     return OvGreen;
                 default:
@@ -1075,7 +1075,7 @@ namespace TowerTime.Client
             var c = Color.white;
             // Dedicated state art, when the kind has it, wins over the tint approximation; see SpriteDatabase.HasStateArt.
             if ((flags & FacilityViewFlags.Infested) != 0) { if (!db.HasStateArt(kindId, day, "infested")) c = InfestedTint; }
-            else if ((flags & FacilityViewFlags.Soiled) != 0) { if (!db.HasStateArt(kindId, day, "dirty")) c = DirtyTint; }
+            else if ((flags & FacilityViewFlags.Dirty) != 0) { if (!db.HasStateArt(kindId, day, "dirty")) c = DirtyTint; }
             if ((flags & FacilityViewFlags.OnFire) != 0)
             {
                 float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 8f);
@@ -1084,7 +1084,7 @@ namespace TowerTime.Client
             }
             // Dimming is applied last, so an unpowered burning facility is also darkened. Alpha is
             // kept.
-            if ((flags & FacilityViewFlags.NoPower) != 0) c = new Color(c.r * DarkDim, c.g * DarkDim, c.b * DarkDim, c.a);
+            if ((flags & FacilityViewFlags.Dark) != 0) c = new Color(c.r * DarkDim, c.g * DarkDim, c.b * DarkDim, c.a);
             return c;
         }
 

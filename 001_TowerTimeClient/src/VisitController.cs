@@ -112,7 +112,7 @@ namespace TowerTime.Client
             var sm = FindObjectOfType<SaveManager>();
             // Save the home world before it is swapped out. This happens before Suspended is set
             // below.
-            if (!homeWasNone && sm != null) sm.AutoSave(silent: true);
+            if (!homeWasNone && sm != null) sm.AutoSave(isLifecycle: true);
             // With nothing playing there is no world to return to. _returnWorld stays null, so
             // ExitVisit reloads the scene instead.
             if (homeWasNone) boot.EnterVisitShell();

@@ -17,6 +17,8 @@ namespace TowerTime.SimCore.Core
         Eating = 9,
         Shopping = 10,
         Leaving = 11,
-        Evacuating = 12
+        Evacuating = 12,
+        Service = 13,
+        PullingFireAlarm = 14
     }
 }

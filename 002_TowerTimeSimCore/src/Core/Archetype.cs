@@ -16,6 +16,8 @@ namespace TowerTime.SimCore.Core
         Housekeeper  = 7,
         SecurityGuard = 8,
         MedicalStaff = 9,
-        Visitor      = 10
+        Visitor      = 10,
+        Disruptor    = 11,
+        PersonOfInterest = 12
     }
 }

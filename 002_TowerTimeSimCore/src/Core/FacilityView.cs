@@ -26,7 +26,8 @@ namespace TowerTime.SimCore.Core
         Damaged = 1 << 6,
         EventHighlight = 1 << 7,
         UnderConstruction = 1 << 8,
-        Leased = 1 << 9
+        Leased = 1 << 9,
+        Working = 1 << 10
     }
 
     /// <summary>
