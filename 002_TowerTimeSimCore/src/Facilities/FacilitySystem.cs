@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using TowerTime.SimCore.Core;
+using TowerTime.SimCore.Economy;
 
 namespace TowerTime.SimCore.Facilities
 {
     /// <summary>
     /// Facilities module: placement and demolition of rooms, slab extension, per-facility
     /// settings (rent tier, condo price, theater program and film, cleaner wage, repair),
-    /// the lobby oracle for transit, visit bookkeeping and the render rows. Instances are
+    /// the lobby oracle for transit, visit bookkeeping, the daily life (the population it
+    /// hires, books, sells to and draws in, ratings, hotel rooms) and the render rows. Instances are
     /// kept in id order, which is also the slot order the economy and events iterate.
     /// </summary>
     public sealed class FacilitySystem : IFacilitySystem
@@ -20,12 +22,16 @@ namespace TowerTime.SimCore.Facilities
         private readonly Dictionary<int, FacilityInstance> _byId = new Dictionary<int, FacilityInstance>();
         private readonly List<FacilityInstance> _lobbies = new List<FacilityInstance>(); // id ascending
         private readonly List<FacilityId> _dirtyScratch = new List<FacilityId>();
+        private readonly List<PersonId> _occupantScratch = new List<PersonId>();
         private int[] _countByKind = Array.Empty<int>();
         private int _nextId = 1;
         private int _cleanerWage = DefaultCleanerWage;
 
         private FacilityKindId _kTheater;
         private FacilityKindId _kHousekeeping;
+        private FacilityKindId _kSecurity;
+        private FacilityKindId _kMedical;
+        private FacilityKindId _kPartyHall;
         private FacilityKindId _kSuite;
         private FacilityKindId _kParkingSpace;
         private FacilityKindId _kTube;
@@ -49,6 +55,17 @@ namespace TowerTime.SimCore.Facilities
         private const int MaxCleanerWage = 2;
         private const int DefaultCleanerWage = 1;
         private const long CleanerWagePerLevelQuarter = 10000L;
+        // Daily life by tick of day: offices hire on weekday mornings, as their workers arrive; condo
+        // buyers (weekdays) and hotel guests come as the return-home and check-in windows open, the guests
+        // one tick after the VIP desk books its suite (VipVisitEvent, 900); visitors come in waves.
+        private const int HireTickOfDay = 150;
+        private const int CondoSaleTickOfDay = 900;
+        private const int HotelBookTickOfDay = 901;
+        private const int VisitorWaveTicks = 30;
+        // An office at full appeal fills in about this many weekdays.
+        private const int OfficeFillDays = 3;
+        // Days a vacated office, shop, food place or condo stands empty before the next tenant.
+        private const int ReletDelayDays = 2;
 
         public string Name { get { return "facilities"; } }
 
@@ -60,6 +77,9 @@ namespace TowerTime.SimCore.Facilities
             FacilityCatalog cat = world.Catalog;
             cat.TryFind("theater", out _kTheater);
             cat.TryFind("housekeeping", out _kHousekeeping);
+            cat.TryFind("security", out _kSecurity);
+            cat.TryFind("medical", out _kMedical);
+            cat.TryFind("partyhall", out _kPartyHall);
             cat.TryFind("hotel_suite", out _kSuite);
             cat.TryFind("parking_space", out _kParkingSpace);
             cat.TryFind("tube_station", out _kTube);
@@ -104,8 +124,8 @@ namespace TowerTime.SimCore.Facilities
         }
 
         /// <summary>
-        /// Open, finished and undamaged facilities in the mask; rooms of the Infrastructure
-        /// category are staff-only. Nearest by footprint distance, lower id on ties.
+        /// Open, finished, undamaged and (food and shops) leased facilities in the mask; rooms of
+        /// the Infrastructure category are staff-only. Nearest by footprint distance, lower id on ties.
         /// </summary>
         public FacilityId FindNearestOpen(FacilityCategoryMask mask, int floor, int cell, PersonClass cls)
         {
@@ -115,7 +135,7 @@ namespace TowerTime.SimCore.Facilities
             for (int i = 0; i < _list.Count; i++)
             {
                 FacilityInstance f = _list[i];
-                if ((f.Def.Category & mask) == 0 || !Operating(f) || !OpenAt(f.Def, tod)) continue;
+                if ((f.Def.Category & mask) == 0 || !Serving(f) || !OpenAt(f.Def, tod)) continue;
                 if (cls == PersonClass.Tenant && f.CatIndex == Cat.Infrastructure) continue;
                 int d = f.DistanceTo(floor, cell);
                 if (d < bestDist) { best = f; bestDist = d; }
@@ -503,7 +523,8 @@ namespace TowerTime.SimCore.Facilities
         }
 
         /// <summary>
-        /// Repair mends a damaged or infested facility for RepairCostPercent of its build cost.
+        /// Repair mends a damaged or infested facility for RepairCostPercent of its build cost;
+        /// an infested room is left clean.
         /// </summary>
         private CommandResult CmdRepair(int id)
         {
@@ -513,6 +534,7 @@ namespace TowerTime.SimCore.Facilities
             long cost = inst.Def.BuildCost * _bal.RepairCostPercent / 100;
             if (!World.Economy.TryDebit(cost, TxKind.Repair, new FacilityId(id)))
                 return CommandResult.Failure(BuildFail.InsufficientFunds);
+            if (inst.IsInfested) { inst.SetFlag(FacilityViewFlags.Dirty, false); inst.DirtySinceTick = -1; }
             inst.SetFlag(FacilityViewFlags.Damaged | FacilityViewFlags.Infested, false);
             return CommandResult.Success(cost, 0);
         }
@@ -537,9 +559,16 @@ namespace TowerTime.SimCore.Facilities
             _byId.Remove(inst.Id);
             _countByKind[inst.Kind.Index]--;
             _lobbies.Remove(inst);
+            w.Events.Post(w.Tick, SimEventKind.FacilityDemolished, inst.Id, inst.Kind.Index);
         }
 
         private static bool Operating(FacilityInstance f) { return !f.IsUnderConstruction && !f.IsDamaged; }
+
+        // Food and shops serve only while a tenant holds the lease.
+        private static bool Serving(FacilityInstance f)
+        {
+            return Operating(f) && (f.Leased || (f.CatIndex != Cat.Food && f.CatIndex != Cat.Shop));
+        }
 
         /// <summary>
         /// Open hours are [open, close), wrapping past midnight when close is earlier; equal
@@ -667,13 +696,27 @@ namespace TowerTime.SimCore.Facilities
             FacilityInstance inst = FindInternal(f);
             if (inst == null) return;
             inst.OccupantsNow++;
+            if (purpose == VisitPurpose.Service) inst.ServiceInside++;
             CountVisit(inst, 1, purpose, inst.OccupantsNow == 1);
         }
 
+        /// <summary>
+        /// A room is cleaned only while no guests hold it, so a visit ending while a housekeeper
+        /// is inside is the cleaning done; the last guest leaving a booked room checks it out.
+        /// </summary>
         public void OnVisitEnd(FacilityId f, PersonId p, int stressAtEnd)
         {
             FacilityInstance inst = FindInternal(f);
-            if (inst != null && inst.OccupantsNow > 0) inst.OccupantsNow--;
+            if (inst == null) return;
+            if (inst.OccupantsNow > 0) inst.OccupantsNow--;
+            if (inst.ServiceInside > 0)
+            {
+                if (--inst.ServiceInside > 0) return;
+                inst.SetFlag(FacilityViewFlags.Dirty, false);
+                inst.DirtySinceTick = -1;
+                inst.CleanerEnRoute = false;
+            }
+            else if (inst.GuestsBooked > 0 && inst.OccupantsNow == 0) CheckOut(inst);
         }
 
         /// <summary>
@@ -711,11 +754,14 @@ namespace TowerTime.SimCore.Facilities
         public void Tick(in TickContext ctx)
         {
             int tod = ctx.Time.TickOfDay;
+            int day = ctx.Time.DayIndex;
+            bool weekend = ctx.Time.DayKind == DayKind.Weekend;
+            Pcg32 rng = World.Rng("facilities");
+            bool dirtyWaiting = false;
             for (int i = 0; i < _list.Count; i++)
             {
                 FacilityInstance f = _list[i];
-                if (f.IsUnderConstruction && ctx.Tick >= f.ConstructionDoneTick)
-                    f.SetFlag(FacilityViewFlags.UnderConstruction, false);
+                if (f.IsUnderConstruction && ctx.Tick >= f.ConstructionDoneTick) FinishConstruction(f, day);
                 if (ctx.DayStart)
                 {
                     // Yesterday's takings, which Economy settles later in this same tick.
@@ -723,9 +769,251 @@ namespace TowerTime.SimCore.Facilities
                     f.CustomersToday = 0;
                     f.PartiesYesterday = f.PartiesToday;
                     f.PartiesToday = 0;
+                    f.HiredToday = 0;
+                    f.VisitorsSpawnedToday = 0;
+                    // Cleaners finish before the day ends; a dispatch still open was dropped.
+                    if (f.ServiceInside == 0) f.CleanerEnRoute = false;
+                    Evaluate(f, day);
+                    if (f.ReletAtDay >= 0 && day >= f.ReletAtDay)
+                    {
+                        f.ReletAtDay = -1;
+                        if (f.CatIndex == Cat.Food || f.CatIndex == Cat.Shop) MoveIn(f, day);
+                    }
+                    GetAppeal(new FacilityId(f.Id));
                 }
-                f.SetFlag(FacilityViewFlags.Open, Operating(f) && OpenAt(f.Def, tod));
+                if (f.CatIndex == Cat.Office && tod == HireTickOfDay && !weekend) HireWorkers(f, day, rng);
+                else if (f.CatIndex == Cat.Residential && tod == CondoSaleTickOfDay && !weekend) SellCondo(f, day, rng);
+                else if (f.CatIndex == Cat.Hotel && tod == HotelBookTickOfDay) BookRoom(f, rng);
+                if (tod % VisitorWaveTicks == 0 && OpenAt(f.Def, tod)) SpawnVisitors(f, tod, weekend);
+                if (f.IsDirty && !f.IsInfested)
+                {
+                    if (ctx.Tick - f.DirtySinceTick >= _bal.InfestThresholdTicks)
+                    {
+                        f.SetFlag(FacilityViewFlags.Infested, true);
+                        World.Events.Post(ctx.Tick, SimEventKind.Infestation, f.Id, f.Kind.Index);
+                    }
+                    else dirtyWaiting |= !f.CleanerEnRoute;
+                }
+                f.SetFlag(FacilityViewFlags.Open, Serving(f) && OpenAt(f.Def, tod));
             }
+            if (dirtyWaiting) DispatchCleaners();
+        }
+
+        private void FinishConstruction(FacilityInstance f, int day)
+        {
+            f.SetFlag(FacilityViewFlags.UnderConstruction, false);
+            World.Events.Post(World.Tick, SimEventKind.FacilityBuilt, f.Id, f.Kind.Index);
+            if (f.CatIndex == Cat.Food || f.CatIndex == Cat.Shop) MoveIn(f, day);
+            else if (f.Kind == _kSecurity) HireStaff(f, Archetype.SecurityGuard, PersonClass.Security, ScheduleTemplates.SecurityGuard);
+            else if (f.Kind == _kMedical) HireStaff(f, Archetype.MedicalStaff, PersonClass.Staff, ScheduleTemplates.MedicalStaff);
+            else if (f.Kind == _kHousekeeping) HireStaff(f, Archetype.Housekeeper, PersonClass.Staff, ScheduleTemplates.Housekeeper);
+        }
+
+        // Security, medical and housekeeping offices open with a full roster.
+        private void HireStaff(FacilityInstance f, Archetype arch, PersonClass cls, int template)
+        {
+            for (; f.WorkersHired < f.Def.Capacity; f.WorkersHired++)
+                World.People.Spawn(new PersonSpec(arch, cls, new FacilityId(f.Id), FacilityId.None, EntryPoint.GroundLobby, template, false));
+        }
+
+        private EconomySystem Eco { get { return World.Economy as EconomySystem; } }
+
+        /// <summary>
+        /// Each weekday an office with vacancies hires about a third of its capacity, scaled by
+        /// its appeal (the office market band) and the trade desk's intake ramp; the fraction
+        /// is rounded by a draw. A vacated office hires again from its relet day.
+        /// </summary>
+        private void HireWorkers(FacilityInstance f, int day, Pcg32 rng)
+        {
+            int vacancies = f.Def.Capacity - f.WorkersHired;
+            if (vacancies <= 0 || !Operating(f) || f.ReletAtDay >= 0) return;
+            int pct = InfluenceConfig.AppealFactor(GetAppeal(new FacilityId(f.Id)), _influence.OfficeFloorPct,
+                _influence.OfficeLoAppeal, _influence.OfficeHiAppeal) * (Eco?.TradeOfficeHireRampPercent ?? 100) / 100;
+            int hires = Math.Min(vacancies, (f.Def.Capacity * pct + rng.NextInt(OfficeFillDays * 100)) / (OfficeFillDays * 100));
+            for (int n = 0; n < hires; n++)
+                World.People.Spawn(new PersonSpec(Archetype.OfficeWorker, PersonClass.Tenant, new FacilityId(f.Id),
+                    FacilityId.None, EntryPoint.GroundLobby, ScheduleTemplates.OfficeWorker, false));
+            f.WorkersHired += hires;
+            f.HiredToday += hires;
+            if (hires > 0 && !f.Leased) MoveIn(f, day);
+        }
+
+        /// <summary>
+        /// A condo for sale finds a buyer with the CondoBuy percent of its price band (up to 3/4,
+        /// up to, up to 3/2 of the default price, or above), scaled by its appeal (the condo
+        /// market band). The price is paid at once and the owners move in for the evening.
+        /// </summary>
+        private void SellCondo(FacilityInstance f, int day, Pcg32 rng)
+        {
+            if (f.Leased || f.ReletAtDay >= 0 || !Operating(f)) return;
+            long ratio = f.CondoPrice * 100 / Math.Max(1L, f.Def.DefaultCondoPrice);
+            int pct = ratio <= 75 ? _bal.CondoBuyCheapPercent : ratio <= 100 ? _bal.CondoBuyFairPercent
+                : ratio <= 150 ? _bal.CondoBuyHighPercent : _bal.CondoBuyLuxuryPercent;
+            FacilityId id = new FacilityId(f.Id);
+            pct = pct * InfluenceConfig.AppealFactor(GetAppeal(id), _influence.CondoFloorPct,
+                _influence.CondoLoAppeal, _influence.CondoHiAppeal) / 100;
+            if (!rng.Chance(pct, 100)) return;
+            World.Economy.Credit(f.CondoPrice, TxKind.CondoSale, id);
+            for (int n = 0; n < f.Def.Capacity; n++)
+                World.People.Spawn(new PersonSpec(Archetype.Resident, PersonClass.Tenant, id, FacilityId.None,
+                    EntryPoint.GroundLobby, ScheduleTemplates.Resident, false));
+            f.SetFlag(FacilityViewFlags.Occupied, true);
+            MoveIn(f, day);
+        }
+
+        /// <summary>
+        /// A clean, free room is booked for the night with the chance of its rating (an unrated
+        /// room goes by its appeal) plus the trade desk's hotel bonus. The guests stay detailed,
+        /// since the room checks out on their leaving. A booking whose guests all left the tower
+        /// without checking out is closed here, a day on.
+        /// </summary>
+        private void BookRoom(FacilityInstance f, Pcg32 rng)
+        {
+            FacilityId id = new FacilityId(f.Id);
+            if (f.GuestsBooked > 0)
+            {
+                World.People.GetOccupants(id, _occupantScratch);
+                if (_occupantScratch.Count > 0) return;
+                CheckOut(f);
+            }
+            if (!Operating(f) || f.IsDirty || f.IsInfested || (f.Flags & FacilityViewFlags.EventHighlight) != 0) return;
+            int pct;
+            switch (f.Rating)
+            {
+                case Rating.A: pct = _bal.HotelBookProbA; break;
+                case Rating.B: pct = _bal.HotelBookProbB; break;
+                case Rating.C: pct = _bal.HotelBookProbC; break;
+                default: pct = _influence.HotelNoneBasePct + GetAppeal(id) * _influence.HotelNoneAppealPct / 100; break;
+            }
+            if (!rng.Chance(pct + (Eco?.TradeHotelBookingBonus ?? 0), 100)) return;
+            f.GuestsBooked = Math.Max(1, f.Def.Capacity);
+            f.RoomNightsPending++;
+            f.SetFlag(FacilityViewFlags.Occupied, true);
+            for (int n = 0; n < f.GuestsBooked; n++)
+                World.People.Spawn(new PersonSpec(Archetype.HotelGuest, PersonClass.Tenant, id, FacilityId.None,
+                    EntryPoint.GroundLobby, ScheduleTemplates.HotelGuest, true));
+        }
+
+        // The guests are gone: the night is paid and the room is dirty until it is cleaned.
+        private void CheckOut(FacilityInstance f)
+        {
+            long rate = f.Def.RentTiers.Length == 4 ? f.Def.RentTiers[(byte)f.RentTier] : f.Def.IncomePerCustomer;
+            if (rate * f.RoomNightsPending > 0)
+                World.Economy.Credit(rate * f.RoomNightsPending, TxKind.HotelIncome, new FacilityId(f.Id));
+            f.RoomNightsPending = 0;
+            f.GuestsBooked = 0;
+            f.SetFlag(FacilityViewFlags.Occupied, false);
+            f.SetFlag(FacilityViewFlags.Dirty, true);
+            f.DirtySinceTick = World.Tick;
+            f.CleanerEnRoute = false;
+        }
+
+        /// <summary>
+        /// Dirty rooms are cleaned in the order they fell dirty (lower id on ties), each by an
+        /// idle housekeeper of the first housekeeping office that has one. An infested room
+        /// needs a Repair instead.
+        /// </summary>
+        private void DispatchCleaners()
+        {
+            while (true)
+            {
+                FacilityInstance room = null;
+                for (int i = 0; i < _list.Count; i++)
+                {
+                    FacilityInstance f = _list[i];
+                    if (f.IsDirty && !f.IsInfested && !f.CleanerEnRoute && Operating(f)
+                        && (room == null || f.DirtySinceTick < room.DirtySinceTick)) room = f;
+                }
+                if (room == null) return;
+                bool sent = false;
+                for (int i = 0; i < _list.Count && !sent; i++)
+                    sent = _list[i].Kind == _kHousekeeping && Operating(_list[i]) && World.People.TryDispatchStaff(
+                        new FacilityId(_list[i].Id), new FacilityId(room.Id), VisitPurpose.Service, _bal.CleanRoomTicks);
+                if (!sent) return;
+                room.CleanerEnRoute = true;
+            }
+        }
+
+        /// <summary>
+        /// Visitors come to a serving venue in waves through its open hours: VisitorBasePerDay,
+        /// scaled by WeekendDemandPercent on the weekend and by the trade desk's excursion bonus,
+        /// and held to DailyCustomerCap when the kind has one.
+        /// </summary>
+        private void SpawnVisitors(FacilityInstance f, int tod, bool weekend)
+        {
+            if (f.Def.VisitorBasePerDay <= 0 || !Serving(f)) return;
+            int waves = 0, done = 0;
+            for (int t = 0; t < SimTime.TicksPerDay; t += VisitorWaveTicks)
+                if (OpenAt(f.Def, t)) { waves++; if (t <= tod) done++; }
+            int daily = f.Def.VisitorBasePerDay * (weekend ? f.Def.WeekendDemandPercent : 100) / 100
+                * (100 + (Eco?.TradeExcursionPercent ?? 0)) / 100;
+            if (f.Def.DailyCustomerCap > 0) daily = Math.Min(daily, f.Def.DailyCustomerCap);
+            Archetype arch = f.CatIndex == Cat.Food ? Archetype.Diner : f.CatIndex == Cat.Shop ? Archetype.Shopper
+                : f.Kind == _kTheater ? Archetype.Theatergoer : f.Kind == _kPartyHall ? Archetype.PartyGuest : Archetype.Visitor;
+            for (int due = daily * done / waves; f.VisitorsSpawnedToday < due; f.VisitorsSpawnedToday++)
+                World.People.Spawn(new PersonSpec(arch, PersonClass.Tenant, FacilityId.None, new FacilityId(f.Id),
+                    EntryPoint.GroundLobby, -1, false));
+        }
+
+        /// <summary>
+        /// Yesterday's evaluation, for the rooms people stay in or visit: the average stress
+        /// sampled there against the A and B limits and, for food and shops, yesterday's
+        /// customers against their minimums; the worse stands, and an infested room is C. A
+        /// tenant (office, food, shop, condo owner) is judged from its first full day and moves
+        /// out after ShopVacateCStreak C days running.
+        /// </summary>
+        private void Evaluate(FacilityInstance f, int day)
+        {
+            FacilityId id = new FacilityId(f.Id);
+            FacilityCrowd crowd = World.People.GetCrowd(id);
+            World.People.ResetDayStats(id);
+            bool tenant = f.CatIndex == Cat.Office || f.CatIndex == Cat.Food || f.CatIndex == Cat.Shop || f.CatIndex == Cat.Residential;
+            if (f.CatIndex < Cat.Office || f.CatIndex > Cat.Entertainment || !Operating(f)
+                || (tenant && (!f.Leased || f.ReletDay >= day - 1))) return;
+            Rating r = Rating.None;
+            if (crowd.HasSamples)
+            {
+                f.LastEvalAvg = crowd.AvgStressToday;
+                f.LastEvalDay = day;
+                r = f.LastEvalAvg <= _bal.EvalAMaxAvgStress ? Rating.A : f.LastEvalAvg <= _bal.EvalBMaxAvgStress ? Rating.B : Rating.C;
+            }
+            if (f.CatIndex == Cat.Food || f.CatIndex == Cat.Shop)
+            {
+                bool food = f.CatIndex == Cat.Food;
+                Rating byCustomers = f.YesterdayCustomers >= (food ? _bal.FoodAMinCustomers : _bal.ShopAMinCustomers) ? Rating.A
+                    : f.YesterdayCustomers >= (food ? _bal.FoodBMinCustomers : _bal.ShopBMinCustomers) ? Rating.B : Rating.C;
+                if (byCustomers > r) r = byCustomers;
+            }
+            if (f.IsInfested) r = Rating.C;
+            if (r == Rating.None) return;
+            if (r != f.Rating) World.Events.Post(World.Tick, SimEventKind.FacilityRated, f.Id, (int)r);
+            f.Rating = r;
+            f.CRatingStreak = r == Rating.C ? f.CRatingStreak + 1 : 0;
+            if (tenant && f.CRatingStreak >= _bal.ShopVacateCStreak) MoveOut(f, day);
+        }
+
+        private void MoveIn(FacilityInstance f, int day)
+        {
+            f.Leased = true;
+            f.SetFlag(FacilityViewFlags.Leased, true);
+            f.ReletDay = day;
+            World.Events.Post(World.Tick, SimEventKind.MoveIn, f.Id, f.Kind.Index);
+        }
+
+        // The tenant leaves with its people; a condo's price is refunded to its owners.
+        private void MoveOut(FacilityInstance f, int day)
+        {
+            FacilityId id = new FacilityId(f.Id);
+            World.People.EvictFacility(id, DespawnReason.MovedOut);
+            if (f.CatIndex == Cat.Residential) Eco?.ForceDebitInternal(f.CondoPrice, TxKind.CondoRefund);
+            f.Leased = false;
+            f.WorkersHired = 0;
+            f.OccupantsNow = 0;
+            f.Rating = Rating.None;
+            f.CRatingStreak = 0;
+            f.ReletAtDay = day + ReletDelayDays;
+            f.SetFlag(FacilityViewFlags.Leased | FacilityViewFlags.Occupied, false);
+            World.Events.Post(World.Tick, SimEventKind.MoveOut, f.Id, f.Kind.Index);
         }
 
         // ===== Snapshot contribution ============================================

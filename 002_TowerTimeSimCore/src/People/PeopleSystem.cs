@@ -1060,7 +1060,7 @@ namespace TowerTime.SimCore.People
             _outSince[p] = 0; _timer[p] = 0; _waitTicks[p] = 0; _rideTicks[p] = 0;
             _walkRem[p] = 0; _rideRem[p] = 0; _stairRem[p] = 0;
             _legIdx[p] = 0; _legTicks[p] = -1;
-            _wheelDue[p] = -1; _wheelNext[p] = -1;
+            _wheelDue[p] = -1; _wheelNext[p] = -1; _wheelIntent[p] = 0; _wheelWin[p] = 0;
             _svcTicks[p] = 0;
             _nameId[p] = NextNameId();
             _favorite[p] = false;
@@ -1498,7 +1498,7 @@ namespace TowerTime.SimCore.People
             _timer[s] = 0; _waitTicks[s] = 0; _rideTicks[s] = 0;
             _walkRem[s] = 0; _rideRem[s] = 0; _stairRem[s] = 0;
             _legIdx[s] = 0; _legTicks[s] = -1;
-            _wheelDue[s] = -1; _wheelNext[s] = -1;
+            _wheelDue[s] = -1; _wheelNext[s] = -1; _wheelIntent[s] = 0; _wheelWin[s] = 0;
             _svcTicks[s] = 0;
             _nameId[s] = NextNameId();
             _favorite[s] = false;
