@@ -70,7 +70,18 @@ namespace TowerTime.Tests
             Assert.Contains("elevator.standard.cab x12", sample);
             Assert.Contains("fac.lobby.mid", sample);
             var w = PlayerDriver.Boot.World;
-            Assert.True(w.LastResults.All(r => r.Result.Ok));
+            Assert.Equal(72, w.Facilities.CountOf(w.Catalog.Find("office")));
+
+            var d = new PlayerDriver();
+            string demo = d.Do("press Demo", "frames 2", "screen");
+            Assert.Contains("person x", demo);
+            Assert.Contains("elevator.express.cab", demo);
+            w = PlayerDriver.Boot.World;
+            Assert.Equal(3, w.Economy.StarLevel);
+            foreach (var (kind, n) in new[] { ("office", 168), ("hotel_single", 12), ("hotel_twin", 10), ("hotel_suite", 6),
+                                              ("parking_space", 10), ("shop", 3), ("theater", 1), ("medical", 1) })
+                Assert.Equal(n, w.Facilities.CountOf(w.Catalog.Find(kind)));
+            Assert.Equal(7, w.Transit.Shafts.Count);
         }
 
         [Fact]
