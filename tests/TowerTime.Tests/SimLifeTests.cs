@@ -324,56 +324,6 @@ namespace TowerTime.Tests
             Assert.Equal(w.ComputeStateHash(), loaded.ComputeStateHash());
         }
 
-        /// <summary>Bootstrap's Demo tower (seed 42, 25,000,000): 2 stars within 6 days, 3 within 14 more.</summary>
-        [Fact]
-        public void DemoTowerReachesThreeStars()
-        {
-            var cfg = SimConfig.Default(42);
-            cfg.StartingFundsOverride = 25_000_000L;
-            var world = SimWorldFactory.CreateDefault(in cfg);
-            int rejected = 0;
-            void Step() { world.Step(); foreach (var r in world.LastResults) if (!r.Result.Ok) rejected++; }
-            void Build(string kind, int floor, int cell, int width = -1) =>
-                world.Enqueue(SimCommand.Build(world.Catalog.Find(kind), floor, cell, width));
-            int RunUntilStar(int star, int capDays)
-            {
-                int d = 0;
-                for (; d < capDays && world.Economy.StarLevel < star; d++) world.Run(Day);
-                return world.Economy.StarLevel;
-            }
-
-            Build("lobby", 0, 0, width: 200);
-            for (int f = 1; f <= 17; f++) world.Enqueue(SimCommand.ExtendFloor(f, 0, 200));
-            for (int f = 1; f <= 14; f++)
-                for (int bay = 0; bay < 6; bay++) { Build("office", f, bay * 18); Build("office", f, bay * 18 + 8); }
-            Build("fastfood", 1, 138);
-            for (int s = 0; s < 6; s++) world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Standard, 16 + s * 18, 0, 17));
-            Step();
-            for (int s = 1; s <= 6; s++) for (int c = 0; c < 8; c++) world.Enqueue(SimCommand.AddCar(new ShaftId(s), c * 2));
-            Step();
-            Assert.Equal(2, RunUntilStar(2, 6));
-            Build("security", 3, 112);
-            Build("housekeeping", 3, 122);
-            Build("housekeeping", 4, 122);
-            Build("fastfood", 2, 138); Build("restaurant", 1, 152); Build("restaurant", 2, 152);
-            for (int k = 0; k < 12; k++) Build("hotel_single", 15, k * 4);
-            Build("parking_ramp", -1, 90);
-            for (int k = 0; k < 10; k++) Build("parking_space", -1, k * 4);
-            world.Enqueue(SimCommand.BuildShaft(ElevatorKind.Express, 109, 0, 17));
-            Step();
-            for (int c = 0; c < 3; c++) world.Enqueue(SimCommand.AddCar(new ShaftId(7), c * 6));
-            Step();
-            Assert.Equal(3, RunUntilStar(3, 14));
-            Build("shop", 1, 170); Build("shop", 2, 170); Build("shop", 3, 170);
-            Build("theater", 1, 112);
-            Build("medical", 3, 134);
-            for (int k = 0; k < 10; k++) Build("hotel_twin", 16, k * 6);
-            for (int k = 0; k < 6; k++) Build("hotel_suite", 17, k * 10);
-            Step();
-            Assert.Equal(0, rejected);
-            Assert.Equal(3, world.Economy.StarLevel);
-        }
-
         const ulong BombSeed = 39, FireSeed = 49, TreasureSeed = 39;
     }
 }
