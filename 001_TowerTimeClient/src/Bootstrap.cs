@@ -700,7 +700,7 @@ namespace TowerTime.Client
                 else if (GUILayout.Button("Delete Cloud Data…", _menuDanger))
                 { SoundManager.UiClick(); _confirmCloudDelete = true; }
             }
-            string status = cs.Enabled ? (cs.Status.Length > 0 ? cs.Status : "cloud sync on — saves also upload") : "optional — keeps your towers in the cloud, playable anywhere";
+            string status = cs.Enabled ? (cs.Status.Length > 0 ? cs.Status : "cloud sync on — saves also upload") : _enterCodeOpen && cs.Status.Length > 0 ? cs.Status : "optional — keeps your towers in the cloud, playable anywhere";
             GUILayout.Label($"<color=#9aa3bfaa>{status}</color>", new GUIStyle(_menuSub) { fontSize = Ri(11f * s) });
         }
 
