@@ -102,9 +102,14 @@ namespace TowerTime.Client
             cfg.CatalogJson = FacilitiesJson; cfg.BalanceJson = BalanceJson;
             World = SimWorldFactory.CreateDefault(in cfg);
             WireRuntime(StartMode.Demo); // frame around the whole tower
-            // If the load fails, the state returns to Menu, but the components that WireRuntime
-            // added stay on the object.
-            if (!_saves.LoadSlot(id)) { _state = State.Menu; return; }
+            // If the load fails, the components that WireRuntime added are destroyed and the state
+            // returns to Menu, so a later start wires them once.
+            if (!_saves.LoadSlot(id))
+            {
+                foreach (Component c in new Component[] { GetComponent<SimHost>(), _saves, GetComponent<SnapshotRenderer>(), FindObjectOfType<CameraRig>(), GetComponent<BuildPalette>(), GetComponent<SoundManager>(), GetComponent<DesktopQuit>() })
+                    if (c != null) Destroy(c);
+                _state = State.Menu; return;
+            }
             _state = State.Playing;
             LogBoot("Continue");
         }

@@ -106,6 +106,9 @@ namespace TowerTime.Client
         IEnumerator PushRoutine(SimWorld world, string slotId, string slotName)
         {
             Busy = true;
+            // A sign-out while the push is in flight gives a new device id; the push then binds
+            // nothing to the old account's tower.
+            var device = DeviceId();
             SetStatus("cloud: pushing…");
             var save = world.SaveToJson();
             // This formats the 64-bit FNV hash as 16 lowercase hex digits, zero-padded. The cloud
@@ -140,9 +143,9 @@ namespace TowerTime.Client
                     string.IsNullOrEmpty(slotName) ? "My Tower" : slotName);
                 using var req = JsonPost(ServerUrl + "/v1/towers", b.ToJsonString(), true);
                 yield return req.SendWebRequest();
-                if (req.result != UnityWebRequest.Result.Success)
+                if (req.result != UnityWebRequest.Result.Success || !(TryParseObject(req.downloadHandler.text) is JsonObject j))
                 { SetStatus("cloud: tower create failed (" + Short(req) + ")"); Busy = false; DrainPendingPush(); yield break; }
-                var j = Json.Parse(req.downloadHandler.text).AsObject();
+                if (DeviceId() != device) { Busy = false; DrainPendingPush(); yield break; }
                 tower = j.GetString("towerId", "");
                 SaveManager.SetCloudBinding(slotId, tower, 0, "");
                 ifMatch = 0;
@@ -156,9 +159,9 @@ namespace TowerTime.Client
                 // created tower is sent as `"0"`.
                 req.SetRequestHeader("If-Match", "\"" + ifMatch + "\"");
                 yield return req.SendWebRequest();
-                if (req.responseCode == 200)
+                if (DeviceId() != device) break;
+                if (req.responseCode == 200 && TryParseObject(req.downloadHandler.text) is JsonObject j)
                 {
-                    var j = Json.Parse(req.downloadHandler.text).AsObject();
                     var newRev = j.GetLong("rev", 0);
                     SaveManager.SetCloudBinding(slotId, tower, newRev, hash);
                     SetStatus("cloud: saved \"" + slotName + "\" (rev " + newRev + ")");
@@ -247,9 +250,9 @@ namespace TowerTime.Client
             using (var req = JsonPost(ServerUrl + "/v1/auth/guest", body, false))
             {
                 yield return req.SendWebRequest();
-                if (req.result != UnityWebRequest.Result.Success)
+                if (req.result != UnityWebRequest.Result.Success || !(TryParseObject(req.downloadHandler.text) is JsonObject creds))
                 { SetStatus("cloud offline (" + Short(req) + ")"); done(false); yield break; }
-                StoreCreds(Json.Parse(req.downloadHandler.text).AsObject());
+                StoreCreds(creds);
                 done(true);
             }
         }
@@ -510,6 +513,8 @@ namespace TowerTime.Client
             // Slot bindings belong to the signed-out account.
             SaveManager.ClearAllCloudBindings();
             CloudTowers = null;
+            // A conflict dialog open for the old account's tower closes with it.
+            _conflict = null;
             MeKnown = false; EmailVerified = false; HasPassword = false;
             SetStatus("signed out — this device now plays as a fresh guest");
         }
@@ -672,9 +677,8 @@ namespace TowerTime.Client
                 // A 404 on the head means the tower has no save yet. It is reported separately
                 // from network failure.
                 if (req.responseCode == 404) { SetStatus("cloud: nothing saved yet"); done(null, null); yield break; }
-                if (req.result != UnityWebRequest.Result.Success)
+                if (req.result != UnityWebRequest.Result.Success || !(TryParseObject(req.downloadHandler.text) is JsonObject head))
                 { SetStatus("cloud offline (" + Short(req) + ")"); done(null, null); yield break; }
-                var head = Json.Parse(req.downloadHandler.text).AsObject();
                 // The blob is fetched only after the head succeeds, so both pieces describe the
                 // same rev unless the cloud moves between the two GETs.
                 using var blobReq = JsonGet(ServerUrl + "/v1/towers/" + towerId + "/saves/head/blob");
@@ -1210,6 +1214,7 @@ namespace TowerTime.Client
         public void DeleteAccount(Action<bool> done = null)
         {
             if (!Busy) StartCoroutine(DeleteAccountRoutine(done));
+            else done?.Invoke(false);
         }
 
         IEnumerator DeleteAccountRoutine(Action<bool> done)

@@ -109,6 +109,14 @@ namespace TowerTime.Tests
             string after = r.Do("press Done", "screen");
             Assert.Single(Regex.Matches(after, "CONTINUE"));
             Assert.DoesNotContain("YOUR TOWERS", after);
+
+            // A tower that fails to load returns to the menu, and the next start wires one runtime.
+            foreach (var f in Directory.GetFiles(Path.Combine(p.Data, "towers"), "*.json"))
+                if (!f.EndsWith(".meta.json")) File.WriteAllText(f, "{");
+            var s = p.Restart();
+            s.Do("press CONTINUE", "frames 1");
+            Assert.False(PlayerDriver.Boot.IsPlaying);
+            Assert.Single(Regex.Matches(s.Do("press New Tower", "frames 2", "screen"), "button: Build "));
         }
 
         [Fact]

@@ -37,6 +37,10 @@ namespace TowerTime.Tests
 
             var loaded = SimWorldFactory.LoadDefault(w.SaveToJson());
             Assert.Equal(w.ComputeStateHash(), loaded.ComputeStateHash());
+
+            // A Food entry given no close tick is open all day.
+            var food = FacilityCatalog.LoadFromJson(EmbeddedData.ReadText("facilities.json").Replace(", \"closeTickOfDay\": 1200", ""));
+            Assert.True(food.Get(food.Find("fastfood")).IsOpen24h);
         }
 
         [Fact]
@@ -154,6 +158,58 @@ namespace TowerTime.Tests
             Assert.True((run.Flags & FacilityViewFlags.UnderConstruction) != 0);
             Assert.Single(snap.Shafts);
             Assert.Equal(2, snap.Cars.Count);
+        }
+
+        /// <summary>
+        /// A cohort of riders for the shop on floor 3, over a car of 17 from the shaft at cell 30;
+        /// returns once the first load has left floor 0.
+        /// </summary>
+        static (SimWorld, ShaftId, FacilityId) CohortRiding(int count)
+        {
+            var w = NewWorld();
+            var b = Base(w);
+            var shop = b.Build("shop", 3, 0);
+            var shaft = b.BuildShaft(ElevatorKind.Standard, 30, 0, 3);
+            b.MustApply(SimCommand.DebugSpawnCohort(Archetype.Shopper, count, 0, 3));
+            while (w.Tick < 600 && !w.CaptureSnapshot(SnapshotRequest.Full()).Cars.Any(c => c.Load > 0 && c.FloorPos.ToFloat() > 0.5f)) w.Step();
+            return (w, shaft, shop);
+        }
+
+        static bool CohortOn(SimWorld w, int floor)
+            => w.CaptureSnapshot(SnapshotRequest.Full()).FloorAggregates.Any(a => a.Floor == floor && a.Population > 0);
+
+        [Fact]
+        public void CohortRidesThenWalksAndLandsItsRidersWhenTheRestIsDropped()
+        {
+            // After the car unloads, the walk from cell 30 to the shop at cell 0 still takes time.
+            var (w, _, shop) = CohortRiding(4);
+            int unloaded = -1;
+            while (w.Tick < 600 && (!w.Facilities.TryGet(shop, out var st) || st.CustomersToday == 0))
+            {
+                w.Step();
+                if (unloaded < 0 && w.CaptureSnapshot(SnapshotRequest.Full()).Cars.All(c => c.Load == 0)) unloaded = w.Tick;
+            }
+            Assert.True(w.Tick - unloaded > 2, "arrived " + (w.Tick - unloaded) + " ticks after the car unloaded");
+
+            // The three left on floor 0 lose their stop; the 17 riding still reach floor 3.
+            var (v, shaft, _) = CohortRiding(20);
+            new TowerBuilder(v).MustApply(SimCommand.ShrinkShaft(shaft, 0));
+            bool reached = false;
+            for (int t = 0; t < 300 && !reached; t++) { v.Step(); reached = CohortOn(v, 3); }
+            Assert.True(reached);
+        }
+
+        [Fact]
+        public void ShrinkingAShaftDropsWhoWaitsForTheRemovedFloor()
+        {
+            var (w, shaft, _) = CohortRiding(20);
+            new TowerBuilder(w).MustApply(SimCommand.ShrinkShaft(shaft, 3));
+            for (int t = 0; t < 600; t++)
+            {
+                w.Step();
+                Assert.False(CohortOn(w, 3));
+                Assert.All(w.CaptureSnapshot(SnapshotRequest.Full()).Cars, c => Assert.True(c.FloorPos.ToFloat() <= 2f));
+            }
         }
 
         [Fact]

@@ -148,10 +148,10 @@ namespace TowerTime.SimCore.Core
                 def.MealWindow = ParseMealWindow(o.GetString("mealWindow", ""));
                 def.OpenTickOfDay = o.GetInt("openTickOfDay", 0);
                 int close = o.GetInt("closeTickOfDay", -1);
-                // With no close tick given, a Food or Shop facility gets the sentinel value 1500
-                // and any other facility gets 0.
+                // With no close tick given, a Food or Shop facility closes at its open tick, which
+                // marks it open all day, and any other facility gets 0.
                 def.CloseTickOfDay = close >= 0 ? close
-                    : (def.Behavior != FacilityBehavior.None ? 1500 : 0); // 24h sentinel for behaviors
+                    : (def.Behavior != FacilityBehavior.None ? def.OpenTickOfDay : 0); // 24h sentinel for behaviors
                 // Clamped to at least 1 so that picking a variant with a modulo never divides by
                 // zero.
                 if (def.VariantCount < 1) def.VariantCount = 1;

@@ -107,10 +107,10 @@ namespace TowerTime.SimCore.Core
 
         public override string ToString()
         {
-            // Converts to thousandths, with the shift rounding toward negative infinity. For -0.5
-            // the sign is lost when the integer part is 0, so it prints "0.500".
+            // Converts to thousandths, with the shift rounding toward negative infinity. The sign
+            // is written on its own, so -0.5 prints "-0.500".
             long milli = ((long)Raw * 1000) >> FracBits;
-            return $"{milli / 1000}.{Math.Abs(milli % 1000):000}";
+            return $"{(milli < 0 ? "-" : "")}{Math.Abs(milli / 1000)}.{Math.Abs(milli % 1000):000}";
         }
     }
 }

@@ -253,7 +253,7 @@ namespace TowerTime.SimCore.Core
         internal static void WriteString(StringBuilder sb, string s)
         {
             sb.Append('"');
-            // Other control characters are written unescaped, which strict parsers reject.
+            // Other control characters are written as \u escapes.
             foreach (char c in s)
             {
                 switch (c)
@@ -263,7 +263,7 @@ namespace TowerTime.SimCore.Core
                     case '\n': sb.Append("\\n"); break;
                     case '\r': sb.Append("\\r"); break;
                     case '\t': sb.Append("\\t"); break;
-                    default: sb.Append(c); break;
+                    default: if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4")); else sb.Append(c); break;
                 }
             }
             sb.Append('"');
@@ -334,7 +334,7 @@ namespace TowerTime.SimCore.Core
 
         private static string ParseString(string s, ref int p)
         {
-            if (s[p] != '"') throw new FormatException("expected string at " + p);
+            if (p >= s.Length || s[p] != '"') throw new FormatException("expected string at " + p);
             p++;
             StringBuilder sb = new StringBuilder();
             while (true)
@@ -344,6 +344,7 @@ namespace TowerTime.SimCore.Core
                 if (c == '"') return sb.ToString();
                 if (c == '\\')
                 {
+                    if (p >= s.Length) throw new FormatException("unterminated string");
                     char e = s[p++];
                     switch (e)
                     {
@@ -358,6 +359,7 @@ namespace TowerTime.SimCore.Core
                         case 'u':
                             // Reads exactly four hex digits as one UTF-16 unit. A surrogate pair
                             // arrives as two escapes and is rebuilt unit by unit.
+                            if (p + 4 > s.Length) throw new FormatException("unterminated string");
                             sb.Append((char)Convert.ToInt32(s.Substring(p, 4), 16));
                             p += 4;
                             break;

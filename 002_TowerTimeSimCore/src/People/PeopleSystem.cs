@@ -231,7 +231,7 @@ namespace TowerTime.SimCore.People
                 CohortState prior = (CohortState)_cState[c];
                 // Occupancy is held only in the states where members sit at the destination.
                 // Travel and queue states release nothing here.
-                if (prior == CohortState.AtDest || prior == CohortState.Parked || prior == CohortState.RestingIn) FacOccupantsAdd(_cDestFac[c], -n);
+                if (prior == CohortState.AtDest || prior == CohortState.Parked || prior == CohortState.Outside) FacOccupantsAdd(_cDestFac[c], -n);
                 _archCohort[_cArch[c]] -= n;
                 _cohortMembers -= n;
             }
@@ -561,8 +561,12 @@ namespace TowerTime.SimCore.People
                     // Tokens still queued are cancelled before re-planning, so the transit system
                     // does not keep boarding members for a leg the cohort has abandoned.
                     CancelRemainingBulk(c);
-                    _cState[c] = (byte)CohortState.Pending;
-                    state = CohortState.Pending;
+                    // Members already riding keep the cohort on the car until they land.
+                    if (_cInFlight[c] <= 0)
+                    {
+                        _cState[c] = (byte)CohortState.Pending;
+                        state = CohortState.Pending;
+                    }
                 }
 
                 // Abort or eviction: head for the exit once not queued or riding.
@@ -808,8 +812,8 @@ namespace TowerTime.SimCore.People
                 if (state == CohortState.RestingIn)
                 {
                     // The cohort leaves its rest straight into an exit plan. It drops the armed
-                    // window and persistence so it does not cycle again.
-                    FacOccupantsAdd(_cDestFac[c], -_cCount[c]);
+                    // window and persistence so it does not cycle again. Its occupancy was
+                    // released when it left the destination.
                     CohortWheelRemove(c);
                     _cFlags[c] &= unchecked((byte)~CPersistent);
                     _cPhase[c] = PhaseExit; _cState[c] = (byte)CohortState.Pending;
@@ -849,9 +853,10 @@ namespace TowerTime.SimCore.People
             if (_cInFlight[c] < 0) _cInFlight[c] = 0;
             _cArrived[c] += count;
             _cWaitTicks[c] = 0;
-            // The leg finishes only when everyone has arrived. The state turns to Traveling with
-            // timer 0, so TickCohorts starts the next leg on its next pass.
-            if (_cArrived[c] >= _cCount[c] && _cToBoard[c] <= 0 && _cInFlight[c] <= 0)
+            // The leg finishes only when everyone has arrived, or, on an abort, when the members
+            // in flight have landed. The state turns to Traveling with timer 0, so TickCohorts
+            // advances past this leg and starts the next one on its next pass.
+            if ((_cArrived[c] >= _cCount[c] || CHas(c, CAbort)) && _cToBoard[c] <= 0 && _cInFlight[c] <= 0)
             {
                 ref Journey journey = ref _cJourney[c];
                 int legIdx = _cLegIdx[c];
@@ -859,7 +864,6 @@ namespace TowerTime.SimCore.People
                 {
                     _cPosFloor[c] = floor;
                     _cPosCell[c] = journey.Legs[legIdx].ToCell;
-                    _cLegIdx[c] = legIdx + 1;
                 }
                 _cArrived[c] = 0;
                 _cState[c] = (byte)CohortState.Traveling;

@@ -362,8 +362,9 @@ namespace TowerTime.SimCore.Transit
             if (s.FloorState[idx] == 1)
                 w.Grid.ClearTransit(floor, s.Cell, s.WidthCells, new TransitPieceId(s.ColumnPieceId));
 
-            // Drop queue entries at that floor.
+            // Drop queue entries at that floor, and those bound for it.
             DropQueuedAtFloor(s, floor);
+            DropQueuedDestinedTo(s, floor);
 
             int newSpan = s.SpanFloors - 1;
             byte[] newState = new byte[newSpan];
@@ -509,6 +510,7 @@ namespace TowerTime.SimCore.Transit
             s.Disabled[idx] = true;
             s.RecomputeServedBounds();
             DropQueuedAtFloor(s, floor);
+            DropQueuedDestinedTo(s, floor);
             RedirectOccupantDests(s, floor);
             RefreshExpressStopCache(s);
             BumpVersion();
