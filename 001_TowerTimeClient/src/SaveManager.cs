@@ -502,24 +502,20 @@ namespace TowerTime.Client
             var src = ReadMeta(id);
             if (src == null || !File.Exists(WorldPath(id))) return null;
             string copyId = NewId();
-            try
+            // Only the world is copied and the cloud fields are left at their defaults, so the
+            // copy starts unlinked; two slots never hold the same binding.
+            File.Copy(WorldPath(id), WorldPath(copyId), overwrite: true);
+            WriteMeta(new SlotMeta
             {
-                // Only the world is copied and the cloud fields are left at their defaults, so the
-                // copy starts unlinked; two slots never hold the same binding.
-                File.Copy(WorldPath(id), WorldPath(copyId), overwrite: true);
-                WriteMeta(new SlotMeta
-                {
-                    id = copyId,
-                    name = SanitizeName(newName),
-                    savedAtUnix = NowUnix(),
-                    clock = src.clock,
-                    star = src.star,
-                    funds = src.funds,
-                    population = src.population
-                });
-                return copyId;
-            }
-            catch (Exception e) { Debug.LogException(e); return null; }
+                id = copyId,
+                name = SanitizeName(newName),
+                savedAtUnix = NowUnix(),
+                clock = src.clock,
+                star = src.star,
+                funds = src.funds,
+                population = src.population
+            });
+            return copyId;
         }
 
         /// <summary>
