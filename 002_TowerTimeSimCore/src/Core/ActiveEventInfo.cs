@@ -1,7 +1,7 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>One active tower event (030-day-events), for the planner UI (the event card with option
-/// buttons) - read-only, allocating by design (Decision). Phase 0..3 is the baked Phase index.</summary>
+/// <summary>One active tower event, for the planner UI (the event card with option
+/// buttons) - read-only, allocating by design. Phase 0..3 is the baked Phase index.</summary>
 public readonly struct ActiveEventInfo
 {
     public readonly string Id;

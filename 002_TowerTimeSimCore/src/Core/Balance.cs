@@ -1,9 +1,9 @@
 namespace TowerTime.SimCore.Core;
 
 /// <summary>
-/// Gameplay balance numbers loaded from balance.json (017-balance-data). Accessors keep the same names as
+/// Gameplay balance numbers loaded from balance.json. Accessors keep the same names as
 /// the former constants, so code reads Balance.SlabCostPerCell unchanged and tweaking is a data edit.
-/// Undetermined rates (SETTINGS.md) keep the interim values agreed for 017.
+/// Undetermined rates keep interim values.
 /// </summary>
 public sealed class Balance
 {
@@ -90,7 +90,7 @@ public sealed class Balance
     public int AbandonWaitTicks = 120;
     public int AbandonStressSpike = 60;
     public int LeaveTowerStress = 300;
-    // 019-evaluation - eval-rules.md
+    // Evaluation
     public int EvalAMaxAvgStress = 99;
     public int EvalBMaxAvgStress = 149;
     public int FoodAMinCustomers = 26;
@@ -100,7 +100,7 @@ public sealed class Balance
     public int ShopVacateCStreak = 2;
     public int CleanRoomTicks = 60;
     public int InfestThresholdTicks = 2400;
-    // 020-calibration - economy targets
+    // Economy targets
     public int HotelBookProbA = 90;
     public int HotelBookProbB = 70;
     public int HotelBookProbC = 40;

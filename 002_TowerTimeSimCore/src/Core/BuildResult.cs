@@ -1,6 +1,6 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>Result of a build/extend/demolish/shaft command (contracts/sim-queries.md).</summary>
+/// <summary>Result of a build/extend/demolish/shaft command.</summary>
 public readonly struct BuildResult
 {
     public readonly bool Ok;

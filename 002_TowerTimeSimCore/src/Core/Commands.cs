@@ -1,7 +1,7 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>One queued mutation. Small struct (small-struct commands - decisions.md); it crosses the
-/// renderer->simulation boundary only between ticks (decisions.md).</summary>
+/// <summary>One queued mutation. Small struct; it crosses the
+/// renderer->simulation boundary only between ticks.</summary>
 public struct SimCommand
 {
     /// <summary>
@@ -47,14 +47,14 @@ public struct SimCommand
         Kind = CommandKind.SetCleanerWage, A = wageLevel,
     };
 
-    /// <summary>021-programming - LicenseFilm: license a release for a theater's screen. The rating rule is
+    /// <summary>LicenseFilm: license a release for a theater's screen. The rating rule is
     /// authored (not enforced) - kids are what the planner decides.</summary>
     public static SimCommand LicenseFilm(FacilityId theater, int tier) => new SimCommand
     {
         Kind = CommandKind.LicenseFilm, A = theater.Value, B = tier,
     };
 
-    /// <summary>018-facility-lifecycle - Repair: pay to restore a broken or degraded facility (costs
+    /// <summary>Repair: pay to restore a broken or degraded facility (costs
     /// repairCostPercent of its cost - economy tuning).</summary>
     public static SimCommand Repair(FacilityId id) => new SimCommand
     {
@@ -103,13 +103,13 @@ public struct SimCommand
         };
 
     /// <summary>DemolishTransit: remove one transit tile (stair or escalator). The graph rebuilds; people
-    /// crossing that piece get destination-near repair routes (010-stairs-escalators.md).</summary>
+    /// crossing that piece get destination-near repair routes.</summary>
     public static SimCommand DemolishTransit(TransitPieceId piece) => new SimCommand
     {
         Kind = CommandKind.DemolishTransit, A = piece.Value,
     };
 
-    /// <summary>Grow a shaft by formation (FR-008): up/down floors added at the modules' hull.
+    /// <summary>Grow a shaft by formation: up/down floors added at the modules' hull.
     /// Negative values are refused; use ShrinkShaft to reduce.</summary>
     public static SimCommand ExtendShaft(ShaftId shaft, int floorsUp, int floorsDown) => new SimCommand
     {
@@ -117,7 +117,7 @@ public struct SimCommand
     };
 
     /// <summary>Trim one floor off a shaft's hull (either end), closing its tiles and the affected cars -
-    /// the integer-snapped equivalent of dragging the midpoint handle (010-elevator-building-ui.md), same
+    /// the integer-snapped equivalent of dragging the midpoint handle, same
     /// rule set as ExtendShaft (trimmed cars keep moving one last floor to the hull exit, then stay out of
     /// service - GONE; final car off -> shaft removed).</summary>
     public static SimCommand ShrinkShaft(ShaftId shaft, int floor) => new SimCommand
@@ -125,7 +125,7 @@ public struct SimCommand
         Kind = CommandKind.ShrinkShaft, A = shaft.Value, B = floor,
     };
 
-    /// <summary>022-performance-and-floorplans - the detailed set is the focus region (PerformanceLimits.cs).
+    /// <summary>The detailed set is the focus region (PerformanceLimits.cs).
     /// Every cohort whose confinement zone or persisted footing overlaps it promotes at once (still
     /// `entrance` time buckets), subject to the seeded cap; origins whose footing is exempt still drain
     /// through their own detailed lives but no new members join them.</summary>
@@ -134,7 +134,7 @@ public struct SimCommand
         Kind = CommandKind.SetFocusRegion, A = r.FloorMin, B = r.FloorMax, C = r.CellMin, D = r.CellMax,
     };
 
-    /// <summary>DEBUG: spawn a named cohort directly (replay/QA stand-in until stories 27-31).</summary>
+    /// <summary>DEBUG: spawn a named cohort directly (replay/QA stand-in).</summary>
     public static SimCommand DebugSpawnCohort(Archetype archetype, int count, int originFloor, int destFloor) =>
         new SimCommand
         {
@@ -142,21 +142,21 @@ public struct SimCommand
             C = originFloor, D = destFloor,
         };
 
-    /// <summary>027-named-people - mark one detailed person as a kept favorite (favorites.md); crossing it
+    /// <summary>Mark one detailed person as a kept favorite; crossing it
     /// makes a News item (TowerRules.cs RunNews).</summary>
     public static SimCommand SetPersonFavorite(PersonId person, bool favorite) => new SimCommand
     {
         Kind = CommandKind.SetPersonFavorite, A = person.Value, B = favorite ? 1 : 0,
     };
 
-    /// <summary>030-day-events - answer one unanswered active event with its authored option index (pure
-    /// gameplay mutation; replay-authoritative, DD-013 - the control plane only enqueues it).</summary>
+    /// <summary>Answer one unanswered active event with its authored option index (pure
+    /// gameplay mutation; replay-authoritative - the control plane only enqueues it).</summary>
     public static SimCommand EventDecision(int eventIndex, int decision) => new SimCommand
     {
         Kind = CommandKind.EventDecision, A = eventIndex, B = decision,
     };
 
-    /// <summary>028-facility-trades - SignTradeContract: formalise one of the current offers into a
+    /// <summary>SignTradeContract: formalise one of the current offers into a
     /// contract (7-day lead time) or refuse. A capacity refusal has no timeline consequence - it's a
     /// refused build-style result; the menu's validity check reports it free.</summary>
     public static SimCommand SignTradeContract(int offerSlot) => new SimCommand
@@ -191,7 +191,7 @@ public struct SimCommand
 }
 
 /// <summary>What a queued command returned when it was applied. Validity results are recorded at apply time
-/// (decisions.md) - so "why didn't that work" is answerable from the event log alone.</summary>
+/// - so "why didn't that work" is answerable from the event log alone.</summary>
 public struct CommandResult
 {
     /// <summary>

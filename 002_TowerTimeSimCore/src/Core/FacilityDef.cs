@@ -60,7 +60,7 @@ namespace TowerTime.SimCore.Core
 
     /// <summary>
     /// Loaded exactly once by SimCore.Unity / the build and passed into WorldState. Gameplay code
-    /// takes the catalog as data, never opens a file (SharedRules.md §4 data loading policy).
+    /// takes the catalog as data, never opens a file.
     /// </summary>
     public sealed class FacilityCatalog
     {

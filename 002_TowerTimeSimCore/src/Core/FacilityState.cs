@@ -1,7 +1,7 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>A facility's live state (contracts/sim-queries.md). RentTier is meaningful for residential; the
-/// occupant/customer pairs carry both detailed and aggregate view (FR-008).</summary>
+/// <summary>A facility's live state. RentTier is meaningful for residential; the
+/// occupant/customer pairs carry both detailed and aggregate view.</summary>
 public readonly struct FacilityState
 {
     public readonly FacilityId Id;

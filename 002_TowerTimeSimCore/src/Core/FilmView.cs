@@ -1,7 +1,7 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>021-programming - the theater selection panel's "Film" tab (DD-016): what's on, the audience
-/// mix, and whether the deal is fresh. Read-only, tiny struct (on demand, Decision).</summary>
+/// <summary>The theater selection panel's "Film" tab: what's on, the audience
+/// mix, and whether the deal is fresh. Read-only, tiny struct (on demand).</summary>
 public readonly struct FilmView
 {
     public readonly bool HasFilm;

@@ -1,7 +1,7 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>One leg of a planned journey (decisions.md, persistence.md - persisted whole so replay does not
-/// re-plan - DD-004/018).</summary>
+/// <summary>One leg of a planned journey (persisted whole so replay does not
+/// re-plan).</summary>
 public readonly struct JourneyLeg
 {
     public readonly LegKind Kind;
@@ -51,14 +51,14 @@ public readonly struct JourneyLeg
 }
 
 /// <summary>A planned journey: ordered legs + totals + the transit version it was planned against
-/// (contracts/sim-queries.md). Caller-owned; FillJourney reuses Legs without allocating once it has capacity.</summary>
+/// Caller-owned; FillJourney reuses Legs without allocating once it has capacity.</summary>
 public struct Journey
 {
     public JourneyLeg[] Legs;
     public int LegCount;
     public int TotalEstTicks;
     /// <summary>The WorldState.TransitVersion the leg list was planned against; a later transit change
-    /// invalidates it and triggers a re-plan on the person's next step (DD-004).</summary>
+    /// invalidates it and triggers a re-plan on the person's next step.</summary>
     public int TransitVersion;
 
     /// <summary>

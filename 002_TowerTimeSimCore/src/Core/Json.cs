@@ -7,7 +7,7 @@ namespace TowerTime.SimCore.Core
 {
     // ---------------------------------------------------------------
     // JsonValue — the parsed view of a document. The same hierarchy
-    // is used for save state AND content definitions (specs §14.1).
+    // is used for save state AND content definitions.
     // Insertion order is preserved for objects (arrays anyway) so
     // re-serialization and hashing are deterministic; IL2CPP dict
     // enumeration order must never leak into outputs.

@@ -4,8 +4,8 @@ namespace TowerTime.SimCore.Core
 {
     // ---------------------------------------------------------------
     // Null* modules — no-op implementations so SimWorld is constructible
-    // and runnable while Agents B/C/D build the real ones (specs §18.1:
-    // modules default to a zero-cost no-op).
+    // and runnable without the real ones (modules default to a zero-cost
+    // no-op).
     // ---------------------------------------------------------------
 
     public sealed class NullTransit : ITransitSystem

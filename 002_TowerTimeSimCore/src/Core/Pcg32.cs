@@ -2,7 +2,7 @@ namespace TowerTime.SimCore.Core
 {
     // ---------------------------------------------------------------
     // PCG-XSH-RR 32 — sim-specific stream. Bit-exact across runtimes
-    // and save format versions (specs §10.4: RNG algo is fixed; changing
+    // and save format versions (the RNG algo is fixed; changing
     // it invalidates replays).
     //
     // Streams: one object per (purpose, entity) — see RngStream. No
@@ -35,7 +35,7 @@ namespace TowerTime.SimCore.Core
             _inc = inc;
         }
 
-        // Rebuild a stream from its 16-byte saved state (specs §12.1).
+        // Rebuild a stream from its 16-byte saved state.
         public static Pcg32 FromSavedState(ulong state, ulong inc)
         {
             // inc must come from IncForSave, not a sequence value, because it is stored already
@@ -67,7 +67,7 @@ namespace TowerTime.SimCore.Core
             return (int)(r % bound);
         }
 
-        public int Range(int minInclusive, int maxExclusive) // §9.3: Range(a,b) == a + NextInt(b-a)
+        public int Range(int minInclusive, int maxExclusive) // Range(a,b) == a + NextInt(b-a)
         {
             return minInclusive + NextInt(maxExclusive - minInclusive);
         }

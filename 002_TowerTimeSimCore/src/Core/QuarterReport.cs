@@ -1,7 +1,7 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>Income and expense totals by TxKind for one quarter (research.md decision 1). The recorded
-/// per-item lines live in the WorldState ledger for the quarter being compiled (DD-011); this object only
+/// <summary>Income and expense totals by TxKind for one quarter. The recorded
+/// per-item lines live in the WorldState ledger for the quarter being compiled; this object only
 /// keeps running totals for the quarter close.</summary>
 public sealed class QuarterReport
 {

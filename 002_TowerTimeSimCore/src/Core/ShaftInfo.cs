@@ -1,6 +1,6 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>An elevator shaft's identity and geometry (contracts/sim-queries.md).</summary>
+/// <summary>An elevator shaft's identity and geometry.</summary>
 public readonly struct ShaftInfo
 {
     public readonly ShaftId Id;

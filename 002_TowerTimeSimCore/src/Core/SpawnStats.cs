@@ -1,6 +1,6 @@
 namespace TowerTime.SimCore.Core;
 
-/// <summary>What CreateCohorts needs to make one cohort (contracts/simulation-api.md). Home/Anchor are the
+/// <summary>What CreateCohorts needs to make one cohort. Home/Anchor are the
 /// FacilityIds that the schedule templates' Home/Work/Shop/... slots resolve to (EntryPoint is specced but
 /// templates do not reference it yet - reserved).</summary>
 public readonly struct PersonSpec
@@ -29,14 +29,14 @@ public readonly struct PersonSpec
     }
 }
 
-/// <summary>A live person's state (contracts/sim-queries.md).</summary>
+/// <summary>A live person's state.</summary>
 public readonly struct PersonInfo
 {
     public readonly PersonId Id;
     public readonly Archetype Archetype;
     public readonly PersonClass Class;
     public readonly FacilityId Home;
-    /// <summary>The person's stable workplace/shop/anchor (workplaces.md, 027-named-people FR-005) - the
+    /// <summary>The person's stable workplace/shop/anchor - the
     /// hiring panel's "fired" detection and the person panel's footer read it; None for residents.</summary>
     public readonly FacilityId Anchor;
     public readonly int Floor;
@@ -47,9 +47,9 @@ public readonly struct PersonInfo
     public readonly Fix32 Cell;            // detailed only; Fix32.Zero for aggregates
     public readonly int Stress;
     public readonly ActivityKind Activity;
-    /// <summary>027-named-people - the deterministic display-name handle (names.md); 0 = generic/aggregate.</summary>
+    /// <summary>The deterministic display-name handle; 0 = generic/aggregate.</summary>
     public readonly int NameId;
-    /// <summary>The kept-favorite flag (favorites.md) - only favorites make News items.</summary>
+    /// <summary>The kept-favorite flag - only favorites make News items.</summary>
     public readonly bool Favorite;
 
     public PersonInfo(PersonId id, Archetype archetype, PersonClass cls, FacilityId home, FacilityId anchor,
@@ -69,7 +69,7 @@ public readonly struct PersonInfo
     }
 }
 
-/// <summary>Population totals (contracts/sim-queries.md).</summary>
+/// <summary>Population totals.</summary>
 public readonly struct PopulationCounts
 {
     /// <summary>

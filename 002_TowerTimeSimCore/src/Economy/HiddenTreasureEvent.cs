@@ -3,7 +3,7 @@ using TowerTime.SimCore.Core;
 
 namespace TowerTime.SimCore.Economy
 {
-    // Hidden Treasure (PLAN-008) — an instant, RNG-gated basement windfall, a
+    // Hidden Treasure — an instant, RNG-gated basement windfall, a
     // deliberate prize for building toward depth.
     //
     // Eligibility: the basement has at least one slab. The roll draws from the

@@ -2,7 +2,7 @@ using TowerTime.SimCore.Core;
 
 namespace TowerTime.SimCore.Economy
 {
-    // Santa's Flyby (PLAN-036 Phase H) — a once-a-year holiday easter egg: as the
+    // Santa's Flyby — a once-a-year holiday easter egg: as the
     // year ends, Santa buzzes the tower by on his sleigh and drops a small gift
     // into the books. Deterministic (no rng draw). Gated by a persisted "last year"
     // so it fires at most once per tower-year. Reads the day through SimTime.DayIndex.

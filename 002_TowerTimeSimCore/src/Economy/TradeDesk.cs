@@ -3,7 +3,7 @@ using TowerTime.SimCore.Facilities;
 
 namespace TowerTime.SimCore.Economy
 {
-    // The tower's import/export dealings (PLAN-020 §3.3–§3.6) — a market card of
+    // The tower's import/export dealings — a market card of
     // five templates, the standing contracts the player signs, and the
     // quarterly tick that settles them. It credits/debits the economy through
     // EconomySystem and sees the facilities only through their public queries.

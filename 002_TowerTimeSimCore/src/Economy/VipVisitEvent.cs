@@ -3,7 +3,7 @@ using TowerTime.SimCore.Facilities;
 
 namespace TowerTime.SimCore.Economy
 {
-    // Presidential/VIP Visit (PLAN-008) — an SM9 gating event, the highest-level
+    // Presidential/VIP Visit — a gating event, the highest-level
     // demand that forces tower quality.
     //
     // Eligibility gates (ALL must hold in TryArm; else returns false):
@@ -141,7 +141,7 @@ namespace TowerTime.SimCore.Economy
 
         public void OnDecision(SimWorld world, int decision) { }
 
-        // ---- Save: saveEpoch 0.9 (§9.4 ledger) -------------------------------
+        // ---- Save: saveEpoch 0.9 -------------------------------
 
         public void WriteSave(SaveWriter w)
         {
