@@ -340,7 +340,7 @@ namespace TowerTime.SimCore.People
             // The wheel has 1800 buckets keyed by dueTick % 1800, one day's worth of ticks.
             // Entries due on later days share a bucket, so the drain compares the full due tick.
             // For example, ticks 100 and 1900 both land in bucket 100.
-            int bucket = dueTick % 1800;
+            int bucket = dueTick % SimTime.TicksPerDay;
             _cWheelNext[c] = _cWheelHead[bucket];
             _cWheelHead[bucket] = c;
         }
@@ -349,7 +349,7 @@ namespace TowerTime.SimCore.People
         {
             int due = _cWheelDue[c];
             if (due < 0) return;
-            int bucket = due % 1800;
+            int bucket = due % SimTime.TicksPerDay;
             int cur = _cWheelHead[bucket];
             int prev = -1;
             while (cur >= 0)
@@ -370,7 +370,7 @@ namespace TowerTime.SimCore.People
         /// Drain due cohort events in ascending slot order.
         private void ProcessCohortWheel(int tick)
         {
-            int bucket = tick % 1800;
+            int bucket = tick % SimTime.TicksPerDay;
             int b = _cWheelHead[bucket];
             int prev = -1;
             int count = 0;
@@ -456,7 +456,7 @@ namespace TowerTime.SimCore.People
         }
 
         /// Arm the cohort's next matching schedule window after fromTick
-        /// (searching up to four days ahead).
+        /// (searching up to five days ahead).
         private bool TryArmCohortWindow(int c, bool inbound, int fromTick)
         {
             int tmpl = _cTmpl[c];
@@ -466,14 +466,14 @@ namespace TowerTime.SimCore.People
             var arch = (Archetype)_cArch[c];
             // The key is the index + 1, so cohort 0 still gets a nonzero key.
             ulong key = (uint)(c + 1);
-            int firstDay = fromTick / 1800;
+            int firstDay = fromTick / SimTime.TicksPerDay;
             // Cohorts search up to five days ahead (offsets 0..4), one day more than detailed
             // people. Only windows strictly after fromTick count, so the one just fired cannot
             // re-arm.
             for (int dayOffset = 0; dayOffset <= 4; dayOffset++)
             {
                 int day = firstDay + dayOffset;
-                int dayBase = day * 1800;
+                int dayBase = day * SimTime.TicksPerDay;
                 // Weekend rule shared with TryScheduleNext: day % 3 == 2.
                 var kind = day % 3 == 2 ? DayKind.Weekend : DayKind.Weekday;
                 var windows = _schedules.Windows(tmpl, kind);
@@ -1063,7 +1063,7 @@ namespace TowerTime.SimCore.People
             _entryFloor[p] = 0; _entryCell[p] = LobbyCenterOrZero(0);
             _outSince[p] = 0; _timer[p] = 0; _waitTicks[p] = 0; _rideTicks[p] = 0;
             _walkRem[p] = 0; _rideRem[p] = 0; _stairRem[p] = 0;
-            _legIdx[p] = 0; _legTicks[p] = -1;
+            _legIdx[p] = 0; _legTicks[p] = LegNotStarted;
             _wheelDue[p] = -1; _wheelNext[p] = -1; _wheelIntent[p] = 0; _wheelWin[p] = 0;
             _svcTicks[p] = 0;
             _nameId[p] = NextNameId();
@@ -1162,7 +1162,7 @@ namespace TowerTime.SimCore.People
 
         private readonly List<int> _cFree = new List<int>();      // recyclable cohort slots
         private readonly List<int> _cActive = new List<int>();    // sorted cohort ids, per-tick order
-        private readonly int[] _cWheelHead = new int[1800];
+        private readonly int[] _cWheelHead = new int[SimTime.TicksPerDay];
         private int[] _cIterScratch = new int[16];
         private int[] _cDueScratch = new int[16];
 
@@ -1240,7 +1240,7 @@ namespace TowerTime.SimCore.People
         private readonly int[] _archDetailed = new int[11];
         private readonly int[] _archCohort = new int[11];
         private readonly List<int> _outStressed = new List<int>();
-        private readonly int[] _wheelHead = new int[1800];
+        private readonly int[] _wheelHead = new int[SimTime.TicksPerDay];
         private readonly Dictionary<int, int> _facIndex = new Dictionary<int, int>();
         private readonly List<int> _facIds = new List<int>();
         private readonly List<int> _facOcc = new List<int>();
@@ -1393,7 +1393,7 @@ namespace TowerTime.SimCore.People
             _wheelDue[slot] = dueTick;
             _wheelIntent[slot] = (byte)intent;
             _wheelWin[slot] = (byte)windowIdx;
-            int bucket = dueTick % 1800;
+            int bucket = dueTick % SimTime.TicksPerDay;
             _wheelNext[slot] = _wheelHead[bucket];
             _wheelHead[bucket] = slot;
         }
@@ -1402,7 +1402,7 @@ namespace TowerTime.SimCore.People
         {
             int due = _wheelDue[slot];
             if (due < 0) return;
-            int bucket = due % 1800;
+            int bucket = due % SimTime.TicksPerDay;
             int cur = _wheelHead[bucket];
             int prev = -1;
             while (cur >= 0)
@@ -1501,7 +1501,7 @@ namespace TowerTime.SimCore.People
             _outSince[s] = 0;
             _timer[s] = 0; _waitTicks[s] = 0; _rideTicks[s] = 0;
             _walkRem[s] = 0; _rideRem[s] = 0; _stairRem[s] = 0;
-            _legIdx[s] = 0; _legTicks[s] = -1;
+            _legIdx[s] = 0; _legTicks[s] = LegNotStarted;
             _wheelDue[s] = -1; _wheelNext[s] = -1; _wheelIntent[s] = 0; _wheelWin[s] = 0;
             _svcTicks[s] = 0;
             _nameId[s] = NextNameId();
@@ -1547,15 +1547,14 @@ namespace TowerTime.SimCore.People
 
         private int NextNameId() { int id = _nextNameId; _nextNameId++; return id; }
 
-        /// Entry-location source. Entry kinds 1 and 2 start at the anchor's tile;
+        /// Entry-location source. TubeStation and Parking start at the anchor's tile;
         /// AlreadyInside starts at the anchor's (else home's) tile. Anything else,
         /// or a missing target, starts at a lobby cell on floor 0.
         private void ResolveEntryPoint(in PersonSpec spec, out int floor, out int cell, out bool drawLobbyCell)
         {
             drawLobbyCell = false;
             EntryPoint ep = spec.Entry;
-            int kind = (int)ep;
-            if (kind == 1 || kind == 2)
+            if (ep == EntryPoint.TubeStation || ep == EntryPoint.Parking)
             {
                 if (TryFacilityTarget(spec.Anchor.Value, out floor, out cell)) return;
             }
@@ -1703,18 +1702,18 @@ namespace TowerTime.SimCore.People
         {
             get
             {
-                int row0 = _archDetailed[0] + _archCohort[0];
-                int row1 = _archDetailed[1] + _archCohort[1];
-                int row2 = _archDetailed[2] + _archCohort[2];
-                int shops = _archDetailed[7] + _archCohort[7]
+                int workers = _archDetailed[0] + _archCohort[0];
+                int guests = _archDetailed[1] + _archCohort[1];
+                int residents = _archDetailed[2] + _archCohort[2];
+                int staff = _archDetailed[7] + _archCohort[7]
                           + _archDetailed[8] + _archCohort[8]
                           + _archDetailed[9] + _archCohort[9];
                 int total = _aliveDetailed + _cohortMembers;
-                // Residents are the remainder: every archetype not in the first three rows or the
-                // shops row.
-                int residents = total - row0 - row1 - row2 - shops;
+                // Visitors are the remainder: every archetype that is not a worker, guest, resident
+                // or staff.
+                int visitors = total - workers - guests - residents - staff;
                 return new PopulationCounts(total, _aliveDetailed, _cohortMembers,
-                    row0, row1, row2, shops, residents);
+                    workers, guests, residents, staff, visitors);
             }
         }
 
@@ -1840,7 +1839,7 @@ namespace TowerTime.SimCore.People
             _destFloor[best] = floor; _destCell[best] = cell;
             if (same) { ClearJourney(best); ArriveAtGoal(best); return true; }
             SetFlag(best, FJourney); ClearFlag(best, FRetried);
-            _legIdx[best] = 0; _legTicks[best] = -1;
+            _legIdx[best] = 0; _legTicks[best] = LegNotStarted;
             _activity[best] = (byte)ActivityKind.Idle;
             return true;
         }
@@ -2082,7 +2081,7 @@ namespace TowerTime.SimCore.People
             {
                 if (!IsAlive(slot)) continue;
                 int due = _wheelDue[slot];
-                if (due >= 0) { int b = due % 1800; _wheelNext[slot] = _wheelHead[b]; _wheelHead[b] = slot; }
+                if (due >= 0) { int b = due % SimTime.TicksPerDay; _wheelNext[slot] = _wheelHead[b]; _wheelHead[b] = slot; }
             }
 
             // ---- Cohorts (v3; v2 saves simply have none) ----
@@ -2128,7 +2127,7 @@ namespace TowerTime.SimCore.People
             {
                 if ((CohortState)_cState[c] == CohortState.Free) continue;
                 int due = _cWheelDue[c];
-                if (due >= 0) { int b = due % 1800; _cWheelNext[c] = _cWheelHead[b]; _cWheelHead[b] = c; }
+                if (due >= 0) { int b = due % SimTime.TicksPerDay; _cWheelNext[c] = _cWheelHead[b]; _cWheelHead[b] = c; }
             }
 
             JsonArray facAcc = r.Array("facAcc");
@@ -2246,7 +2245,7 @@ namespace TowerTime.SimCore.People
         /// Fire this tick's intent bucket in ascending slot order (deterministic).
         private void ProcessWheel(int tick)
         {
-            int bucket = tick % 1800;
+            int bucket = tick % SimTime.TicksPerDay;
             int b = _wheelHead[bucket];
             int prev = -1;
             int dueCount = 0;
@@ -2279,9 +2278,8 @@ namespace TowerTime.SimCore.People
         {
             if (!IsAlive(slot)) return;
             IntentKind intent = (IntentKind)_wheelIntent[slot];
-            int window = _wheelWin[slot];
             _pendingIntent[slot] = (byte)intent;
-            _pendingWin[slot] = (byte)window;
+            _pendingWin[slot] = _wheelWin[slot];
             // The next occurrence is armed before the intent runs. A despawn inside ConsumePending
             // still leaves the wheel consistent, because DespawnSlot removes the entry.
             TryScheduleNext(slot, tick, false);
@@ -2300,13 +2298,13 @@ namespace TowerTime.SimCore.People
             int tmpl = _tmpl[slot];
             if (tmpl == 255) return false;
             ulong key = (uint)(slot + 1);
-            int firstDay = fromTick / 1800;
+            int firstDay = fromTick / SimTime.TicksPerDay;
             // Up to four days (offsets 0..3) are searched. A template with no matching window in
             // that span returns false and leaves the wheel unarmed.
             for (int dayOffset = 0; dayOffset <= 3; dayOffset++)
             {
                 int day = firstDay + dayOffset;
-                int dayBase = day * 1800;
+                int dayBase = day * SimTime.TicksPerDay;
                 // Every third day is a weekend: days 2, 5, 8, … use the weekend windows. This rule
                 // must match TryArmCohortWindow.
                 var kind = day % 3 == 2 ? DayKind.Weekend : DayKind.Weekday;
@@ -2581,7 +2579,7 @@ namespace TowerTime.SimCore.People
                 SetFlag(slot, FJourney);
                 // Re-plans for a retry keep FRetried so the second failure abandons.
                 if (!keepRetried) ClearFlag(slot, FRetried);
-                _legIdx[slot] = 0; _legTicks[slot] = -1;
+                _legIdx[slot] = 0; _legTicks[slot] = LegNotStarted;
                 _activity[slot] = (byte)ActivityKind.Idle;
                 return;
             }
@@ -2594,7 +2592,7 @@ namespace TowerTime.SimCore.People
             }
             SetFlag(slot, FJourney);
             if (!keepRetried) ClearFlag(slot, FRetried);
-            _legIdx[slot] = 0; _legTicks[slot] = -1;
+            _legIdx[slot] = 0; _legTicks[slot] = LegNotStarted;
             _activity[slot] = (byte)ActivityKind.Idle;
         }
 
@@ -2608,22 +2606,22 @@ namespace TowerTime.SimCore.People
             int n = 0;
             int floor = _floor[slot];
             int cell = CellInt(slot);
-            int tile = _bal.WalkTicksPerCell;
+            int ticksPerCell = _bal.WalkTicksPerCell;
             if (floor == destFloor)
             {
                 // Walk time is the cell distance times WalkTicksPerCell.
-                j.Legs[n++] = JourneyLeg.Walk(floor, cell, destCell, System.Math.Abs(destCell - cell) * tile);
+                j.Legs[n++] = JourneyLeg.Walk(floor, cell, destCell, System.Math.Abs(destCell - cell) * ticksPerCell);
             }
             else
             {
                 if (cell != 0)
-                    j.Legs[n++] = JourneyLeg.Walk(floor, cell, 0, cell * tile);
+                    j.Legs[n++] = JourneyLeg.Walk(floor, cell, 0, cell * ticksPerCell);
                 int flights = System.Math.Abs(destFloor - floor);
                 int eta = flights * _bal.EmergencyStairTicksPerFloor;
                 j.Legs[n++] = new JourneyLeg(LegKind.EmergencyExit, ShaftId.None, TransitPieceId.None,
                     floor, destFloor, 0, 0, eta < 1 ? 1 : eta);
                 if (destCell != 0)
-                    j.Legs[n++] = JourneyLeg.Walk(destFloor, 0, destCell, destCell * tile);
+                    j.Legs[n++] = JourneyLeg.Walk(destFloor, 0, destCell, destCell * ticksPerCell);
             }
             j.LegCount = n;
             int total = 0;
@@ -2656,7 +2654,7 @@ namespace TowerTime.SimCore.People
         {
             ClearFlag(slot, FJourney);
             _legIdx[slot] = 0;
-            _legTicks[slot] = -1;
+            _legTicks[slot] = LegNotStarted;
         }
 
         private void IdleStop(int slot)
@@ -2912,7 +2910,7 @@ namespace TowerTime.SimCore.People
                     return;
                 }
                 JourneyLeg leg = journey.Legs[_legIdx[slot]];
-                if (_legTicks[slot] == -1)
+                if (_legTicks[slot] == LegNotStarted)
                 {
                     // A leg is checked against the transit version only when it starts, never
                     // mid-leg. Any transit edit since planning triggers a full re-plan from the
@@ -3027,7 +3025,7 @@ namespace TowerTime.SimCore.People
             _floor[slot] = leg.ToFloor;
             _cellRaw[slot] = Fix32.FromInt(leg.ToCell).Raw;
             _legIdx[slot]++;
-            _legTicks[slot] = -1;
+            _legTicks[slot] = LegNotStarted;
             return true;
         }
 
@@ -3047,7 +3045,7 @@ namespace TowerTime.SimCore.People
                     _activity[slot] = (byte)ActivityKind.Eating;
                     // The meal dwell of 40..80 ticks is keyed by day and last window. It repeats
                     // on reload and differs between days.
-                    _timer[slot] = _world.Tick + DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / 1800, _lastWin[slot], 60029u), 40, 80);
+                    _timer[slot] = _world.Tick + DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / SimTime.TicksPerDay, _lastWin[slot], 60029u), 40, 80);
                     break;
 
                 case JourneyGoal.GoHomeSleep:
@@ -3062,8 +3060,8 @@ namespace TowerTime.SimCore.People
                     _activity[slot] = quick ? (byte)ActivityKind.Eating : (byte)ActivityKind.Shopping;
                     // Party visits dwell 180..220 ticks. Other visits dwell 60..120.
                     _timer[slot] = _world.Tick + (((VisitPurpose)_goalPurpose[slot] == VisitPurpose.Party)
-                        ? DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / 1800, _lastWin[slot], 47703u), 180, 220)
-                        : DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / 1800, _lastWin[slot], 56849u), 60, 120));
+                        ? DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / SimTime.TicksPerDay, _lastWin[slot], 47703u), 180, 220)
+                        : DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / SimTime.TicksPerDay, _lastWin[slot], 56849u), 60, 120));
                     break;
 
                 case JourneyGoal.ServiceVisit:
@@ -3078,13 +3076,13 @@ namespace TowerTime.SimCore.People
                     _activity[slot] = (byte)ActivityKind.Shopping;
                     // The show lasts 150 ticks plus 0..29 ticks of deterministic jitter.
                     _timer[slot] = _world.Tick + 150
-                        + DetMix.Below(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / 1800, _lastWin[slot], 463783u), 30);
+                        + DetMix.Below(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / SimTime.TicksPerDay, _lastWin[slot], 463783u), 30);
                     break;
 
                 case JourneyGoal.LeisureThenHome:
                     StartVisit(slot, _goalFac[slot], (VisitPurpose)_goalPurpose[slot]);
                     _activity[slot] = (byte)ActivityKind.Shopping;
-                    _timer[slot] = _world.Tick + DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / 1800, _lastWin[slot], 56849u), 60, 120);
+                    _timer[slot] = _world.Tick + DetMix.Range(_seed, (uint)(slot + 1), DetMix.Key(_world.Tick / SimTime.TicksPerDay, _lastWin[slot], 56849u), 60, 120);
                     break;
 
                 case JourneyGoal.ExitStay:
@@ -3151,7 +3149,7 @@ namespace TowerTime.SimCore.People
             // starts from the elevator's cell rather than the boarding position.
             if (legIdx < j.LegCount) _cellRaw[slot] = Fix32.FromInt(j.Legs[legIdx].ToCell).Raw; // pin at the elevator cell
             _legIdx[slot] = legIdx + 1;
-            _legTicks[slot] = -1;
+            _legTicks[slot] = LegNotStarted;
             _activity[slot] = (byte)ActivityKind.Idle;
         }
 
@@ -3162,7 +3160,7 @@ namespace TowerTime.SimCore.People
             if ((ActivityKind)_activity[slot] != ActivityKind.WaitingElevator) return;
             if (!CurrentLegMatchesShaft(slot, s)) return;
             _activity[slot] = (byte)ActivityKind.Idle;
-            _legTicks[slot] = -1;
+            _legTicks[slot] = LegNotStarted;
             // A rejection is only flagged here and handled in UpdatePerson. Re-planning inside the
             // elevator callback would re-enter the transit system.
             SetFlag(slot, FPickupFailed);

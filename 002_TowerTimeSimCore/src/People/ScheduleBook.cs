@@ -110,9 +110,9 @@ namespace TowerTime.SimCore.People
             // start 1790 with end 1700 becomes 1790..1791, and start 1799 with end 2000 becomes
             // 1799..1800.
             int start = o.GetInt("start", 0), end = o.GetInt("end", start + 1);
-            if (start < 0 || start >= 1800) return false;
+            if (start < 0 || start >= SimTime.TicksPerDay) return false;
             if (end <= start) end = start + 1;
-            if (end > 1800) end = 1800;
+            if (end > SimTime.TicksPerDay) end = SimTime.TicksPerDay;
             window = new IntentWindow(start, end, intent);
             return true;
         }
