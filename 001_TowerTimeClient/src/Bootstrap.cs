@@ -612,11 +612,11 @@ namespace TowerTime.Client
             // UI zoom changes in 0.25 steps between 1.0 and 2.0; the ±0.001 margins keep float
             // drift from disabling a button that should still work.
             GUI.enabled = UiTheme.UiZoom > 1.001f;
-            if (GUILayout.Button("-", _menuQuiet, GUILayout.Width(52f * s))) { SoundManager.UiClick(); UiTheme.UiZoom -= 0.25f; }
+            if (GUILayout.Button("-", _menuQuiet, GUILayout.Width(52f * s))) { SoundManager.UiClick(); UiTheme.UiZoom -= UiTheme.ZoomStep; }
             GUI.enabled = prevEnabled;
             GUILayout.Label($"{Mathf.RoundToInt(UiTheme.UiZoom * 100f)}%", new GUIStyle(_menuLabel) { alignment = TextAnchor.MiddleCenter }, GUILayout.ExpandWidth(true));
             GUI.enabled = UiTheme.UiZoom < 1.999f;
-            if (GUILayout.Button("+", _menuQuiet, GUILayout.Width(52f * s))) { SoundManager.UiClick(); UiTheme.UiZoom += 0.25f; }
+            if (GUILayout.Button("+", _menuQuiet, GUILayout.Width(52f * s))) { SoundManager.UiClick(); UiTheme.UiZoom += UiTheme.ZoomStep; }
             GUI.enabled = prevEnabled;
             GUILayout.EndHorizontal();
             GUILayout.Space(4f * s);
@@ -757,12 +757,12 @@ namespace TowerTime.Client
             // The orthographic size is the half-height in world units. A fresh tower widens it on
             // narrow screens: 13/aspect, at least 12, with aspect floored at 0.3, so a 0.5 aspect
             // gives 26.
-            float halfWidth = mode == StartMode.Showcase ? 26f : mode == StartMode.Demo ? 34f : Mathf.Max(12f, 13f / Mathf.Max(0.3f, cam.aspect));
-            cam.orthographicSize = halfWidth;
+            float halfHeight = mode == StartMode.Showcase ? 26f : mode == StartMode.Demo ? 34f : Mathf.Max(12f, 13f / Mathf.Max(0.3f, cam.aspect));
+            cam.orthographicSize = halfHeight;
             float cx = mode == StartMode.Fresh ? 30f : mode == StartMode.Demo ? 90f : 40f;
             // Raising the camera to 0.55 of the half-height puts ground level just under the
             // centre of the screen.
-            cam.transform.position = new Vector3(cx, halfWidth * 0.55f, -10f);
+            cam.transform.position = new Vector3(cx, halfHeight * 0.55f, -10f);
         }
 
         // Zero-config first run: entering play mode without the scene object
@@ -840,7 +840,7 @@ namespace TowerTime.Client
         {
             // capDays limits how long this runs, so a tower that never reaches the target still
             // stops.
-            for (int d = 0; d < capDays && world.Economy.StarLevel < star; d++) world.Run(1800);
+            for (int d = 0; d < capDays && world.Economy.StarLevel < star; d++) world.Run(SimTime.TicksPerDay);
         }
 
         static void RunToWeekdayLunch(SimWorld world)

@@ -193,7 +193,7 @@ namespace TowerTime.Client
 
         // --- static catalog (usable without a game instance, e.g. from the menu) ---
 
-        /// <summary>All slots, newest first. Also migrates the legacy path-1 file.</summary>
+        /// <summary>All slots, newest first. Also migrates the legacy single-tower file.</summary>
         public static List<SlotMeta> List()
         {
             EnsureDir();

@@ -190,10 +190,10 @@ namespace TowerTime.Client
         {
             var cam = Camera.main;
             if (cam == null) return;
-            // With b = 30 the camera sits at (60, 16.5, -10) with orthographic size 30.
-            float b = 30f;
-            cam.orthographicSize = b;
-            cam.transform.position = new Vector3(60f, b * 0.55f, -10f);
+            // With a half-height of 30 the camera sits at (60, 16.5, -10) with orthographic size 30.
+            float halfHeight = 30f;
+            cam.orthographicSize = halfHeight;
+            cam.transform.position = new Vector3(60f, halfHeight * 0.55f, -10f);
         }
 
         // ------------------------------------------------------------------ HUD
