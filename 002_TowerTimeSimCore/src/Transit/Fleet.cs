@@ -106,7 +106,7 @@ namespace TowerTime.SimCore.Transit
         /// floor is served only when its state is 1 and it is not disabled.
         /// </summary>
         public bool IsServed(int floor) =>
-            InSpan(floor) && FloorState[floor - FloorMin] == 1 && !Disabled[floor - FloorMin];
+            InSpan(floor) && FloorState[floor - FloorMin] == FloorClaim.Claimed && !Disabled[floor - FloorMin];
 
         /// <summary>
         /// With no served floor, BottomServed stays int.MaxValue and TopServed int.MinValue, so
@@ -118,7 +118,7 @@ namespace TowerTime.SimCore.Transit
             TopServed = int.MinValue;
             for (int f = FloorMin; f <= FloorMax; f++)
             {
-                if (FloorState[f - FloorMin] == 1 && !Disabled[f - FloorMin])
+                if (FloorState[f - FloorMin] == FloorClaim.Claimed && !Disabled[f - FloorMin])
                 {
                     if (f < BottomServed) BottomServed = f;
                     if (f > TopServed) TopServed = f;

@@ -160,8 +160,8 @@ namespace TowerTime.SimCore.Transit
             if (kindRaw < 0 || kindRaw > 2) return CommandResult.Failure(BuildFail.BadArgument);
             ElevatorKind kind = (ElevatorKind)kindRaw;
             if (floorMin > floorMax) return CommandResult.Failure(BuildFail.BadArgument);
-            int widthSel = _bal.ShaftWidthCells(kind);
-            if (!w.Grid.InBounds(cell, widthSel))
+            int widthCells = _bal.ShaftWidthCells(kind);
+            if (!w.Grid.InBounds(cell, widthCells))
                 return CommandResult.Failure(BuildFail.OutOfBounds);
             if (_shafts.Count >= _bal.MaxShafts)
                 return CommandResult.Failure(BuildFail.LimitReached);
@@ -176,7 +176,7 @@ namespace TowerTime.SimCore.Transit
             for (int sh = 0; sh < _shafts.Count; sh++)
             {
                 Shaft other = _shafts[sh];
-                bool overlaps = cell < other.Cell + other.WidthCells && other.Cell < cell + widthSel;
+                bool overlaps = cell < other.Cell + other.WidthCells && other.Cell < cell + widthCells;
                 // A shaft of the same column directly above or below one that is already at
                 // maximum span is refused, so stacking cannot get round StandardMaxSpanFloors.
                 if (overlaps && (other.FloorMax == floorMin - 1 || other.FloorMin == floorMax + 1)
@@ -192,13 +192,13 @@ namespace TowerTime.SimCore.Transit
                 // State 0 means no slab on that floor yet; ReconcileGridChanges later fills it as
                 // 1 or 2. State 1 means the column is placed, state 2 means the floor is blocked
                 // by other transit.
-                if (!w.Grid.TryGetSlabExtent(f, out _, out _)) { state[f - floorMin] = 0; continue; }
-                if (w.Grid.TransitRangeFree(f, cell, widthSel))
+                if (!w.Grid.TryGetSlabExtent(f, out _, out _)) { state[f - floorMin] = FloorClaim.Unclaimed; continue; }
+                if (w.Grid.TransitRangeFree(f, cell, widthCells))
                 {
-                    state[f - floorMin] = 1;
+                    state[f - floorMin] = FloorClaim.Claimed;
                     anyPlaced = true;
                 }
-                else state[f - floorMin] = 2;
+                else state[f - floorMin] = FloorClaim.Blocked;
             }
             if (!anyPlaced) return CommandResult.Failure(BuildFail.NoSupport);
 
@@ -222,13 +222,13 @@ namespace TowerTime.SimCore.Transit
                 Disabled = new bool[span],
                 Capacity = _bal.CarCapacity(kind),
                 Speed = Fix32.FromMilli(_bal.SpeedMilliFloors(kind)),
-                WidthCells = widthSel,
+                WidthCells = widthCells,
             };
             TransitPieceId colPid = new TransitPieceId(s.ColumnPieceId);
             for (int f = floorMin; f <= floorMax; f++)
             {
-                if (state[f - floorMin] == 1)
-                    w.Grid.SetTransit(f, cell, widthSel, colPid);
+                if (state[f - floorMin] == FloorClaim.Claimed)
+                    w.Grid.SetTransit(f, cell, widthCells, colPid);
             }
             s.RecomputeServedBounds();
             // One car at BottomServed, the lowest served floor.
@@ -281,7 +281,7 @@ namespace TowerTime.SimCore.Transit
             TransitPieceId colPid = new TransitPieceId(s.ColumnPieceId);
             for (int f = s.FloorMin; f <= s.FloorMax; f++)
             {
-                if (s.FloorState[f - s.FloorMin] == 1)
+                if (s.FloorState[f - s.FloorMin] == FloorClaim.Claimed)
                     w.Grid.ClearTransit(f, s.Cell, s.WidthCells, colPid);
             }
             _shafts.Remove(s);
@@ -324,7 +324,7 @@ namespace TowerTime.SimCore.Transit
             {
                 if (f >= s.FloorMin && f <= s.FloorMax) continue; // existing floor
                 int idx = f - newMin;
-                if (!w.Grid.TryGetSlabExtent(f, out _, out _)) { newState[idx] = 0; continue; }
+                if (!w.Grid.TryGetSlabExtent(f, out _, out _)) { newState[idx] = FloorClaim.Unclaimed; continue; }
                 if (w.Grid.TransitRangeFree(f, s.Cell, s.WidthCells))
                 {
                     w.Grid.SetTransit(
@@ -332,9 +332,9 @@ namespace TowerTime.SimCore.Transit
                         s.Cell,
                         s.WidthCells,
                         colPid);
-                    newState[idx] = 1;
+                    newState[idx] = FloorClaim.Claimed;
                 }
-                else newState[idx] = 2;
+                else newState[idx] = FloorClaim.Blocked;
             }
             s.FloorMin = newMin;
             s.FloorMax = newMax;
@@ -359,7 +359,7 @@ namespace TowerTime.SimCore.Transit
                 return CommandResult.Failure(BuildFail.NotAllowed); // mid-span: disable instead
             SimWorld w = World;
             int idx = floor - s.FloorMin;
-            if (s.FloorState[idx] == 1)
+            if (s.FloorState[idx] == FloorClaim.Claimed)
                 w.Grid.ClearTransit(floor, s.Cell, s.WidthCells, new TransitPieceId(s.ColumnPieceId));
 
             // Drop queue entries at that floor, and those bound for it.
@@ -599,15 +599,15 @@ namespace TowerTime.SimCore.Transit
                     int idx = f - s.FloorMin;
                     // Only floors still in state 0 are rechecked. A floor blocked once (state 2)
                     // stays blocked even if the obstruction is later removed.
-                    if (s.FloorState[idx] == 0 && w.Grid.TryGetSlabExtent(f, out _, out _))
+                    if (s.FloorState[idx] == FloorClaim.Unclaimed && w.Grid.TryGetSlabExtent(f, out _, out _))
                     {
                         if (w.Grid.TransitRangeFree(f, s.Cell, s.WidthCells))
                         {
                             w.Grid.SetTransit(f, s.Cell, s.WidthCells,
                                 new TransitPieceId(s.ColumnPieceId));
-                            s.FloorState[idx] = 1;
+                            s.FloorState[idx] = FloorClaim.Claimed;
                         }
-                        else s.FloorState[idx] = 2;
+                        else s.FloorState[idx] = FloorClaim.Blocked;
                         colChange = true;
                     }
                 }
@@ -1201,10 +1201,10 @@ namespace TowerTime.SimCore.Transit
                 // Call positions are converted to the same 16.16 fixed-point scale as Car.Pos.Raw
                 // (floor << 16), so floor 3 becomes 196608 and can be compared directly with cab
                 // positions.
-                int callRaw = _callFloor[call] << 16;
+                int callRaw = _callFloor[call] << Fix32.FracBits;
                 VDir callDir = (VDir)_callDir[call];
                 int bestCar = -1;
-                int bestDist = ClaimDeferred;
+                int bestDist = int.MaxValue;
                 for (int ci = 0; ci < s.Cars.Count; ci++)
                 {
                     Car car = s.Cars[ci];
@@ -1253,16 +1253,16 @@ namespace TowerTime.SimCore.Transit
             }
             // The response threshold is given in floors and is shifted into raw fixed-point units
             // so it can be compared with raw distances; a threshold of 2 floors becomes 131072.
-            long thrRaw = (long)s.ResponseThreshold << 16;
+            long thrRaw = (long)s.ResponseThreshold << Fix32.FracBits;
 
             for (int oi = 0; oi < _callOrder.Count; oi++)
             {
                 int call = _callOrder[oi];
-                int floorRaw = _callFloor[call] << 16;
+                int floorRaw = _callFloor[call] << Fix32.FracBits;
                 int idleBest = -1;
-                int idleBestDist = ClaimDeferred;
+                int idleBestDist = int.MaxValue;
                 int waitBest = -1;
-                int waitBestDist = ClaimDeferred;
+                int waitBestDist = int.MaxValue;
                 long bestMovingEta = long.MaxValue;
 
                 for (int ci = 0; ci < s.Cars.Count; ci++)
@@ -1359,17 +1359,17 @@ namespace TowerTime.SimCore.Transit
             // Cars heading to a call end their sweep at the goal. Busy cars: farthest
             // in-direction destination.
             if (car.Mode == CarMode.ToCall || car.Mode == CarMode.ExpressRun)
-                return car.GoalFloor << 16;
+                return car.GoalFloor << Fix32.FracBits;
             // A busy car with no destination ahead has a sweep end equal to its current position.
             int end = car.Pos.Raw;
             for (int i = 0; i < car.RiderDests.Count; i++)
             {
-                int d = car.RiderDests[i] << 16;
+                int d = car.RiderDests[i] << Fix32.FracBits;
                 if (car.Dir == VDir.Up ? d > end : d < end) end = d;
             }
             for (int i = 0; i < car.BatchDests.Count; i++)
             {
-                int d = car.BatchDests[i] << 16;
+                int d = car.BatchDests[i] << Fix32.FracBits;
                 if (car.Dir == VDir.Up ? d > end : d < end) end = d;
             }
             return end;
@@ -1405,7 +1405,7 @@ namespace TowerTime.SimCore.Transit
                 case CarMode.Parked:
                 case CarMode.ToWaiting:
                 {
-                    int goalRaw = car.WaitingFloor << 16;
+                    int goalRaw = car.WaitingFloor << Fix32.FracBits;
                     if (car.Mode == CarMode.Parked)
                     {
                         if (car.Pos.Raw == goalRaw) break;
@@ -1421,7 +1421,7 @@ namespace TowerTime.SimCore.Transit
 
                 case CarMode.ToCall:
                 {
-                    int goalRaw = car.GoalFloor << 16;
+                    int goalRaw = car.GoalFloor << Fix32.FracBits;
                     if (car.Pos.Raw != goalRaw) MoveCar(s, car, goalRaw);
                     if (car.Pos.Raw == goalRaw)
                     {
@@ -1434,7 +1434,7 @@ namespace TowerTime.SimCore.Transit
                 case CarMode.ExpressRun:
                 {
                     // Cab running straight to the express terminal.
-                    int goalRaw = car.GoalFloor << 16;
+                    int goalRaw = car.GoalFloor << Fix32.FracBits;
                     if (car.Pos.Raw != goalRaw) MoveCar(s, car, goalRaw);
                     if (car.Pos.Raw == goalRaw)
                     {
@@ -1450,7 +1450,7 @@ namespace TowerTime.SimCore.Transit
                     // straight there.
                     if (mode == ScheduleMode.ExpressToTop && car.Dir == VDir.Up
                         && s.TopServed != int.MinValue
-                        && car.Pos.Raw < s.TopServed << 16)
+                        && car.Pos.Raw < s.TopServed << Fix32.FracBits)
                     {
                         car.Mode = CarMode.ExpressRun;
                         car.GoalFloor = s.TopServed;
@@ -1462,7 +1462,7 @@ namespace TowerTime.SimCore.Transit
                     }
                     if (mode == ScheduleMode.ExpressToBottom && car.Dir == VDir.Down
                         && s.BottomServed != int.MaxValue
-                        && car.Pos.Raw > s.BottomServed << 16)
+                        && car.Pos.Raw > s.BottomServed << Fix32.FracBits)
                     {
                         car.Mode = CarMode.ExpressRun;
                         car.GoalFloor = s.BottomServed;
@@ -1485,7 +1485,7 @@ namespace TowerTime.SimCore.Transit
                     if (car.Pos.Raw != next) MoveCar(s, car, next);
                     if (car.Pos.Raw == next)
                     {
-                        int floor = next >> 16;
+                        int floor = next >> Fix32.FracBits;
                         int callIdx = FindClaimedCallAt(carIndex, floor);
                         // On arrival at a claimed call, the cab takes the call's direction so
                         // DoTransfer boards the right queue. Riders still to alight at this floor
@@ -1503,7 +1503,7 @@ namespace TowerTime.SimCore.Transit
         // calls in its direction.
         private bool TryNextStop(Shaft s, Car car, int carIndex, out int stopRaw)
         {
-            int best = ClaimDeferred;
+            int best = int.MaxValue;
             int bestRaw = 0;
             for (int i = 0; i < car.RiderDests.Count; i++)
                 ConsiderStop(car, car.RiderDests[i], ref best, ref bestRaw);
@@ -1512,15 +1512,15 @@ namespace TowerTime.SimCore.Transit
             // A full cab stops for no further hall calls.
             if (car.Load < s.Capacity)
                 for (int i = 0; i < _callFloor.Count; i++)
-                    if (_callClaim[i] == carIndex && (int)_callDir[i] == (int)car.Dir)
+                    if (_callClaim[i] == carIndex && _callDir[i] == (int)car.Dir)
                         ConsiderStop(car, _callFloor[i], ref best, ref bestRaw);
             stopRaw = bestRaw;
-            return best != ClaimDeferred;
+            return best != int.MaxValue;
         }
 
         private static void ConsiderStop(Car car, int floor, ref int best, ref int bestRaw)
         {
-            int fRaw = floor << 16;
+            int fRaw = floor << Fix32.FracBits;
             if (!IsAhead(car, fRaw)) return;
             int d = Dist(car.Pos.Raw, fRaw);
             if (d < best) { best = d; bestRaw = fRaw; }
@@ -1773,8 +1773,8 @@ namespace TowerTime.SimCore.Transit
             // No cab or no stop: a large sentinel wait.
             if (s.Cars.Count == 0 || !StopsAt(s, floor)) return 1 << 20;
             int doorFull = _bal.DoorOpenTicks + _bal.DoorCloseTicks + 2;
-            int bestTicks = ClaimDeferred;
-            int floorRaw = floor << 16;
+            int bestTicks = int.MaxValue;
+            int floorRaw = floor << Fix32.FracBits;
             for (int ci = 0; ci < s.Cars.Count; ci++)
             {
                 Car car = s.Cars[ci];
@@ -1795,7 +1795,7 @@ namespace TowerTime.SimCore.Transit
                 int hi = car.Pos.Raw < floorRaw ? floorRaw : car.Pos.Raw;
                 for (int i = 0; i < car.RiderDests.Count; i++)
                 {
-                    int d = car.RiderDests[i] << 16;
+                    int d = car.RiderDests[i] << Fix32.FracBits;
                     // Every destination strictly between the car and the floor adds one full door
                     // cycle, with at most 4 counted, so a long express ride cannot dominate the
                     // estimate.
@@ -1803,7 +1803,7 @@ namespace TowerTime.SimCore.Transit
                 }
                 for (int i = 0; i < car.BatchDests.Count; i++)
                 {
-                    int d = car.BatchDests[i] << 16;
+                    int d = car.BatchDests[i] << Fix32.FracBits;
                     if (d > lo && d < hi) dwell++;
                 }
                 if (dwell > 4) dwell = 4;
@@ -1909,13 +1909,13 @@ namespace TowerTime.SimCore.Transit
             bool canStairs = JourneyRules.MayWalkVertical(req.Class, LegKind.Stairs);
             bool canEsc = JourneyRules.MayWalkVertical(req.Class, LegKind.Escalator);
 
-            // A1 + A2: walk-only corridor chains.
+            // Walk-only corridor chains.
             if (canStairs) ConsiderFullChain(in req, esc: false, wpc);
             if (canEsc) ConsiderFullChain(in req, esc: true, wpc);
 
             VDir dir = req.ToFloor > req.FromFloor ? VDir.Up : VDir.Down;
 
-            // B: one shaft rides the whole way.
+            // One shaft rides the whole way.
             for (int si = 0; si < _shafts.Count; si++)
             {
                 Shaft s = _shafts[si];
@@ -1930,13 +1930,13 @@ namespace TowerTime.SimCore.Transit
                     Kind = 2,
                     Cost = walk1 + RideCost(s, req.Class, wait, ride) + walk2,
                     Legs = 1 + (walk1 > 0 ? 1 : 0) + (walk2 > 0 ? 1 : 0),
-                    K1 = s.Id, K2 = ClaimDeferred,
+                    K1 = s.Id, K2 = int.MaxValue,
                     ShaftA = s.Id, WaitA = wait, RideA = ride,
                 };
                 Consider(in c);
             }
 
-            // C-E: transfers at transfer floors - ride+ride, chain+ride, ride+chain.
+            // Transfers at transfer floors - ride+ride, chain+ride, ride+chain.
             for (int ti = 0; ti < _transferFloors.Count; ti++)
             {
                 int t = _transferFloors[ti];
@@ -1972,7 +1972,7 @@ namespace TowerTime.SimCore.Transit
         {
             // Escalator chains allow up to 7 floors and stair chains up to 4. A longer trip needs
             // a shaft for at least part of it.
-            int maxHops = esc ? 7 : 4;
+            int maxHops = esc ? JourneyRules.MaxEscalatorHops : JourneyRules.MaxStairFlights;
             if (!TryChain(esc, req.FromFloor, req.FromCell, req.ToFloor, maxHops,
                 out int entryPid, out int entryCell, out int exitCell, out int ticks, out int initWalk))
                 return;
@@ -1983,7 +1983,7 @@ namespace TowerTime.SimCore.Transit
                 Kind = 1,
                 Cost = cost,
                 Legs = 1 + (initWalk > 0 ? 1 : 0) + (walk2 > 0 ? 1 : 0),
-                K1 = entryPid, K2 = ClaimDeferred,
+                K1 = entryPid, K2 = int.MaxValue,
                 EntryPiece = entryPid, EntryCell = entryCell, ExitCell = exitCell,
                 ChainTicks = ticks, ChainInitWalk = initWalk, ChainIsEsc = esc,
             };
@@ -2030,7 +2030,7 @@ namespace TowerTime.SimCore.Transit
         private void ConsiderChainThenRide(in JourneyRequest req, int t, bool esc, int wpc)
         {
             if (t == req.FromFloor) return;
-            int maxHops = esc ? 7 : 4;
+            int maxHops = esc ? JourneyRules.MaxEscalatorHops : JourneyRules.MaxStairFlights;
             if (!TryChain(esc, req.FromFloor, req.FromCell, t, maxHops,
                 out int entryPid, out int entryCell, out int exitCell, out int ticks, out int initWalk))
                 return;
@@ -2062,7 +2062,7 @@ namespace TowerTime.SimCore.Transit
         private void ConsiderRideThenChain(in JourneyRequest req, int t, bool esc, int wpc)
         {
             if (t == req.ToFloor) return;
-            int maxHops = esc ? 7 : 4;
+            int maxHops = esc ? JourneyRules.MaxEscalatorHops : JourneyRules.MaxStairFlights;
             VDir dir1 = t > req.FromFloor ? VDir.Up : VDir.Down;
             for (int a = 0; a < _shafts.Count; a++)
             {
@@ -2146,7 +2146,7 @@ namespace TowerTime.SimCore.Transit
                 else hi = mid;
             }
             TransitPiece best = null;
-            int bestD = ClaimDeferred;
+            int bestD = int.MaxValue;
             // After the binary search lo is the first piece on the floor, and only that run is
             // scanned. Ties on distance keep the lower-cell piece because the list is sorted by
             // (floor, cell, id).
@@ -2170,12 +2170,12 @@ namespace TowerTime.SimCore.Transit
         private int RideEstimate(Shaft s, int from, int to)
         {
             int d = Abs(to - from);
-            int moveMs = _bal.SpeedMilliFloors(s.Kind);
-            int moveT = (d * 1000 + moveMs - 1) / moveMs;
+            int milliFloors = _bal.SpeedMilliFloors(s.Kind);
+            int travelTicks = (d * 1000 + milliFloors - 1) / milliFloors;
             // Extra door cycles step up with distance: 1 from 2 floors, 2 from 5, 3 from 10. A
             // 6-floor ride adds two cycles of open + close + 2 ticks.
             int excess = d >= 10 ? 3 : d >= 5 ? 2 : d >= 2 ? 1 : 0;
-            return moveT + _bal.DoorOpenTicks + _bal.DoorCloseTicks
+            return travelTicks + _bal.DoorOpenTicks + _bal.DoorCloseTicks
                 + excess * (_bal.DoorOpenTicks + _bal.DoorCloseTicks + 2);
         }
 
@@ -2330,7 +2330,7 @@ namespace TowerTime.SimCore.Transit
         private int NearestStop(Shaft s, int target)
         {
             int best = int.MinValue;
-            int bestDist = ClaimDeferred;
+            int bestDist = int.MaxValue;
             for (int f = s.FloorMin; f <= s.FloorMax; f++)
             {
                 if (!StopsAt(s, f)) continue;
@@ -2389,7 +2389,7 @@ namespace TowerTime.SimCore.Transit
                         if (StopsAt(s, f) && _oracle.IsTransferFloor(f))
                         {
                             // Sorted-set membership.
-                            int lo = 0, hi = _transferFloors.Count - 1, ins = _transferFloors.Count;
+                            int lo = 0, hi = _transferFloors.Count - 1;
                             bool dup = false;
                             while (lo <= hi)
                             {
@@ -2399,7 +2399,7 @@ namespace TowerTime.SimCore.Transit
                             }
                             // _transferFloors stays sorted and free of duplicates when several
                             // shafts share a transfer floor.
-                            if (!dup) { ins = lo; _transferFloors.Insert(ins, f); }
+                            if (!dup) _transferFloors.Insert(lo, f);
                         }
                 }
             _planTransitVersion = _transitVersion;
