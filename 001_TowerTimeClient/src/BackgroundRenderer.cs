@@ -85,8 +85,8 @@ namespace TowerTime.Client
         /// <summary>
         /// Sized to BirdMax (5); DeriveSkyLife fills all five entries every time.
         /// </summary>
-        private readonly float[] _birdDx = new float[5];
-        private readonly float[] _birdDy = new float[5];
+        private readonly float[] _birdDx = new float[BirdMax];
+        private readonly float[] _birdDy = new float[BirdMax];
         private SpriteRenderer? _balloon, _blimp;
         private SpriteRenderer[]? _birds;
         private Sprite? _bird0, _bird1;
@@ -152,9 +152,8 @@ namespace TowerTime.Client
             {
                 var u = Hash01(i * 71 + 19);
                 // u < 0.4 gives the smallest puff and u < 0.75 the medium one. That splits roughly
-                // 40% / 35% / 25% from small to large. The 0.4 threshold reuses the
-                // SkylineParallax constant.
-                var layer = u < SkylineParallax ? 0 : u < 0.75f ? 1 : 2;
+                // 40% / 35% / 25% from small to large.
+                var layer = u < 0.4f ? 0 : u < 0.75f ? 1 : 2;
                 var cloud = MakeRenderer("Cloud" + i, OrderCloud, cloudLayers[layer]);
                 _clouds.Add(cloud);
                 var speedU = Hash01(i * 17 + 3);
@@ -259,18 +258,18 @@ namespace TowerTime.Client
             var span = halfW * 2f * 1.5f;
 
             // Sky panel: anchored at ground level, stretched to reach above the view.
-            var skyBottom = Mathf.Max(camTop, 0f) + 12f;
+            var skyTop = Mathf.Max(camTop, 0f) + 12f;
             _sky!.transform.position = new Vector3(center.x, 0f, 0f);
             // X scale is span because the sprite is 1 unit wide. Y scale divides by 64, the
-            // sprite's world height. Example: camTop 40 gives skyBottom 52, scale 0.8125, and a
+            // sprite's world height. Example: camTop 40 gives skyTop 52, scale 0.8125, and a
             // panel 52 units tall.
-            _sky.transform.localScale = new Vector3(span, skyBottom / EarthDepth, 1f);
+            _sky.transform.localScale = new Vector3(span, skyTop / EarthDepth, 1f);
 
             // Ground panel: stretched to reach below the view when the camera pans underground,
             // tiled around the camera — snapped to whole tiles so the pattern never crawls as it pans.
-            var groundTop = Mathf.Max(-camBot, 0f) + 12f;
+            var groundDepth = Mathf.Max(-camBot, 0f) + 12f;
             // Clamped to at least 1, so the ground is never shallower than its native 64 units.
-            var groundScaleY = Mathf.Max(1f, groundTop / EarthDepth);
+            var groundScaleY = Mathf.Max(1f, groundDepth / EarthDepth);
             // The position snaps to a multiple of 16 units, and the half-span rounds up to whole
             // tiles. Example: center.x 21, halfW 10 gives tileX 16 and (5 + 15 + 4) / 16 → 2
             // tiles, so half-span 32 and width 64.
@@ -293,8 +292,7 @@ namespace TowerTime.Client
             // is 64 px at 8 px/unit, so neither stretches vertically.
             _skyline.size = new Vector2(skylineHalfSpan * 2f, 13f);
             _skyline.transform.position = new Vector3(skylineCamX, 0f, 0f);
-            // The red channel reuses SkylineParallax (0.4) as a colour value.
-            _skyline.color = day ? new Color(SkylineParallax, 0.52f, 0.6f, 1f) : new Color(0.16f, 0.2f, 0.34f, 1f);
+            _skyline.color = day ? new Color(0.4f, 0.52f, 0.6f, 1f) : new Color(0.16f, 0.2f, 0.34f, 1f);
             var skylineFarCamX = center.x * SkylineFarParallax;
             var skylineFarHalfSpan = Mathf.Abs(center.x - skylineFarCamX) + halfW + 8f;
             _skylineFar!.transform.localScale = Vector3.one;
@@ -334,8 +332,8 @@ namespace TowerTime.Client
                 _rainScroll += Time.unscaledDeltaTime;
                 // Height covers from the view top (or ground) down through a full half-view, plus
                 // 12 units of margin.
-                var rainHalfH = Mathf.Max(camTop, 0f) + halfH + 12f;
-                _rain.size = new Vector2(span, rainHalfH);
+                var rainH = Mathf.Max(camTop, 0f) + halfH + 12f;
+                _rain.size = new Vector2(span, rainH);
                 // The 4-unit period equals one rain tile (64 px at 16 px/unit), so each wrap lands
                 // on an identical frame and the scroll looks endless. Rain drifts left at 9
                 // units/s and moves up 14 units/s in offset.
@@ -343,7 +341,7 @@ namespace TowerTime.Client
                 var rainStepY = Mathf.Repeat(_rainScroll * 14f, 4f);
                 // The panel's top edge sits at max(camTop, 0) plus the scroll offset. Its centre
                 // is half its height below that.
-                _rain.transform.position = new Vector3(center.x + rainStepX, Mathf.Max(camTop, 0f) - rainHalfH * 0.5f + rainStepY, 0f);
+                _rain.transform.position = new Vector3(center.x + rainStepX, Mathf.Max(camTop, 0f) - rainH * 0.5f + rainStepY, 0f);
                 _rain.color = day ? new Color(0.8f, 0.85f, 0.95f, 0.5f) : new Color(0.6f, 0.66f, 0.8f, 0.55f);
             }
 
@@ -545,11 +543,11 @@ namespace TowerTime.Client
                         // The start height is at least 16 units and otherwise in the upper 45% of
                         // the view. The upper bound is kept at least 2 above the lower so Lerp has
                         // a range.
-                        var lo = Mathf.Max(EarthTileW, camTop * 0.55f);
+                        var lo = Mathf.Max(16f, camTop * 0.55f);
                         _starFrom = new Vector2(ox, Mathf.Lerp(lo, Mathf.Max(lo + 2f, camTop - 2f), Hash01U(h ^ 0x02)));
                         // Speed is 10..16 units/s. Bit 2 of h picks the direction, and the streak
                         // always falls at half the horizontal speed.
-                        var speed = StarFloor + 6f * Hash01U(h ^ 0x03);
+                        var speed = 10f + 6f * Hash01U(h ^ 0x03);
                         _starVel = new Vector2((h & 4) != 0 ? speed : -speed, -speed * 0.5f); // travels in world space
                     }
                 }
@@ -640,7 +638,7 @@ namespace TowerTime.Client
 
             // Floors are 3 units tall, so the roof sits at the top edge of the top floor. Example:
             // top floor 9 gives roofY 30.
-            var roofY = (topFloor + 1) * 3f;
+            var roofY = (topFloor + 1) * SnapshotRenderer.FloorHeight;
             var width = roofX1 - roofX0;
             // The antenna needs a roof at least 4 cells wide and sits in the middle. HVAC and tank
             // need 12 cells and sit at the quarter and three-quarter points.
@@ -655,7 +653,7 @@ namespace TowerTime.Client
             {
                 // Scales each tile to exactly 3 units tall. The 0.001 floor prevents division by
                 // zero on a degenerate sprite.
-                var ladderScaleY = 3f / Mathf.Max(0.001f, ladderSprite.bounds.size.y); // each tile spans one 3 u floor
+                var ladderScaleY = SnapshotRenderer.FloorHeight / Mathf.Max(0.001f, ladderSprite.bounds.size.y); // each tile spans one 3 u floor
                 // The left ladder is shifted out by one sprite width so it stands outside the
                 // slab. The right one starts at the exclusive slab end.
                 var ladderLeftX = ladderMinX - ladderSprite.bounds.size.x;
@@ -666,7 +664,7 @@ namespace TowerTime.Client
                 var steps = cappedTopFloor + 1; // floors 0..top inclusive
                 for (var f = 0; f < steps; f++)
                 {
-                    var floorY = f * 3f;
+                    var floorY = f * SnapshotRenderer.FloorHeight;
                     PlaceLadderTile(ladderSprite, ladderScaleY, ladderLeftX, floorY);
                     PlaceLadderTile(ladderSprite, ladderScaleY, ladderRightX, floorY);
                 }
@@ -800,7 +798,7 @@ namespace TowerTime.Client
             tex.wrapMode = TextureWrapMode.Repeat;
             for (var i = 0; i < 256 * h; i++) { tex.SetPixel(i % 256, i / 256, Color.clear); }
 
-            var hill = new Color(1f, 1f, 1f, 1f);
+            var building = new Color(1f, 1f, 1f, 1f);
             var window = new Color(1f, 0.86f, 0.5f, 0.9f);
             // Buildings span x 6..250, leaving gaps at both ends so adjacent tiles don't fuse into
             // one block.
@@ -818,7 +816,7 @@ namespace TowerTime.Client
                 if (w < 4) { break; }
                 for (var row = 0; row < ht; row++)
                 {
-                    for (var col = 0; col < w; col++) { tex.SetPixel(x + col, row, hill); }
+                    for (var col = 0; col < w; col++) { tex.SetPixel(x + col, row, building); }
                 }
 
                 // Window rows every 5 px and columns every 4 px, inset from the edges. Each slot
@@ -967,11 +965,11 @@ namespace TowerTime.Client
                 for (var py = 0; py < h; py++)
                 {
                     if (!Filled(px, py)) { tex.SetPixel(px, py, Color.clear); continue; }
-                    bool sun;
-                    if (py < cut - 1f) { sun = true; }
-                    else if (py < cut + 1f) { sun = (((px >> 1) + (py >> 1)) & 1) == 0; }
-                    else { sun = false; }
-                    tex.SetPixel(px, py, sun ? shade : top);
+                    bool shaded;
+                    if (py < cut - 1f) { shaded = true; }
+                    else if (py < cut + 1f) { shaded = (((px >> 1) + (py >> 1)) & 1) == 0; }
+                    else { shaded = false; }
+                    tex.SetPixel(px, py, shaded ? shade : top);
                 }
             }
 
@@ -1019,10 +1017,10 @@ namespace TowerTime.Client
                 // the top, so yy = H−1 is the surface.
                 var d = (H - 1 - yy);
                 var b = Boundary(d);
-                var surface = BandAt(d);
+                var band = BandAt(d);
                 if (b < 0)
                 {
-                    for (var x = 0; x < W; x++) { tex.SetPixel(x, yy, surface); }
+                    for (var x = 0; x < W; x++) { tex.SetPixel(x, yy, band); }
                     continue;
                 }
 

@@ -137,7 +137,7 @@ namespace TowerTime.Client
             if (!show) return;
             Footprint(world, out int floor, out int cell, out int w, out int h);
             _ghost.transform.position = _rig.GridToWorld(floor, cell);
-            _ghost.transform.localScale = new Vector3(w, h * 3f, 1f);
+            _ghost.transform.localScale = new Vector3(w, h * SnapshotRenderer.FloorHeight, 1f);
         }
 
         /// <summary>

@@ -182,10 +182,10 @@ namespace TowerTime.Client
             // Floors are 3 world units tall and cells 1 unit wide, matching GridToWorld. Floor and
             // ceil round outward so partly visible rows count. Example: y 10, half-height 5 gives
             // floors 1..5, then 4 margin floors each side, -3..9.
-            int floorMin = Mathf.FloorToInt((pos.y - halfHeight) / 3f) - ViewMarginFloors;
-            int floorMax = Mathf.CeilToInt((pos.y + halfHeight) / 3f) + ViewMarginFloors;
-            int cellMin = Mathf.FloorToInt((pos.x - halfWidth) / 1f) - ViewMarginCells;
-            int cellMax = Mathf.CeilToInt((pos.x + halfWidth) / 1f) + ViewMarginCells;
+            int floorMin = Mathf.FloorToInt((pos.y - halfHeight) / SnapshotRenderer.FloorHeight) - ViewMarginFloors;
+            int floorMax = Mathf.CeilToInt((pos.y + halfHeight) / SnapshotRenderer.FloorHeight) + ViewMarginFloors;
+            int cellMin = Mathf.FloorToInt((pos.x - halfWidth) / SnapshotRenderer.CellWidth) - ViewMarginCells;
+            int cellMax = Mathf.CeilToInt((pos.x + halfWidth) / SnapshotRenderer.CellWidth) + ViewMarginCells;
 
             // Called every Update and in Init, so the simulation always has the current view plus
             // margins.
@@ -196,8 +196,8 @@ namespace TowerTime.Client
         public bool ScreenToGrid(Vector2 screenPoint, out int floor, out int cell)
         {
             Vector3 world = _cam.ScreenToWorldPoint(screenPoint);
-            cell = Mathf.FloorToInt(world.x / 1f);
-            floor = Mathf.FloorToInt(world.y / 3f);
+            cell = Mathf.FloorToInt(world.x / SnapshotRenderer.CellWidth);
+            floor = Mathf.FloorToInt(world.y / SnapshotRenderer.FloorHeight);
             // Always returns true; any screen point maps to some floor and cell, including
             // negative ones.
             return true;
@@ -205,7 +205,7 @@ namespace TowerTime.Client
 
         public Vector3 GridToWorld(int floor, int cell)
         {
-            return new Vector3(cell * 1f, floor * 3f, 0f);
+            return new Vector3(cell * SnapshotRenderer.CellWidth, floor * SnapshotRenderer.FloorHeight, 0f);
         }
 
         public Vector3 ScreenToWorld(Vector2 screenPoint)

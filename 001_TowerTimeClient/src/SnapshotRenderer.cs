@@ -283,12 +283,12 @@ namespace TowerTime.Client
                     }
                     continue;
                 }
-                var ex = _pool.Acquire();
-                ex.sprite = _corridorSprite;
-                ex.color = c;
-                ex.sortingOrder = 0;
-                ex.transform.position = new Vector3(f.SlabStart * CellWidth, f.Floor * FloorHeight, 0f);
-                ex.transform.localScale = new Vector3(count * CellWidth, 1f, 1f);
+                var corridor = _pool.Acquire();
+                corridor.sprite = _corridorSprite;
+                corridor.color = c;
+                corridor.sortingOrder = 0;
+                corridor.transform.position = new Vector3(f.SlabStart * CellWidth, f.Floor * FloorHeight, 0f);
+                corridor.transform.localScale = new Vector3(count * CellWidth, 1f, 1f);
             }
         }
 
@@ -320,12 +320,12 @@ namespace TowerTime.Client
                 float fx = f.SlabStart * CellWidth;
                 float fy = f.Floor * FloorHeight;
                 // Concrete slab + brighter lip strip.
-                var ex = _pool.Acquire();
-                ex.sprite = _whiteSprite;
-                ex.color = SlabDeckColor;
-                ex.sortingOrder = 1;
-                ex.transform.position = new Vector3(fx, fy, 0f);
-                ex.transform.localScale = new Vector3(count * CellWidth, 0.15f, 1f);
+                var deck = _pool.Acquire();
+                deck.sprite = _whiteSprite;
+                deck.color = SlabDeckColor;
+                deck.sortingOrder = 1;
+                deck.transform.position = new Vector3(fx, fy, 0f);
+                deck.transform.localScale = new Vector3(count * CellWidth, 0.15f, 1f);
                 var lip = _pool.Acquire();
                 lip.sprite = _whiteSprite;
                 lip.color = SlabLipColor;
@@ -355,12 +355,12 @@ namespace TowerTime.Client
 
             if (_slabByFloor.TryGetValue(topFloor, out var top))
             {
-                var ex = _pool.Acquire();
-                ex.sprite = _whiteSprite;
-                ex.color = ParapetColor;
-                ex.sortingOrder = 1;
-                ex.transform.position = new Vector3(top.Start * CellWidth, (topFloor + 1) * FloorHeight, 0f);
-                ex.transform.localScale = new Vector3((top.End - top.Start) * CellWidth, 0.1f, 1f);
+                var parapet = _pool.Acquire();
+                parapet.sprite = _whiteSprite;
+                parapet.color = ParapetColor;
+                parapet.sortingOrder = 1;
+                parapet.transform.position = new Vector3(top.Start * CellWidth, (topFloor + 1) * FloorHeight, 0f);
+                parapet.transform.localScale = new Vector3((top.End - top.Start) * CellWidth, 0.1f, 1f);
             }
         }
 
@@ -613,7 +613,7 @@ namespace TowerTime.Client
             float targetX = fireCell * CellWidth;
             float targetY = (topFloor + 3) * FloorHeight;
 
-            var cam = _cam != null ? _cam.transform.position.x : targetX;
+            var camX = _cam != null ? _cam.transform.position.x : targetX;
             // Without a camera, LodOrthoSize stands in for the half-width and the target x for the
             // camera x.
             var halfWidth = _cam != null ? _cam.orthographicSize * _cam.aspect : LodOrthoSize;
@@ -622,8 +622,8 @@ namespace TowerTime.Client
                 if (!_heliVisible)
                 {
                     // Appear from whichever side is closer to the burning facility.
-                    bool fromLeft = (targetX - (cam - halfWidth)) < ((cam + halfWidth) - targetX);
-                    _heliX = fromLeft ? cam - halfWidth - 6f : cam + halfWidth + 6f;
+                    bool fromLeft = (targetX - (camX - halfWidth)) < ((camX + halfWidth) - targetX);
+                    _heliX = fromLeft ? camX - halfWidth - 6f : camX + halfWidth + 6f;
                     _heliY = targetY;
                     _heliVisible = true;
                 }
@@ -639,7 +639,7 @@ namespace TowerTime.Client
                 _heliLeaving = true;
                 // The exit point is 8 units past whichever edge is on the helicopter's side of the
                 // camera centre, at its current height.
-                _heliTargetX = _heliX < cam ? cam - halfWidth - 8f : cam + halfWidth + 8f;
+                _heliTargetX = _heliX < camX ? camX - halfWidth - 8f : camX + halfWidth + 8f;
                 _heliTargetY = _heliY;
             }
 
@@ -916,7 +916,7 @@ namespace TowerTime.Client
                 bg.transform.position = new Vector3(startX - 0.1f, baselineY - 0.09f, 0f);
                 bg.transform.localScale = new Vector3(totalW + 0.2f, 5f / 6f + 0.18f, 1f);
             }
-            float pxX = startX;
+            float glyphX = startX;
             foreach (var ch in s)
             {
                 int d = ch - '0';
@@ -924,14 +924,14 @@ namespace TowerTime.Client
                 // the digits keep their centred spacing.
                 if (d >= 0 && d <= 9)
                 {
-                    var px = _pool.Acquire();
-                    px.sprite = _digits[d];
-                    px.color = col;
-                    px.sortingOrder = order;
-                    px.transform.position = new Vector3(pxX, baselineY, 0f);
-                    px.transform.localScale = Vector3.one;
+                    var glyph = _pool.Acquire();
+                    glyph.sprite = _digits[d];
+                    glyph.color = col;
+                    glyph.sortingOrder = order;
+                    glyph.transform.position = new Vector3(glyphX, baselineY, 0f);
+                    glyph.transform.localScale = Vector3.one;
                 }
-                pxX += digitW + gap;
+                glyphX += digitW + gap;
             }
         }
 
