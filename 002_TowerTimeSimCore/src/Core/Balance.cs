@@ -7,7 +7,7 @@ namespace TowerTime.SimCore.Core;
 /// </summary>
 public sealed class Balance
 {
-    /// <summary>The whole document - lets later stages (018/019/021) read their own sections.</summary>
+    /// <summary>The whole document - lets later stages read their own sections.</summary>
     public JsonObject Section(string name) => _root.GetObject(name);
 
     /// <summary>
@@ -147,114 +147,114 @@ public sealed class Balance
         // The root is kept before any section is read, so Section returns the whole document
         // including keys this loader does not know.
         b._root = root;
-        JsonObject? c = root.GetObject("core");
-        if (c is not null)
+        JsonObject? core = root.GetObject("core");
+        if (core is not null)
         {
-            b.StartingFunds = c.GetLong("startingFunds", b.StartingFunds);
-            b.SlabCostPerCell = c.GetLong("slabCostPerCell", b.SlabCostPerCell);
-            b.SkyLobbyInterval = c.GetInt("skyLobbyInterval", b.SkyLobbyInterval);
-            b.CathedralMinFloor = c.GetInt("cathedralMinFloor", b.CathedralMinFloor);
-            b.ConstructionTicks = c.GetInt("constructionTicks", b.ConstructionTicks);
+            b.StartingFunds = core.GetLong("startingFunds", b.StartingFunds);
+            b.SlabCostPerCell = core.GetLong("slabCostPerCell", b.SlabCostPerCell);
+            b.SkyLobbyInterval = core.GetInt("skyLobbyInterval", b.SkyLobbyInterval);
+            b.CathedralMinFloor = core.GetInt("cathedralMinFloor", b.CathedralMinFloor);
+            b.ConstructionTicks = core.GetInt("constructionTicks", b.ConstructionTicks);
             // DetailedCapDefault is declared among the calibration values but is read from the
             // "core" section, not "stars" or "market".
-            b.DetailedCapDefault = c.GetInt("detailedCapDefault", b.DetailedCapDefault);
+            b.DetailedCapDefault = core.GetInt("detailedCapDefault", b.DetailedCapDefault);
         }
-        JsonObject? e = root.GetObject("elevators");
-        if (e is not null)
+        JsonObject? elevators = root.GetObject("elevators");
+        if (elevators is not null)
         {
-            b.MaxShafts = e.GetInt("maxShafts", b.MaxShafts);
-            b.MaxCarsPerShaft = e.GetInt("maxCarsPerShaft", b.MaxCarsPerShaft);
-            b.StandardCarCapacity = e.GetInt("standardCarCapacity", b.StandardCarCapacity);
-            b.ExpressCarCapacity = e.GetInt("expressCarCapacity", b.ExpressCarCapacity);
-            b.ServiceCarCapacity = e.GetInt("serviceCarCapacity", b.ServiceCarCapacity);
-            b.StandardMaxSpanFloors = e.GetInt("standardMaxSpanFloors", b.StandardMaxSpanFloors);
-            b.StandardSpeedMilliFloors = e.GetInt("standardSpeedMilliFloors", b.StandardSpeedMilliFloors);
-            b.ExpressSpeedMilliFloors = e.GetInt("expressSpeedMilliFloors", b.ExpressSpeedMilliFloors);
-            b.ServiceSpeedMilliFloors = e.GetInt("serviceSpeedMilliFloors", b.ServiceSpeedMilliFloors);
-            b.DoorOpenTicks = e.GetInt("doorOpenTicks", b.DoorOpenTicks);
-            b.DoorCloseTicks = e.GetInt("doorCloseTicks", b.DoorCloseTicks);
-            b.BoardPersonsPerTick = e.GetInt("boardPersonsPerTick", b.BoardPersonsPerTick);
-            b.DefaultResponseThresholdFloors = e.GetInt("defaultResponseThresholdFloors", b.DefaultResponseThresholdFloors);
-            b.DefaultDepartureDelayTicks = e.GetInt("defaultDepartureDelayTicks", b.DefaultDepartureDelayTicks);
-            b.StandardShaftCost = e.GetLong("standardShaftCost", b.StandardShaftCost);
-            b.StandardCarCost = e.GetLong("standardCarCost", b.StandardCarCost);
-            b.ExpressShaftCost = e.GetLong("expressShaftCost", b.ExpressShaftCost);
-            b.ExpressCarCost = e.GetLong("expressCarCost", b.ExpressCarCost);
-            b.ServiceShaftCost = e.GetLong("serviceShaftCost", b.ServiceShaftCost);
-            b.ServiceCarCost = e.GetLong("serviceCarCost", b.ServiceCarCost);
-            b.ShaftPerFloorCost = e.GetLong("shaftPerFloorCost", b.ShaftPerFloorCost);
-            b.ShaftMaintPerCarQuarter = e.GetLong("shaftMaintPerCarQuarter", b.ShaftMaintPerCarQuarter);
-            b.StandardShaftWidthCells = e.GetInt("standardShaftWidthCells", b.StandardShaftWidthCells);
-            b.ExpressShaftWidthCells = e.GetInt("expressShaftWidthCells", b.ExpressShaftWidthCells);
-            b.ServiceShaftWidthCells = e.GetInt("serviceShaftWidthCells", b.ServiceShaftWidthCells);
-            b.StandardElevatorStar = e.GetInt("standardElevatorStar", b.StandardElevatorStar);
-            b.ServiceElevatorStar = e.GetInt("serviceElevatorStar", b.ServiceElevatorStar);
-            b.ExpressElevatorStar = e.GetInt("expressElevatorStar", b.ExpressElevatorStar);
+            b.MaxShafts = elevators.GetInt("maxShafts", b.MaxShafts);
+            b.MaxCarsPerShaft = elevators.GetInt("maxCarsPerShaft", b.MaxCarsPerShaft);
+            b.StandardCarCapacity = elevators.GetInt("standardCarCapacity", b.StandardCarCapacity);
+            b.ExpressCarCapacity = elevators.GetInt("expressCarCapacity", b.ExpressCarCapacity);
+            b.ServiceCarCapacity = elevators.GetInt("serviceCarCapacity", b.ServiceCarCapacity);
+            b.StandardMaxSpanFloors = elevators.GetInt("standardMaxSpanFloors", b.StandardMaxSpanFloors);
+            b.StandardSpeedMilliFloors = elevators.GetInt("standardSpeedMilliFloors", b.StandardSpeedMilliFloors);
+            b.ExpressSpeedMilliFloors = elevators.GetInt("expressSpeedMilliFloors", b.ExpressSpeedMilliFloors);
+            b.ServiceSpeedMilliFloors = elevators.GetInt("serviceSpeedMilliFloors", b.ServiceSpeedMilliFloors);
+            b.DoorOpenTicks = elevators.GetInt("doorOpenTicks", b.DoorOpenTicks);
+            b.DoorCloseTicks = elevators.GetInt("doorCloseTicks", b.DoorCloseTicks);
+            b.BoardPersonsPerTick = elevators.GetInt("boardPersonsPerTick", b.BoardPersonsPerTick);
+            b.DefaultResponseThresholdFloors = elevators.GetInt("defaultResponseThresholdFloors", b.DefaultResponseThresholdFloors);
+            b.DefaultDepartureDelayTicks = elevators.GetInt("defaultDepartureDelayTicks", b.DefaultDepartureDelayTicks);
+            b.StandardShaftCost = elevators.GetLong("standardShaftCost", b.StandardShaftCost);
+            b.StandardCarCost = elevators.GetLong("standardCarCost", b.StandardCarCost);
+            b.ExpressShaftCost = elevators.GetLong("expressShaftCost", b.ExpressShaftCost);
+            b.ExpressCarCost = elevators.GetLong("expressCarCost", b.ExpressCarCost);
+            b.ServiceShaftCost = elevators.GetLong("serviceShaftCost", b.ServiceShaftCost);
+            b.ServiceCarCost = elevators.GetLong("serviceCarCost", b.ServiceCarCost);
+            b.ShaftPerFloorCost = elevators.GetLong("shaftPerFloorCost", b.ShaftPerFloorCost);
+            b.ShaftMaintPerCarQuarter = elevators.GetLong("shaftMaintPerCarQuarter", b.ShaftMaintPerCarQuarter);
+            b.StandardShaftWidthCells = elevators.GetInt("standardShaftWidthCells", b.StandardShaftWidthCells);
+            b.ExpressShaftWidthCells = elevators.GetInt("expressShaftWidthCells", b.ExpressShaftWidthCells);
+            b.ServiceShaftWidthCells = elevators.GetInt("serviceShaftWidthCells", b.ServiceShaftWidthCells);
+            b.StandardElevatorStar = elevators.GetInt("standardElevatorStar", b.StandardElevatorStar);
+            b.ServiceElevatorStar = elevators.GetInt("serviceElevatorStar", b.ServiceElevatorStar);
+            b.ExpressElevatorStar = elevators.GetInt("expressElevatorStar", b.ExpressElevatorStar);
         }
-        JsonObject? f = root.GetObject("walking");
-        if (f is not null)
+        JsonObject? walking = root.GetObject("walking");
+        if (walking is not null)
         {
-            b.WalkTicksPerCell = f.GetInt("walkTicksPerCell", b.WalkTicksPerCell);
-            b.StairTicksPerFloor = f.GetInt("stairTicksPerFloor", b.StairTicksPerFloor);
-            b.EscalatorTicksPerFloor = f.GetInt("escalatorTicksPerFloor", b.EscalatorTicksPerFloor);
-            b.EmergencyStairTicksPerFloor = f.GetInt("emergencyStairTicksPerFloor", b.EmergencyStairTicksPerFloor);
+            b.WalkTicksPerCell = walking.GetInt("walkTicksPerCell", b.WalkTicksPerCell);
+            b.StairTicksPerFloor = walking.GetInt("stairTicksPerFloor", b.StairTicksPerFloor);
+            b.EscalatorTicksPerFloor = walking.GetInt("escalatorTicksPerFloor", b.EscalatorTicksPerFloor);
+            b.EmergencyStairTicksPerFloor = walking.GetInt("emergencyStairTicksPerFloor", b.EmergencyStairTicksPerFloor);
         }
-        JsonObject? i = root.GetObject("stress");
-        if (i is not null)
+        JsonObject? stress = root.GetObject("stress");
+        if (stress is not null)
         {
-            b.MaxStress = i.GetInt("maxStress", b.MaxStress);
-            b.AnnoyedThreshold = i.GetInt("annoyedThreshold", b.AnnoyedThreshold);
-            b.AngryThreshold = i.GetInt("angryThreshold", b.AngryThreshold);
-            b.WaitStressPerTick = i.GetInt("waitStressPerTick", b.WaitStressPerTick);
-            b.RideStressTickDivisor = i.GetInt("rideStressTickDivisor", b.RideStressTickDivisor);
-            b.WalkStressTickDivisor = i.GetInt("walkStressTickDivisor", b.WalkStressTickDivisor);
-            b.StairStressTickDivisor = i.GetInt("stairStressTickDivisor", b.StairStressTickDivisor);
-            b.RecoveryPerTick = i.GetInt("recoveryPerTick", b.RecoveryPerTick);
-            b.AbandonWaitTicks = i.GetInt("abandonWaitTicks", b.AbandonWaitTicks);
-            b.AbandonStressSpike = i.GetInt("abandonStressSpike", b.AbandonStressSpike);
-            b.LeaveTowerStress = i.GetInt("leaveTowerStress", b.LeaveTowerStress);
+            b.MaxStress = stress.GetInt("maxStress", b.MaxStress);
+            b.AnnoyedThreshold = stress.GetInt("annoyedThreshold", b.AnnoyedThreshold);
+            b.AngryThreshold = stress.GetInt("angryThreshold", b.AngryThreshold);
+            b.WaitStressPerTick = stress.GetInt("waitStressPerTick", b.WaitStressPerTick);
+            b.RideStressTickDivisor = stress.GetInt("rideStressTickDivisor", b.RideStressTickDivisor);
+            b.WalkStressTickDivisor = stress.GetInt("walkStressTickDivisor", b.WalkStressTickDivisor);
+            b.StairStressTickDivisor = stress.GetInt("stairStressTickDivisor", b.StairStressTickDivisor);
+            b.RecoveryPerTick = stress.GetInt("recoveryPerTick", b.RecoveryPerTick);
+            b.AbandonWaitTicks = stress.GetInt("abandonWaitTicks", b.AbandonWaitTicks);
+            b.AbandonStressSpike = stress.GetInt("abandonStressSpike", b.AbandonStressSpike);
+            b.LeaveTowerStress = stress.GetInt("leaveTowerStress", b.LeaveTowerStress);
         }
-        JsonObject? j = root.GetObject("evaluation");
-        if (j is not null)
+        JsonObject? evaluation = root.GetObject("evaluation");
+        if (evaluation is not null)
         {
             // JSON keys here drop the "eval" prefix the field names carry.
-            b.EvalAMaxAvgStress = j.GetInt("aMaxAvgStress", b.EvalAMaxAvgStress);
-            b.EvalBMaxAvgStress = j.GetInt("bMaxAvgStress", b.EvalBMaxAvgStress);
-            b.CleanRoomTicks = j.GetInt("cleanRoomTicks", b.CleanRoomTicks);
-            b.InfestThresholdTicks = j.GetInt("infestThresholdTicks", b.InfestThresholdTicks);
-            b.FoodAMinCustomers = j.GetInt("foodAMinCustomers", b.FoodAMinCustomers);
-            b.FoodBMinCustomers = j.GetInt("foodBMinCustomers", b.FoodBMinCustomers);
-            b.ShopAMinCustomers = j.GetInt("shopAMinCustomers", b.ShopAMinCustomers);
-            b.ShopBMinCustomers = j.GetInt("shopBMinCustomers", b.ShopBMinCustomers);
-            b.ShopVacateCStreak = j.GetInt("shopVacateCStreak", b.ShopVacateCStreak);
+            b.EvalAMaxAvgStress = evaluation.GetInt("aMaxAvgStress", b.EvalAMaxAvgStress);
+            b.EvalBMaxAvgStress = evaluation.GetInt("bMaxAvgStress", b.EvalBMaxAvgStress);
+            b.CleanRoomTicks = evaluation.GetInt("cleanRoomTicks", b.CleanRoomTicks);
+            b.InfestThresholdTicks = evaluation.GetInt("infestThresholdTicks", b.InfestThresholdTicks);
+            b.FoodAMinCustomers = evaluation.GetInt("foodAMinCustomers", b.FoodAMinCustomers);
+            b.FoodBMinCustomers = evaluation.GetInt("foodBMinCustomers", b.FoodBMinCustomers);
+            b.ShopAMinCustomers = evaluation.GetInt("shopAMinCustomers", b.ShopAMinCustomers);
+            b.ShopBMinCustomers = evaluation.GetInt("shopBMinCustomers", b.ShopBMinCustomers);
+            b.ShopVacateCStreak = evaluation.GetInt("shopVacateCStreak", b.ShopVacateCStreak);
         }
-        JsonObject? n = root.GetObject("market");
-        if (n is not null)
+        JsonObject? market = root.GetObject("market");
+        if (market is not null)
         {
-            b.HotelBookProbA = n.GetInt("hotelBookProbA", b.HotelBookProbA);
-            b.HotelBookProbB = n.GetInt("hotelBookProbB", b.HotelBookProbB);
-            b.HotelBookProbC = n.GetInt("hotelBookProbC", b.HotelBookProbC);
-            b.CondoBuyCheapPercent = n.GetInt("condoBuyCheapPercent", b.CondoBuyCheapPercent);
-            b.CondoBuyFairPercent = n.GetInt("condoBuyFairPercent", b.CondoBuyFairPercent);
-            b.CondoBuyHighPercent = n.GetInt("condoBuyHighPercent", b.CondoBuyHighPercent);
-            b.CondoBuyLuxuryPercent = n.GetInt("condoBuyLuxuryPercent", b.CondoBuyLuxuryPercent);
+            b.HotelBookProbA = market.GetInt("hotelBookProbA", b.HotelBookProbA);
+            b.HotelBookProbB = market.GetInt("hotelBookProbB", b.HotelBookProbB);
+            b.HotelBookProbC = market.GetInt("hotelBookProbC", b.HotelBookProbC);
+            b.CondoBuyCheapPercent = market.GetInt("condoBuyCheapPercent", b.CondoBuyCheapPercent);
+            b.CondoBuyFairPercent = market.GetInt("condoBuyFairPercent", b.CondoBuyFairPercent);
+            b.CondoBuyHighPercent = market.GetInt("condoBuyHighPercent", b.CondoBuyHighPercent);
+            b.CondoBuyLuxuryPercent = market.GetInt("condoBuyLuxuryPercent", b.CondoBuyLuxuryPercent);
         }
-        JsonObject? p = root.GetObject("stars");
-        if (p is not null)
+        JsonObject? stars = root.GetObject("stars");
+        if (stars is not null)
         {
-            b.PopForStar2 = p.GetInt("popForStar2", b.PopForStar2);
-            b.PopForStar3 = p.GetInt("popForStar3", b.PopForStar3);
-            b.PopForStar4 = p.GetInt("popForStar4", b.PopForStar4);
-            b.PopForStar5 = p.GetInt("popForStar5", b.PopForStar5);
-            b.RecyclingFirstAtPop = p.GetInt("recyclingFirstAtPop", b.RecyclingFirstAtPop);
-            b.RecyclingPerPop = p.GetInt("recyclingPerPop", b.RecyclingPerPop);
-            b.MedicalFirstAtPop = p.GetInt("medicalFirstAtPop", b.MedicalFirstAtPop);
-            b.MedicalPerPop = p.GetInt("medicalPerPop", b.MedicalPerPop);
-            b.UnmetInfraStressPenalty = p.GetInt("unmetInfraStressPenalty", b.UnmetInfraStressPenalty);
+            b.PopForStar2 = stars.GetInt("popForStar2", b.PopForStar2);
+            b.PopForStar3 = stars.GetInt("popForStar3", b.PopForStar3);
+            b.PopForStar4 = stars.GetInt("popForStar4", b.PopForStar4);
+            b.PopForStar5 = stars.GetInt("popForStar5", b.PopForStar5);
+            b.RecyclingFirstAtPop = stars.GetInt("recyclingFirstAtPop", b.RecyclingFirstAtPop);
+            b.RecyclingPerPop = stars.GetInt("recyclingPerPop", b.RecyclingPerPop);
+            b.MedicalFirstAtPop = stars.GetInt("medicalFirstAtPop", b.MedicalFirstAtPop);
+            b.MedicalPerPop = stars.GetInt("medicalPerPop", b.MedicalPerPop);
+            b.UnmetInfraStressPenalty = stars.GetInt("unmetInfraStressPenalty", b.UnmetInfraStressPenalty);
         }
-        JsonObject? q = root.GetObject("events");
-        if (q is not null)
-            b.RepairCostPercent = q.GetInt("repairCostPercent", b.RepairCostPercent);
+        JsonObject? events = root.GetObject("events");
+        if (events is not null)
+            b.RepairCostPercent = events.GetInt("repairCostPercent", b.RepairCostPercent);
         return b;
     }
 

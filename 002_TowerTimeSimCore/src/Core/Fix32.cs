@@ -3,7 +3,7 @@ using System;
 namespace TowerTime.SimCore.Core
 {
     /// <summary>
-    /// Q16.16 fixed point. Sim truth never uses Unity float on the fingerprint path (SharedRules C0-2);
+    /// Q16.16 fixed point. Sim truth never uses Unity float on the fingerprint path;
     /// only Unity adapters convert to float at the view boundary.
     /// </summary>
     public readonly struct Fix32 : IEquatable<Fix32>, IComparable<Fix32>

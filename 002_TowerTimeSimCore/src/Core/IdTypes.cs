@@ -2,7 +2,7 @@ using System;
 
 namespace TowerTime.SimCore.Core
 {
-    /// <summary>Stable facility instance id per SharedRules C0-3. Zero is the "none" sentinel.</summary>
+    /// <summary>Stable facility instance id. Zero is the "none" sentinel.</summary>
     public readonly struct FacilityId : IEquatable<FacilityId>, IComparable<FacilityId>
     {
         public readonly int Value;

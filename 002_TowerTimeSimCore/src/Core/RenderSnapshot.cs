@@ -41,7 +41,7 @@ namespace TowerTime.SimCore.Core
 
     /// <summary>
     /// A display-ready image of what to draw — primitives only, so the Unity
-    /// adapter never reads sim structs, facility definitions, or person lists (C1-1), and
+    /// adapter never reads sim structs, facility definitions, or person lists, and
     /// never follows a stale id after the sim advances.
     /// </summary>
     public sealed class RenderSnapshot

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TowerTime.SimCore.Core
 {
     /// <summary>
-    /// An ordered log of the commands applied during a run, each stamped with the tick it was applied (ADR 0019).
+    /// An ordered log of the commands applied during a run, each stamped with the tick it was applied.
     /// Replaying re-injects each at its tick and steps: same initial conditions + same command log → same
     /// <see cref="SimWorld.ComputeStateHash"/>.
     /// </summary>

@@ -3,7 +3,7 @@ using System;
 namespace TowerTime.SimCore.Core
 {
     /// <summary>
-    /// Integer tick calendar. ADR 0011: Period = 300 int-ticks; each Period = 4 game-hours
+    /// Integer tick calendar. Period = 300 int-ticks; each Period = 4 game-hours
     /// ⇒ 1 tick = 0.8 game-minute. Day = 6 Periods (24 game-hours), 3 Days per Quarter
     /// (weekend = last Day of the Quarter), 4 Quarters per Year.
     /// </summary>

@@ -37,7 +37,7 @@ namespace TowerTime.SimCore.Core
     }
 
     /// <summary>
-    /// The explicit coordinator of all sim modules (ADR 0004). Holds the facts (Grid, Catalog, Balance)
+    /// The explicit coordinator of all sim modules. Holds the facts (Grid, Catalog, Balance)
     /// and owns the deterministic tick loop + command queue. No statics, no MonoBehaviours.
     /// </summary>
     public sealed class SimWorld
@@ -73,14 +73,14 @@ namespace TowerTime.SimCore.Core
         private readonly List<(SimCommand Cmd, CommandResult Result)> _lastResults = new List<(SimCommand, CommandResult)>();
         public IReadOnlyList<(SimCommand Cmd, CommandResult Result)> LastResults => _lastResults;
 
-        // Command log (ADR 0019): every applied command with its tick — the truth format for replay.
+        // Command log: every applied command with its tick — the truth format for replay.
         private readonly ReplayLog _replay = new ReplayLog();
         /// <summary>Turn off (e.g. for measurement throwaway or replay worlds) to skip the log.</summary>
         public bool RecordReplay { get; set; } = true;
         public ReplayLog Replay { get => _replay; }
 
-        // ARCHITECTURE (ADR 0004): every stochastic consumer derives its own stream from
-        // seed ⊕ purpose-hash. Stream registry (String.GetHashCode is FORBIDDEN — ADR 0004):
+        // ARCHITECTURE: every stochastic consumer derives its own stream from
+        // seed ⊕ purpose-hash. Stream registry (String.GetHashCode is FORBIDDEN):
         //   "config-spload"        PeopleSystem   static-load rolls at FinalizeConfiguration
         //   "config-production"    PeopleSystem   production-rider rolls at FinalizeConfiguration
         //   "mix-<tick>"           PeopleSystem   quarterly mix redraw (Pcg32.Derive(Tick))
@@ -118,7 +118,7 @@ namespace TowerTime.SimCore.Core
 
         /// <summary>
         /// Named RNG stream for a purpose; same (seed, name) ⇒ same sequence. Debug/replay must query streams
-        /// by name, never iteration order. Registry is in ADR 0004; stream names: "config-spload" or
+        /// by name, never iteration order. Stream names: "config-spload" or
         /// "config-production" (FinalizeConfiguration), "mix-<tick>", "weather-<tick>", "commute-<dayStart>",
         /// "arrival-<dayStart>" (PeopleSystem.Tick at DayStart — one per-resident draw each).
         /// </summary>
@@ -150,7 +150,7 @@ namespace TowerTime.SimCore.Core
                     var cmd = _applyingCommands[i];
                     // Recorded before dispatch, so unhandled and failed commands are also logged
                     // and replayed.
-                    if (RecordReplay) _replay.Record(Tick, cmd); // ADR 0019 command log: every applied command, stamped
+                    if (RecordReplay) _replay.Record(Tick, cmd); // command log: every applied command, stamped
                     var result = CommandResult.Unhandled;
                     // The first module to set Handled wins; later modules in tick order never see
                     // the command.
@@ -162,7 +162,7 @@ namespace TowerTime.SimCore.Core
             // Built after commands apply, so modules tick on the same Tick value the commands were
             // stamped with.
             var ctx = new TickContext(this, Tick);
-            // Applied in fixed order: Facilities → People → Transit → Economy (ADR 0009/0010/0011).
+            // Applied in fixed order: Facilities → People → Transit → Economy.
             for (int i = 0; i < _modulesInTickOrder.Length; i++) _modulesInTickOrder[i].Tick(ctx);
             // Incremented last: the commands and the module ticks in this Step all share the
             // pre-increment tick.
@@ -174,7 +174,7 @@ namespace TowerTime.SimCore.Core
         // Modules in fixed coordinator application order (Tick Orchestration). Set once by the constructor.
         private readonly ISimModule[] _modulesInTickOrder;
 
-        // Deterministic render snapshot pipeline (ADR 0009) — reused, no per-tick allocations.
+        // Deterministic render snapshot pipeline — reused, no per-tick allocations.
         private readonly RenderSnapshot _snapshot = new RenderSnapshot();
 
         /// <summary>Assemble the current render snapshot from the shared coordinator-owned buffer.</summary>
@@ -193,12 +193,12 @@ namespace TowerTime.SimCore.Core
             _snapshot.DetailedCount = People.DetailedCount;
             _snapshot.GridVersion = Grid.Version;
             _snapshot.TransitVersion = Transit.TransitVersion;
-            // Single-pass snapshot contribution (ADR 0009): each module reads its own sorted state.
+            // Single-pass snapshot contribution: each module reads its own sorted state.
             for (int i = 0; i < _modulesInTickOrder.Length; i++) _modulesInTickOrder[i].Contribute(_snapshot, req);
             return _snapshot;
         }
 
-        /// <summary>Data-file revision gate for replay artifacts (ADR 0019). Combines the catalog and
+        /// <summary>Data-file revision gate for replay artifacts. Combines the catalog and
         /// balance texts into one hash. Artifacts MUST NOT replay against a different catalog/balance.</summary>
         public ulong DataHash()
         {

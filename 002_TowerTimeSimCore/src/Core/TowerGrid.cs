@@ -113,9 +113,9 @@ namespace TowerTime.SimCore.Core
             // This measures growth of the union span. Example: slab [4,10) plus a request at cell
             // 12 with width 3 gives union [4,15), so 11-6 = 5. The gap cells 10 and 11 are counted
             // because the span stays contiguous.
-            int union = Math.Min(f.SlabStart, cell);
+            int unionStart = Math.Min(f.SlabStart, cell);
             int end = Math.Max(f.SlabEndEx, cell + width);
-            return (end - union) - (f.SlabEndEx - f.SlabStart);
+            return (end - unionStart) - (f.SlabEndEx - f.SlabStart);
         }
 
         /// <summary>New cells only; re-flooring an existing strip is a no-op.</summary>

@@ -157,7 +157,7 @@ namespace TowerTime.SimCore.Economy
                     // The event payload is an int, so amounts above int.MaxValue are reported as
                     // int.MaxValue while the full long is booked.
                     _world.Events.Post(_world.Tick, SimEventKind.IncomePosted,
-                        (int)(byte)kind, ClampToInt(amount), 0);
+                        (byte)kind, ClampToInt(amount), 0);
                 }
             }
         }
@@ -244,7 +244,7 @@ namespace TowerTime.SimCore.Economy
         // -------------------------------------------------------------------
         // [Daily settlement — each undamaged facility earns yesterday's
         // customers × its per-customer income. Party halls earn per party ×
-        // capacity; category 2 earns its rent tier rate when it has four
+        // capacity; food earns its rent tier rate when it has four
         // tiers; theaters scale by the film ticket percent.]
         // -------------------------------------------------------------------
         private void SettleDaily()
@@ -279,7 +279,7 @@ namespace TowerTime.SimCore.Economy
                 }
 
                 int cat = f.CatIndex;
-                if (cat == 2 && f.YesterdayCustomers > 0)
+                if (cat == Cat.Food && f.YesterdayCustomers > 0)
                 {
                     // A four-tier table is indexed by the current rent tier; any other length
                     // falls back to the flat per-customer income.
@@ -299,9 +299,9 @@ namespace TowerTime.SimCore.Economy
                         // gives 120; at 33 percent it gives 49.
                         gross = gross * _facilities.FilmTicketPercent(f) / 100;
                     }
-                    // Category 6 books as theater sales; every other non-party category books as
+                    // Entertainment books as theater sales; every other non-party category books as
                     // food sales.
-                    TxKind kind = cat == 6 ? TxKind.TheaterSales
+                    TxKind kind = cat == Cat.Entertainment ? TxKind.TheaterSales
                         : TxKind.FoodSales;
                     Credit(gross * f.YesterdayCustomers, kind, origin);
                 }
@@ -336,12 +336,12 @@ namespace TowerTime.SimCore.Economy
                     if (f.Leased && f.Def.RentTiers.Length == 4)
                     {
                         int cat = f.CatIndex;
-                        if (cat == 1)
+                        if (cat == Cat.Office)
                         {
                             Credit(f.Def.RentTiers[(byte)f.RentTier],
                                 TxKind.OfficeRent, new FacilityId(f.Id));
                         }
-                        else if (cat == 3)
+                        else if (cat == Cat.Shop)
                         {
                             Credit(f.Def.RentTiers[(byte)f.RentTier],
                                 TxKind.ShopRent, new FacilityId(f.Id));
@@ -354,14 +354,14 @@ namespace TowerTime.SimCore.Economy
             }
             // Shaft cars carry a fixed maintenance price each.
             IReadOnlyList<ShaftInfo> shafts = _world.Transit.Shafts;
-            long shaftEnvelopeFees = 0;
+            long totalCars = 0;
             for (int i = 0; i < shafts.Count; ++i)
             {
                 // Car counts are summed first and priced once. For example, shafts with 2, 4 and 1
                 // cars give 7 × ShaftMaintPerCarQuarter.
-                shaftEnvelopeFees += shafts[i].CarCount;
+                totalCars += shafts[i].CarCount;
             }
-            ForceDebitInternal(shaftEnvelopeFees * _world.Balance.ShaftMaintPerCarQuarter, TxKind.Maintenance);
+            ForceDebitInternal(totalCars * _world.Balance.ShaftMaintPerCarQuarter, TxKind.Maintenance);
 
             // The trade desk settles before the rollover so its postings land in the quarter being
             // closed.
@@ -406,14 +406,14 @@ namespace TowerTime.SimCore.Economy
             // Visitors count toward the star population alongside StarPopulation.
             int pop = _world.People.StarPopulation
                 + _world.People.Counts.Visitors;
-            bool hasFastfood = fac.CountOf(_kFastFood) + fac.CountOf(_kShop) >= 1;
+            bool hasFoodOrShop = fac.CountOf(_kFastFood) + fac.CountOf(_kShop) >= 1;
             bool hasHotel = fac.CountOf(_kHotelSingle) + fac.CountOf(_kHotelTwin)
                            + fac.CountOf(_kSuite) >= 1;
 
             // Each level's test requires the previous level, so one unmet condition stops the
             // climb at that level.
             int next = 1;
-            if (pop >= bal.PopForStar2 && hasFastfood)
+            if (pop >= bal.PopForStar2 && hasFoodOrShop)
             {
                 next = 2;
             }
@@ -846,16 +846,16 @@ namespace TowerTime.SimCore.Economy
         private static int SuppressTicksFor(SimWorld world, FacilitySystem fac,
             FacilityInstance inst)
         {
-            world.Catalog.TryFind("security", out FacilityKindId seedKind);
+            world.Catalog.TryFind("security", out FacilityKindId securityKind);
             int gap = int.MaxValue;
             for (int i = 0, n = fac.InstanceCountInternal; i < n; ++i)
             {
-                FacilityInstance seed = fac.InstanceAtInternal(i);
-                if (seed.Kind != seedKind)
+                FacilityInstance office = fac.InstanceAtInternal(i);
+                if (office.Kind != securityKind)
                 {
                     continue;
                 }
-                int g = FloorGap(seed.Floor, seed.TopFloor, inst.Floor, inst.TopFloor);
+                int g = FloorGap(office.Floor, office.TopFloor, inst.Floor, inst.TopFloor);
                 if (g < gap)
                 {
                     gap = g;
@@ -914,10 +914,10 @@ namespace TowerTime.SimCore.Economy
             // 2) A facility burning for twice its suppression time burns out
             // and is damaged; once its suppression time has elapsed it is
             // extinguished, but only while a security office exists.
-            world.Catalog.TryFind("security", out FacilityKindId seedKind);
+            world.Catalog.TryFind("security", out FacilityKindId securityKind);
             // Without a security office nothing is extinguished by time, so every burning facility
             // reaches burn-out.
-            bool seedPresent = world.Facilities.CountOf(seedKind) >= 1;
+            bool securityPresent = world.Facilities.CountOf(securityKind) >= 1;
 
             // The loop runs backward so RemoveAt does not shift entries that have not been visited
             // yet.
@@ -944,7 +944,7 @@ namespace TowerTime.SimCore.Economy
                         "A unit has burned out — repair it or tear it down.");
                     RemoveAt(i);
                 }
-                else if (elapsed >= _suppressTicks[i] && seedPresent)
+                else if (elapsed >= _suppressTicks[i] && securityPresent)
                 {
                     // Extinguished: the facility stands undamaged.
                     inst.SetFlag(FacilityViewFlags.OnFire,

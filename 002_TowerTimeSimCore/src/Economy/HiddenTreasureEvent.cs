@@ -57,10 +57,9 @@ namespace TowerTime.SimCore.Economy
                 // Relies on BuiltFloors being in ascending order with basement floors negative;
                 // the first floor at 0 or above ends the scan.
                 if (f >= 0) { return false; } // ascending — no basement floors remain
-                int left, right;
                 // A built floor counts only when it has a slab extent; the extents themselves are
                 // unused.
-                if (grid.TryGetSlabExtent(f, out left, out right)) { return true; }
+                if (grid.TryGetSlabExtent(f, out _, out _)) { return true; }
             }
             return false;
         }

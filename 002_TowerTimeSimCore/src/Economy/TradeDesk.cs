@@ -342,16 +342,16 @@ namespace TowerTime.SimCore.Economy
             _boardCount--;
 
             // Add the contract.
-            int slot2 = _cCount;
-            _cTemplate[slot2] = t;
-            _cPrice[slot2] = price;
-            _cQty[slot2] = qty;
-            _cLeft[slot2] = _termQuarters;
-            _cSettled[slot2] = 0L;
+            int contractSlot = _cCount;
+            _cTemplate[contractSlot] = t;
+            _cPrice[contractSlot] = price;
+            _cQty[contractSlot] = qty;
+            _cLeft[contractSlot] = _termQuarters;
+            _cSettled[contractSlot] = 0L;
             _cCount++;
 
             _world.Events.Post(_world.Tick, SimEventKind.TradeContractSigned, t, ClampToInt(price), 0, null);
-            return CommandResult.Success(0L, slot2);
+            return CommandResult.Success(0L, contractSlot);
         }
 
         /// Forfeit a signed contract: charge a termination penalty (forced)

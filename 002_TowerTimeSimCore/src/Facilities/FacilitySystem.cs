@@ -102,10 +102,10 @@ namespace TowerTime.SimCore.Facilities
 
         public bool TryGet(FacilityId f, out FacilityState state)
         {
-            FacilityInstance i = FindInternal(f);
-            if (i == null) { state = default(FacilityState); return false; }
-            state = new FacilityState(f, i.Kind, i.Floor, i.Cell, i.Width, i.Height, i.Flags, i.Rating,
-                i.RentTier, i.CondoPrice, i.Def.Capacity, i.OccupantsNow, i.CustomersToday);
+            FacilityInstance inst = FindInternal(f);
+            if (inst == null) { state = default(FacilityState); return false; }
+            state = new FacilityState(f, inst.Kind, inst.Floor, inst.Cell, inst.Width, inst.Height, inst.Flags, inst.Rating,
+                inst.RentTier, inst.CondoPrice, inst.Def.Capacity, inst.OccupantsNow, inst.CustomersToday);
             return true;
         }
 
@@ -231,18 +231,18 @@ namespace TowerTime.SimCore.Facilities
 
         public string DescribeRating(FacilityId f)
         {
-            FacilityInstance i = FindInternal(f);
-            if (i == null) return "";
-            if (i.IsUnderConstruction) return "Under construction";
+            FacilityInstance inst = FindInternal(f);
+            if (inst == null) return "";
+            if (inst.IsUnderConstruction) return "Under construction";
             string text;
-            switch (i.Rating)
+            switch (inst.Rating)
             {
                 case Rating.A: text = "A — the tenants are happy"; break;
                 case Rating.B: text = "B — there are some complaints"; break;
                 case Rating.C: text = "C — the tenants are unhappy and may leave"; break;
                 default: return "Not rated yet";
             }
-            return i.LastEvalAvg >= 0 ? text + " (average stress " + i.LastEvalAvg + ")" : text;
+            return inst.LastEvalAvg >= 0 ? text + " (average stress " + inst.LastEvalAvg + ")" : text;
         }
 
         // ===== Lobby oracle =====================================================

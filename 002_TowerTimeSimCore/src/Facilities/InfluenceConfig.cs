@@ -115,16 +115,16 @@ namespace TowerTime.SimCore.Facilities
         /// </summary>
         private static readonly Dictionary<string, int> CategoryByName = new Dictionary<string, int>(StringComparer.Ordinal)
         {
-            { "lobby", 0 },
-            { "office", 1 },
-            { "food", 2 },
-            { "shop", 3 },
-            { "hotel", 4 },
-            { "residential", 5 },
-            { "entertainment", 6 },
-            { "infrastructure", 7 },
-            { "transit", 8 },
-            { "worship", 9 },
+            { "lobby", Cat.Lobby },
+            { "office", Cat.Office },
+            { "food", Cat.Food },
+            { "shop", Cat.Shop },
+            { "hotel", Cat.Hotel },
+            { "residential", Cat.Residential },
+            { "entertainment", Cat.Entertainment },
+            { "infrastructure", Cat.Infrastructure },
+            { "transit", Cat.TransitPiece },
+            { "worship", Cat.Worship },
         };
 
         public int AxisCount => Axes.Length;
@@ -555,7 +555,7 @@ namespace TowerTime.SimCore.Facilities
             {
                 sens[k] = Cat.IndexOf(catalog.Defs[k].Category) switch
                 {
-                    1 or 4 or 5 => residentialSens, // office, hotel, residential
+                    Cat.Office or Cat.Hotel or Cat.Residential => residentialSens,
                     _ => Array.Empty<SensSpec>(),
                 };
             }
